@@ -1,0 +1,11 @@
+using MediaParsers.Extensions;
+
+namespace MediaParsers.FlvParser
+{
+    /// <summary>
+    /// Holds AAC audio data from a Flash video stream.
+    /// </summary>
+    public class AACAudioData
+    {
+    }
+}

@@ -1,0 +1,430 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Ink;
+using System.Windows.Input;
+using System.Windows.Media.Animation;
+using Microsoft.Phone.Controls;
+using Microsoft.Phone.Shell;
+
+namespace Movie_Downloader
+{
+    public partial class Tubeplus : PhoneApplicationPage
+    {
+        /// <summary>
+        /// Stack of visited addresses whose top is the page currently shown. An address is pushed
+        /// only once, so going back to an earlier entry does not push it again.
+        /// </summary>
+        private Stack<Uri> browserHistory;
+
+        /// <summary>
+        /// Filled in the same order as App.ViewModel.ServerItems during a scan and reset on every
+        /// scan.
+        /// </summary>
+        private List<String> movieIDs;
+        private List<String> movieServers;
+
+        /// <summary>
+        /// Any failure in building the page is swallowed, so the page still opens with whatever was
+        /// set up.
+        /// </summary>
+        public Tubeplus()
+        {
+            try
+            {
+                InitializeComponent();
+                this.DataContext = App.ViewModel;
+            }
+            catch
+            {
+            }
+        }
+
+        // On a new navigation reset the browser history and the server list
+        protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
+        {
+            try
+            {
+                // Only a fresh navigation resets the history. Returning from the playback page
+                // keeps the browser's history and the loading state.
+                if (e.NavigationMode == System.Windows.Navigation.NavigationMode.New)
+                {
+                    // The history is recreated here rather than in the constructor. OnBackKeyPress
+                    // and WebBrowser_Navigating use it, so it must exist before the first browser
+                    // navigation.
+                    browserHistory = new Stack<Uri>();
+                    browserHistory.Clear();
+                    stackpanelLoading.Visibility = System.Windows.Visibility.Visible;
+                    listboxServers.Visibility = System.Windows.Visibility.Collapsed;
+                }
+                base.OnNavigatedTo(e);
+            }
+            catch
+            {
+            }
+        }
+
+        // Override the browser "back" key press
+        protected override void OnBackKeyPress(System.ComponentModel.CancelEventArgs e)
+        {
+            // Back first closes the server list, then walks the browser history, and only lets the
+            // page close when the history has one entry or none.
+            try
+            {
+                // If the server list is shown, just hide it
+                if (listboxServers.Visibility == System.Windows.Visibility.Visible)
+                {
+                    listboxServers.Visibility = System.Windows.Visibility.Collapsed;
+                    (this.ApplicationBar.Buttons[0] as ApplicationBarIconButton).IsEnabled = true;
+                    // Cancelling keeps the page open; only the list is dismissed.
+                    e.Cancel = true;
+                }
+                else
+                {
+                    // If we have previous pages to navigate
+                    if (browserHistory.Count > 0)
+                    {
+                        try
+                        {
+                            // Stops any load in progress before leaving the page. Failure is
+                            // ignored, for example when no document is loaded yet.
+                            WebBrowser.InvokeScript("eval", new string[]
+                            {
+                                "document.execCommand('Stop');"
+                            });
+                        }
+                        catch (Exception ee)
+                        {
+                        }
+
+                        // Remove current page address from history
+                        browserHistory.Pop();
+
+                        // And go to previous page, if any
+                        if (browserHistory.Count > 0)
+                        {
+                            // Navigating to the new top fires WebBrowser_Navigating with an
+                            // address already in the stack, so nothing is pushed and the top stays
+                            // correct.
+                            WebBrowser.Navigate(browserHistory.Peek());
+                            e.Cancel = true;
+                        }
+                    }
+                }
+                // Without a cancel, the base handler lets the phone leave the page. That happens
+                // when the history had one entry or none.
+                base.OnBackKeyPress(e);
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// The scan button is disabled on any address outside the site's player pages.
+        /// WebBrowser_Navigated enables it again once a player page is reached.
+        /// </summary>
+        private void WebBrowser_Navigating(object sender, Microsoft.Phone.Controls.NavigatingEventArgs e)
+        {
+            try
+            {
+                // Plain substring test on the whole address, so query strings and other hosts
+                // containing this text also count.
+                if (!(e.Uri.ToString().Contains("tubeplus.me/player/")))
+                {
+                    (this.ApplicationBar.Buttons[0] as ApplicationBarIconButton).IsEnabled = false;
+                }
+                stackpanelLoading.Visibility = System.Windows.Visibility.Visible;
+                stackpanelBackground.Visibility = System.Windows.Visibility.Visible;
+
+                // If the page is not in history yet, add it to history stack
+                if (!browserHistory.Contains(e.Uri))
+                {
+                    // Contains compares whole Uri values. Revisiting an earlier address leaves the
+                    // stack unchanged, and the later entries stay above it.
+                    browserHistory.Push(e.Uri);
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        private void WebBrowser_Navigated(object sender, System.Windows.Navigation.NavigationEventArgs e)
+        {
+            try
+            {
+                // Enabled on Navigated rather than Navigating, so a scan cannot start before the
+                // player page has begun loading.
+                if (e.Uri.ToString().Contains("tubeplus.me/player/"))
+                {
+                    (this.ApplicationBar.Buttons[0] as ApplicationBarIconButton).IsEnabled = true;
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        private void WebBrowser_LoadCompleted(object sender, System.Windows.Navigation.NavigationEventArgs e)
+        {
+            try
+            {
+                // Hides the overlays shown in WebBrowser_Navigating once the document finishes
+                // loading.
+                stackpanelLoading.Visibility = System.Windows.Visibility.Collapsed;
+                stackpanelBackground.Visibility = System.Windows.Visibility.Collapsed;
+            }
+            catch
+            {
+            }
+        }
+
+        private void WebBrowser_ManipulationStarted(object sender, System.Windows.Input.ManipulationStartedEventArgs e)
+        {
+            try
+            {
+                // Any touch on the browser hides the server list, but unlike the back key it does
+                // not re-enable the scan button.
+                listboxServers.Visibility = System.Windows.Visibility.Collapsed;
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// Maps a host name found on the page to one canonical domain and returns true only for
+        /// known hosts. The input is lowercased first and the first matching fragment wins, so
+        /// order matters. "played" is tested last because it is the most generic fragment. Example:
+        /// "PutLocker" becomes "putlocker.com".
+        /// </summary>
+        private bool CheckServer(ref String server)
+        {
+            try
+            {
+                server = server.ToLower();
+                if (server.Contains("filenuke")) { server = "filenuke.com"; return true; }
+                if (server.Contains("putlocker")) { server = "putlocker.com"; return true; }
+                if (server.Contains("allmyvideo")) { server = "allmyvideos.net"; return true; }
+                if (server.Contains("nowvideo")) { server = "nowvideo.eu"; return true; }
+                if (server.Contains("nosvideo")) { server = "nosvideo.com"; return true; }
+                if (server.Contains("clickto")) { server = "clicktoview.org"; return true; }
+                if (server.Contains("vidbux")) { server = "vidbux.com"; return true; }
+                if (server.Contains("vidxden")) { server = "vidxden.com"; return true; }
+                if (server.Contains("sockshare")) { server = "sockshare.com"; return true; }
+                if (server.Contains("novamov")) { server = "novamov.com"; return true; }
+                if (server.Contains("videoweed")) { server = "videoweed.es"; return true; }
+                if (server.Contains("movshare")) { server = "movshare.net"; return true; }
+                if (server.Contains("divxstage")) { server = "divxstage.eu"; return true; }
+                if (server.Contains("flashx")) { server = "flashx.tv"; return true; }
+                if (server.Contains("played")) { server = "played.to"; return true; }
+                return false;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Scans the loaded page for host links and fills App.ViewModel.ServerItems. The scan
+        /// button stays disabled while the list is shown and is re-enabled only when nothing is
+        /// found.
+        /// </summary>
+        private void OnScanClick(object sender, EventArgs e)
+        {
+            try
+            {
+                (this.ApplicationBar.Buttons[0] as ApplicationBarIconButton).IsEnabled = false;
+                App.ViewModel.ServerItems.Clear();
+
+                movieIDs = new List<String>();
+                movieIDs.Clear();
+                movieServers = new List<String>();
+                movieServers.Clear();
+
+                int pid = 0;
+                bool bad = false;
+                String x = String.Empty;
+                String id = String.Empty;
+                String statistic = String.Empty;
+
+                // Get movie title
+                try
+                {
+                    // Title and thumbnail are read together. If either lookup throws, both fall
+                    // back, so the thumbnail is never left from a previous page.
+                    App.ViewModel.MovieTitle = (String)WebBrowser.InvokeScript("eval", new string[] { "document.getElementById('title').getElementsByTagName('h1')[0].innerHTML" });
+                    App.ViewModel.MovieTitle = App.ViewModel.MovieTitle.Trim();
+                    App.ViewModel.MovieThumb = (String)WebBrowser.InvokeScript("eval", new string[] { "document.getElementsByTagName('link')[0].href" });
+                    App.ViewModel.MovieThumb = App.ViewModel.MovieThumb.Trim();
+                }
+                catch
+                {
+                    App.ViewModel.MovieTitle = "Unknown title";
+                    App.ViewModel.MovieThumb = null;
+                }
+
+                // Walks the 'online' entries by index until the script call throws, which happens
+                // once pid is past the last entry.
+                while (!bad)
+                {
+                    // Get movie ID and server
+                    try
+                    {
+                        x = (String)WebBrowser.InvokeScript("eval", new string[]
+                        {
+                            "document.getElementsByClassName('wonline')[0].getElementsByClassName('online')[" + pid.ToString() + "].innerHTML"
+                        });
+                        if (x == null) x = String.Empty;
+                    }
+                    catch
+                    {
+                        bad = true;
+                    }
+
+                    try
+                    {
+
+                        // The entry's link looks like javascript:show('ID','X','HOST'). Each pair
+                        // of quotes encloses one argument: the first is the ID, the second is
+                        // skipped and the third is the host. Example: show('42','a','filenuke')
+                        // gives id "42" and host "filenuke".
+                        if (x.Contains("javascript:show"))
+                        {
+                            int index1 = x.IndexOf("javascript:show");
+                            int index2 = x.IndexOf("'", index1);
+                            int index3 = x.IndexOf("'", index2+1);
+                            id = x.Substring(index2 + 1, index3 - index2 - 1);
+
+                            int index4 = x.IndexOf("'", index3 + 1);
+                            int index5 = x.IndexOf("'", index4 + 1);
+
+                            index1 = x.IndexOf("'", index5 + 1);
+                            int index6 = x.IndexOf("'", index1 + 1);
+
+                            // Walks back from "% said work" to the nearest '>' and keeps the text
+                            // up to the end of that phrase. Example: "<b>85% said work" gives "85%
+                            // said work".
+                            int i4 = x.IndexOf("% said work");
+                            int i4to = i4 + "% said work".Length;
+                            for (; i4 >= 0 && x[i4] != '>'; i4--) ;
+                            if (i4 >= 0)
+                            {
+                                statistic = x.Substring(i4+1, i4to - i4-1);
+                            }
+
+                            x = x.Substring(index1 + 1, index6 - index1 - 1);
+                            id = id.Trim();
+                            x = x.Trim();
+
+                            // If we found server add it to items
+                            if (x != String.Empty && id != String.Empty && CheckServer(ref x))
+                            {
+                                movieIDs.Add(id);
+                                movieServers.Add(x);
+
+                                ItemViewModel item = new ItemViewModel();
+                                item.LineOne = x.ToLower();
+                                item.LineTwo = "statistic: " + statistic;
+                                item.MovieID = id;
+                                // The icon comes from Google's public favicon service for the
+                                // canonical domain.
+                                item.LineThree = "http://www.google.com/s2/favicons?domain=" + x;
+                                // ID is the item's position in ServerItems at the moment it is
+                                // added.
+                                item.ID = App.ViewModel.ServerItems.Count;
+                                // Alternating row colours by position: even rows are Gray, odd
+                                // rows DarkGray.
+                                if (App.ViewModel.ServerItems.Count % 2 == 0)
+                                {
+                                    item.BackgroundColor = "Gray";
+                                }
+                                else
+                                {
+                                    item.BackgroundColor = "DarkGray";
+                                }
+                                App.ViewModel.ServerItems.Add(item);
+                            }
+                        }
+                    }
+                    catch
+                    {
+                    }
+
+                    // pid counts all entries, including skipped ones, so it stays aligned with the
+                    // page's element index.
+                    pid++;
+                }
+
+                if (App.ViewModel.ServerItems.Count > 0)
+                {
+                    listboxServers.Visibility = System.Windows.Visibility.Visible;
+                }
+                else
+                {
+                    // Both the empty result and an unexpected failure re-enable the scan button so
+                    // the user can retry after the page finishes loading.
+                    MessageBox.Show("No video server found! Please wait for the page to load completely and try again", "Flash Cinema", MessageBoxButton.OK);
+                    (this.ApplicationBar.Buttons[0] as ApplicationBarIconButton).IsEnabled = true;
+                }
+            }
+            catch
+            {
+                MessageBox.Show("No video server found! Please wait for the page to load completely and try again", "Flash Cinema", MessageBoxButton.OK);
+                (this.ApplicationBar.Buttons[0] as ApplicationBarIconButton).IsEnabled = true;
+            }
+        }
+
+        private void menuBack_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                // Throws when there is no back entry; that is ignored.
+                this.NavigationService.GoBack();
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// Dims the pressed row as touch feedback; ManipulationCompleted restores it.
+        /// </summary>
+        private void ListServerItem_ManipulationStarted(object sender, System.Windows.Input.ManipulationStartedEventArgs e)
+        {
+            try
+            {
+                (sender as Grid).Opacity = 0.9;
+            }
+            catch
+            {
+            }
+        }
+
+        private void ListServerItem_ManipulationCompleted(object sender, System.Windows.Input.ManipulationCompletedEventArgs e)
+        {
+            try
+            {
+                (sender as Grid).Opacity = 1;
+                var posit = e.TotalManipulation.Translation;
+                // Only a touch with no movement counts as a tap, so scrolling the list does not
+                // open a host.
+                if (posit.X == 0 && e.TotalManipulation.Translation.Y == 0)
+                {
+                    // The row's Tag is cast to int and passed on as the selected item.
+                    App.ViewModel.SelectedMovieID = (int)(sender as Grid).Tag;
+                    this.NavigationService.Navigate(new Uri("/TubeplusPlay.xaml", UriKind.Relative));
+                }
+            }
+            catch
+            {
+            }
+        }
+    }
+}
