@@ -303,9 +303,10 @@ namespace MediaParsers
                             fnBuffering(BUFFERINGMODE.DOWNLOADED_BUFFERING, backgroundStream.Length, StreamLength);
                         }
 
-                        // The download is complete when the network position reaches
-                        // ContentLength. StopStreaming also clears isPlaying.
-                        if (networkStream.Position >= StreamLength)
+                        // The download is complete when the bytes read reach ContentLength.
+                        // StopStreaming also clears isPlaying.
+                        totalBytesRead += readCount;
+                        if (totalBytesRead >= StreamLength)
                         {
                             // Download complete case
                             StopStreaming();
@@ -869,6 +870,10 @@ namespace MediaParsers
                         }
                     }
 
+                    // A response stream has no Position, so the bytes read are counted to tell
+                    // when the download is complete.
+                    long bytesReceived = size;
+
                     while (!blockFound)
                     {
                         // Searching a video/audio keyframe from scriptdata or videoplayback
@@ -913,6 +918,7 @@ namespace MediaParsers
                                 }
                             }
 
+                            bytesReceived += size;
                             arr = tmpArr;
                             pos = 0;
                         }
@@ -964,6 +970,7 @@ namespace MediaParsers
                         {
                             backgroundStream.Write(arr, 0, readCount);
                             totalBytesRead += readCount;
+                            bytesReceived += readCount;
 
                             if (fnBuffering != null)
                             {
@@ -1007,7 +1014,8 @@ namespace MediaParsers
                             fnBuffering(BUFFERINGMODE.DOWNLOADED_BUFFERING, backgroundStream.Length, StreamLength);
                         }
 
-                        if (networkStream.Position >= streamLength)
+                        bytesReceived += readCount;
+                        if (bytesReceived >= streamLength)
                         {
                             // Download complete case
                             StopStreaming();

@@ -4,7 +4,7 @@ using System.Resources;
 using System.Windows;
 using System.Windows.Navigation;
 using Microsoft.Phone.Shell;
-using System.Windows.Media.Animation;
+using Microsoft.Phone.Controls;
 using System.IO.IsolatedStorage;
 using System.Windows.Controls;
 using System.IO;

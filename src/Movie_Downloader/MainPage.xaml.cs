@@ -9,7 +9,6 @@ using Microsoft.Xna.Framework.Media;
 using Microsoft.Phone.Shell;
 using Microsoft.Phone.Tasks;
 using Movie_Downloader;
-using Microsoft.Phone.Info;
 
 namespace Movie_Downloader
 {     

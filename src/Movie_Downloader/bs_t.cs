@@ -22,9 +22,9 @@ namespace Movie_Downloader
                 p[i] = data[i + 1];
             }
             cur = 0;
-            // The end marker counts the skipped header byte, so the end-of-data check allows one
-            // index past the copied array.
-            end = data.Length;
+            // The end marker is the length of the copied payload, so reading stops after its last
+            // byte.
+            end = p.Length;
             bits_left = 8;
 
         }

@@ -1,5 +1,3 @@
-using MediaParsers.Extensions;
-
 namespace MediaParsers.FlvParser
 {
     /// <summary>

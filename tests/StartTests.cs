@@ -1,0 +1,58 @@
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The start: launch, the featured movies, the menu and leaving, on the main page as the host shows it.</summary>
+    public class StartTests
+    {
+        static int NewUserReports()
+        {
+            lock (Sites.SitesServer.NewUsers) return Sites.SitesServer.NewUsers.Count;
+        }
+
+        [Fact]
+        public void LaunchReadsTheConfigAndReportsANewUserOnlyOnce()
+        {
+            var phone = new PhoneSession();
+            int before = NewUserReports();
+            var screen = phone.Last("wait 1", "screen");
+            Assert.StartsWith("[MainPage]", screen);
+            Assert.Contains("microsoftAd", screen);
+            Assert.Contains("[3] feedback", screen);
+            Assert.Contains("[5] PROJECT FREE TV", screen);
+            Assert.Equal(before + 1, NewUserReports());
+
+            phone.Run("wait 1");
+            Assert.Equal(before + 1, NewUserReports());
+        }
+
+        [Fact]
+        public void FeaturedTilesFillFromTheFrontPageAndOpenTheMovie()
+        {
+            var screens = new PhoneSession().Run("wait 2", "tap Featured3", "wait 2");
+            Assert.DoesNotContain("progressLoading", screens[1]);
+            string tile = screens[1].Split('\n').Single(l => l.Contains("Featured3 "));
+            string link = tile.Substring(tile.IndexOf("tag=") + 4).Trim();
+            Assert.StartsWith("/watch-", link);
+            Assert.Contains("[_1Channel]", screens[3]);
+            Assert.Contains("WebBrowser at http://www.1channel.ch" + link, screens[3]);
+        }
+
+        [Fact]
+        public void MenuAsksForTheReviewPageAndOpensPagesOrFailsQuietly()
+        {
+            var screens = new PhoneSession().Run("tap listboxMenu 3", "tap listboxMenu 0", "tap listboxSites 2");
+            Assert.Contains("message: [store: review page asked for]", screens[1]);
+            Assert.StartsWith("[MainPage]", screens[2]);
+            Assert.StartsWith("[_1Channel]", screens[3]);
+        }
+
+        [Fact]
+        public void BackOnTheMainPageLeavesTheApp()
+        {
+            var screens = new PhoneSession().Run("back", "screen");
+            Assert.Equal(2, screens.Count);
+            Assert.Contains("[the app has closed]", screens[1]);
+        }
+    }
+}
