@@ -13,6 +13,8 @@ namespace Tests
     {
         static readonly string SitesUrl = StartSites();
         public readonly string Storage;
+        /// <summary>Where the app's requests go; the local sites unless a test points them elsewhere.</summary>
+        public string Proxy = SitesUrl;
 
         public PhoneSession(string storage = null)
         {
@@ -34,7 +36,7 @@ namespace Tests
                 RedirectStandardOutput = true,
                 UseShellExecute = false,
             };
-            info.Environment["http_proxy"] = SitesUrl;
+            info.Environment["http_proxy"] = Proxy;
             info.Environment["XDG_DATA_HOME"] = Storage;
             using (var p = Process.Start(info))
             {

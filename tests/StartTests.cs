@@ -27,6 +27,14 @@ namespace Tests
         }
 
         [Fact]
+        public void WithoutAConfigAnswerMicrosoftAdsStayCollapsed()
+        {
+            var screen = new PhoneSession { Proxy = "http://127.0.0.1:9" }.Last("wait 1", "screen");
+            Assert.DoesNotContain("microsoftAd", screen);
+            Assert.Contains("adduplexAd", screen);
+        }
+
+        [Fact]
         public void FeaturedTilesFillFromTheFrontPageAndOpenTheMovie()
         {
             var screens = new PhoneSession().Run("wait 2", "tap Featured3", "wait 2");

@@ -144,7 +144,7 @@ namespace Phone
                             sb.AppendLine("    [" + i + "] " + string.Join(" | ", texts) + (c != null && c.Tag != null ? "  (tag=" + c.Tag + ")" : ""));
                         }
                     }
-                    else if (e.Name != null || (e is TextBlock && e.Parent != null && !(e.Parent.Parent is ItemsControl)))
+                    else if (e.Name != null || e is TextBlock)
                         sb.AppendLine("  " + (e.Name ?? "text") + " " + e.Describe());
                 }
                 if (page.ApplicationBar != null)
