@@ -97,6 +97,13 @@ namespace MediaParsers
         private static MediaElement mediaElement = null;
         private static FlvFile flvFile = null;
 
+        /// <summary>
+        /// requestCount when this source was made. Every stop and new request bumps requestCount, so
+        /// a source that has been replaced hands out no more samples, even once isPlaying is set
+        /// again for the next one.
+        /// </summary>
+        private readonly int sourceCount = requestCount;
+
         private static void ClearParameters()
         {
             try
@@ -191,8 +198,9 @@ namespace MediaParsers
                         backgroundStream = new MemoryStream();  // BACKGROUND STREAM
                     }
                     
-                    // Each chunk is filled completely before it is stored. A zero-byte Read just
-                    // waits 100 ms and tries again.
+                    // Each chunk is filled completely before it is stored. A zero-byte Read is the
+                    // end of the stream and ends the pre-buffering, so a short stream still gets
+                    // its signature checked.
                     byte[] networkBuffer = new byte[64 * 1024];     // 64KB
                     long totalBytesRead = 0;
 
@@ -210,7 +218,7 @@ namespace MediaParsers
 
                                 if (bytesRead == 0)
                                 {
-                                    Thread.Sleep(100);
+                                    break;
                                 }
                             }
                         }
@@ -242,6 +250,11 @@ namespace MediaParsers
 
                                 continue;
                             }
+                        }
+
+                        if (readCount == 0)
+                        {
+                            break;
                         }
 
                         lock (streamingLock)
@@ -303,13 +316,12 @@ namespace MediaParsers
                             fnBuffering(BUFFERINGMODE.DOWNLOADED_BUFFERING, backgroundStream.Length, StreamLength);
                         }
 
-                        // The download is complete when the bytes read reach ContentLength.
-                        // StopStreaming also clears isPlaying.
+                        // The download is complete when the bytes read reach ContentLength. Only
+                        // this loop ends there: playback goes on from the buffers.
                         totalBytesRead += readCount;
                         if (totalBytesRead >= StreamLength)
                         {
                             // Download complete case
-                            StopStreaming();
                             break;
                         }
                     }
@@ -929,6 +941,9 @@ namespace MediaParsers
                     firstTime = true;
                     audioPos = 0;
                     videoPos = 0;
+                    // The lists start at the keyframe, with no codec setup tags to skip.
+                    audioSampleIndex = 0;
+                    videoSampleIndex = 0;
                     isPlaying = true;
                     // The sample lists and tags are emptied rather than replaced. OpenMediaAsync
                     // sees the descriptions from the earlier open still set and reuses them, so
@@ -942,10 +957,12 @@ namespace MediaParsers
                     mediaStream = new MemoryStream();
                     backgroundStream = new MemoryStream();
                     // The background stream starts exactly at the found tag header, so the first
-                    // tag parsed after the swap is the keyframe. The bytes before pos are dropped.
+                    // tag parsed after the swap is the keyframe. The bytes before pos are dropped,
+                    // and playingPos moves on from the seek point to the keyframe.
                     backgroundStream.Write(arr, pos, arr.Length - pos);
+                    playingPos += bytesReceived - arr.Length + pos;
 
-                    // Pre-buffering
+                    // Pre-buffering; a zero-byte Read is the end of the stream and ends it.
                     long totalBytesRead = 0;
 
                     while (localCount == requestCount - 1 && totalBytesRead < BUFFER_SIZE)
@@ -961,9 +978,14 @@ namespace MediaParsers
 
                                 if (bytesRead == 0)
                                 {
-                                    Thread.Sleep(100);
+                                    break;
                                 }
                             }
+                        }
+
+                        if (readCount == 0)
+                        {
+                            break;
                         }
 
                         lock (streamingLock)
@@ -1018,7 +1040,6 @@ namespace MediaParsers
                         if (bytesReceived >= streamLength)
                         {
                             // Download complete case
-                            StopStreaming();
                             break;
                         }
                     }
@@ -1139,6 +1160,9 @@ namespace MediaParsers
                         firstTime = true;
                         audioPos = 0;
                         videoPos = 0;
+                        // The lists start at the keyframe, with no codec setup tags to skip.
+                        audioSampleIndex = 0;
+                        videoSampleIndex = 0;
                         isPlaying = true;
                         audioSamples.Clear();
                         videoSamples.Clear();
@@ -1447,7 +1471,7 @@ namespace MediaParsers
             bool complete = false;
             MediaStreamSample sample = null;
             
-            while (!complete && isPlaying)
+            while (!complete && isPlaying && sourceCount == requestCount)
             {
                 try
                 {
@@ -1465,10 +1489,13 @@ namespace MediaParsers
                             audioSampleIndex = 0;
                         }
 
-                        while (isPlaying && audioSampleIndex >= audioSamples.Count)
+                        while (isPlaying && sourceCount == requestCount && audioSampleIndex >= audioSamples.Count)
                         {
-                            // BACKGROUND BUFFER REPLACEMENT
-                            if (movieUrl.Contains("http") && backgroundStream.Length >= BUFFER_SIZE)
+                            // BACKGROUND BUFFER REPLACEMENT: BUFFER_SIZE at a time, or the rest of
+                            // the movie once it is all downloaded (playingPos is where mediaStream
+                            // starts in it).
+                            if (movieUrl.Contains("http") && backgroundStream.Length > 0 && (backgroundStream.Length >= BUFFER_SIZE
+                                || playingPos + mediaStream.Length + backgroundStream.Length >= StreamLength))
                             {
                                 lock (streamingLock)
                                 {
@@ -1647,7 +1674,7 @@ namespace MediaParsers
                             }
                         }
 
-                        if (isPlaying && audioSampleIndex < audioSamples.Count)
+                        if (isPlaying && sourceCount == requestCount && audioSampleIndex < audioSamples.Count)
                         {
                             mediaSampleData = audioSamples[audioSampleIndex];
                         }
@@ -1711,7 +1738,8 @@ namespace MediaParsers
                     else
                     {
                         // A missing sample is reported as START_SEEKING while the loop waits 100
-                        // ms. The loop only ends when a sample is built or isPlaying is cleared.
+                        // ms. The loop only ends when a sample is built, isPlaying is cleared or the
+                        // source is replaced.
                         if (fnPlaying != null)
                         {
                             fnPlaying(MEDIAMODE.START_SEEKING, playingPos, StreamLength);
@@ -1744,7 +1772,7 @@ namespace MediaParsers
             bool complete = false;
             MediaStreamSample sample = null;
 
-            while (!complete && isPlaying)
+            while (!complete && isPlaying && sourceCount == requestCount)
             {
                 try
                 {
@@ -1762,10 +1790,13 @@ namespace MediaParsers
                             videoSampleIndex = 0;
                         }
 
-                        while (isPlaying && videoSampleIndex >= videoSamples.Count)
+                        while (isPlaying && sourceCount == requestCount && videoSampleIndex >= videoSamples.Count)
                         {
-                            // BACKGROUND BUFFER REPLACEMENT
-                            if (movieUrl.Contains("http") && backgroundStream.Length >= BUFFER_SIZE)
+                            // BACKGROUND BUFFER REPLACEMENT: BUFFER_SIZE at a time, or the rest of
+                            // the movie once it is all downloaded (playingPos is where mediaStream
+                            // starts in it).
+                            if (movieUrl.Contains("http") && backgroundStream.Length > 0 && (backgroundStream.Length >= BUFFER_SIZE
+                                || playingPos + mediaStream.Length + backgroundStream.Length >= StreamLength))
                             {
                                 lock (streamingLock)
                                 {
@@ -1916,7 +1947,7 @@ namespace MediaParsers
                             }
                         }
 
-                        if (isPlaying && videoSampleIndex < videoSamples.Count)
+                        if (isPlaying && sourceCount == requestCount && videoSampleIndex < videoSamples.Count)
                         {
                             mediaSampleData = videoSamples[videoSampleIndex];
                         }

@@ -290,6 +290,11 @@ namespace Movie_Downloader
 
                 while (!done)
                 {
+                    // Reset each pass so a failed lookup cannot reuse the previous row's server and
+                    // link.
+                    x = string.Empty;
+                    id = string.Empty;
+
                     try
                     {
                         x = (string)WebBrowser.InvokeScript("eval", "document.getElementById('content').getElementsByTagName('tr')[" + i + "].id");

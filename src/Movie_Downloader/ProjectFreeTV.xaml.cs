@@ -1,13 +1,9 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Ink;
 using System.Windows.Input;
-using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
-using Microsoft.Devices;
 using System.Windows.Navigation;
 using Microsoft.Xna.Framework.Media;
 using System.ComponentModel;

@@ -141,7 +141,8 @@ namespace Phone
                         {
                             var c = list.Container(i);
                             var texts = c == null ? new string[0] : new[] { c }.Concat(c.Descendants()).OfType<TextBlock>().Select(t => t.Text);
-                            sb.AppendLine("    [" + i + "] " + string.Join(" | ", texts) + (c != null && c.Tag != null ? "  (tag=" + c.Tag + ")" : ""));
+                            sb.AppendLine("    [" + i + "] " + string.Join(" | ", texts) + (c != null && c.Tag != null ? "  (tag=" + c.Tag + ")" : "")
+                                + (c is Panel && ((Panel)c).Background != null ? "  (" + ((Panel)c).Background + ")" : ""));
                         }
                     }
                     else if (e.Name != null || e is TextBlock)

@@ -1,5 +1,5 @@
-// Stands in for the web servers the app names: the six movie sites, the video hosts (their pages come with
-// the play pages), the app's config server appconfig.example, and the image servers of thumbnails and icons.
+// Stands in for the web servers the app names: the six movie sites, the video hosts (Hosts.cs, with the sites'
+// link pages to them), the app's config server appconfig.example, and the image servers of thumbnails and icons.
 // It takes the app's requests as an HTTP proxy (absolute-form request lines) and routes them by Host.
 using System.Buffers.Binary;
 using System.IO.Compression;
@@ -43,13 +43,13 @@ public static class SitesServer
         return host switch
         {
             "appconfig.example" => ConfigServer(request, path),
-            "solarmovie.eu" => SolarMovie.Page(path),
+            "solarmovie.eu" => SolarMovie.Page(path) ?? Hosts.SolarMovieLink(path),
             "movie25.com" => Movie25.Page(path),
-            "movie2k.to" => Movie2k.Page(path),
+            "movie2k.to" => Movie2k.Page(path) ?? Hosts.Movie2kMirror(path),
             "free-tv-video-online.me" => ProjectFreeTV.Page(path),
             "tubeplus.me" => Tubeplus.Page(path),
             "1channel.ch" => OneChannel.Page(path),
-            _ => null,
+            _ => Hosts.Page(request, host, path),
         };
     }
 

@@ -17,6 +17,7 @@ namespace System.Windows.Controls
     public class Panel : FrameworkElement
     {
         public UIElementCollection Children { get; } = new UIElementCollection();
+        public object Background { get; set; }
         internal override IEnumerable<FrameworkElement> LogicalChildren { get { return Children.OfType<FrameworkElement>(); } }
     }
 
