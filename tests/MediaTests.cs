@@ -45,6 +45,8 @@ namespace Tests
         {
             FlvMediaStreamSource.StopStreaming();
             FlvMediaStreamSource.StopPlaying();
+            using (var isf = IsolatedStorageFile.GetUserStoreForApplication())
+                foreach (var name in isf.GetFileNames()) isf.DeleteFile(name);
         }
 
         void Log(string e) { lock (events) events.Add(e); }
@@ -55,12 +57,12 @@ namespace Tests
 
         MediaElement.Track Track(MediaStreamType type) { return me.Tracks.FirstOrDefault(t => t.Description.Type == type); }
 
-        static void WaitFor(Func<bool> done, double seconds, string what)
+        void WaitFor(Func<bool> done, double seconds, string what)
         {
             var until = DateTime.Now.AddSeconds(seconds);
             while (!done())
             {
-                Assert.True(DateTime.Now < until, "timed out waiting for " + what);
+                Assert.True(DateTime.Now < until, "timed out waiting for " + what + "; the element: " + me.Describe());
                 Thread.Sleep(50);
             }
         }
@@ -78,7 +80,7 @@ namespace Tests
                 audio = a.Last;
                 video = v.Last;
                 return audio >= seconds * 1e7 && video >= seconds * 1e7;
-            }, seconds + 8, "playing to " + seconds + " s: " + me.Describe());
+            }, seconds + 8, "playing to " + seconds + " s");
         }
 
         /// <summary>The first AVC video tag at or after the offset, as the seek's keyframe search finds it (0x17, 0x27, 0x37).</summary>
@@ -119,17 +121,17 @@ namespace Tests
         {
             FlvMediaStreamSource.StartStreamingFrom(me, MovieUrl, 1200000);
 
-            WaitFor(() => Events("START_PLAYING").Count == 1, 10, "the keyframe");
+            WaitFor(() => Events("START_PLAYING").Count == 1, 10, "the found video tag");
             Assert.Equal("1200000", Events("KEYFRAME_SEARCHING").Single()[1]);
             Assert.Equal(VideoTagFrom(1200000).ToString(), Events("START_PLAYING").Single()[1]);
             PlaysTo(1.5);
             Assert.Equal(0, Track(MediaStreamType.Video).First);
 
-            // Fewer than 512 KB follow the keyframe: the movie plays to its end, then waits for more.
+            // Fewer than 512 KB follow the found tag: the movie plays to its end, then waits for more.
             WaitFor(() => me.CurrentState == MediaElementState.Buffering, 5, "the end");
             FlvMediaStreamSource.StartSeeking(600000);
 
-            WaitFor(() => Events("START_PLAYING").Count == 2, 10, "the second keyframe");
+            WaitFor(() => Events("START_PLAYING").Count == 2, 10, "the second found tag");
             WaitFor(() => Events("START_SEEKING").Count > 0, 1, "the waiting request to see the seek");
             Assert.Equal("600000", Events("KEYFRAME_SEARCHING").Last()[1]);
             Assert.Equal(VideoTagFrom(600000).ToString(), Events("START_PLAYING").Last()[1]);
@@ -150,7 +152,7 @@ namespace Tests
             PlaysTo(1);
 
             FlvMediaStreamSource.StartSeeking(600000);
-            WaitFor(() => Events("START_PLAYING").Count == 2, 10, "the keyframe");
+            WaitFor(() => Events("START_PLAYING").Count == 2, 10, "the found video tag");
             Assert.Equal("600000", Events("KEYFRAME_SEARCHING").Single()[1]);
             PlaysTo(2);
             Assert.Equal(0, Track(MediaStreamType.Video).First);

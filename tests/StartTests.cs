@@ -47,12 +47,12 @@ namespace Tests
         }
 
         [Fact]
-        public void MenuAsksForTheReviewPageAndOpensPagesOrFailsQuietly()
+        public void MenuAsksForTheReviewPageAndOpensPages()
         {
-            var screens = new PhoneSession().Run("tap listboxMenu 3", "tap listboxMenu 0", "tap listboxSites 2");
+            var screens = new PhoneSession().Run("tap listboxMenu 3", "tap listboxMenu 0", "back", "tap listboxSites 2");
             Assert.Contains("message: [store: review page asked for]", screens[1]);
-            Assert.StartsWith("[MainPage]", screens[2]);
-            Assert.StartsWith("[_1Channel]", screens[3]);
+            Assert.StartsWith("[DownloadPage]", screens[2]);
+            Assert.StartsWith("[_1Channel]", screens[4]);
         }
 
         [Fact]

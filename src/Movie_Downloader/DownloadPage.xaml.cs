@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Input;
-using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.IO.IsolatedStorage;
 using Microsoft.Phone.BackgroundTransfer;
@@ -169,7 +167,7 @@ namespace Movie_Downloader
                         {
                             // The movie file may end in .mp4 or .flv, so it is found by a wildcard
                             // on the ID rather than a fixed name.
-                            string[] mFiles = isoFile.GetFileNames("/shared/transfers/" + requestId + ".*");
+                            string[] mFiles = isoFile.GetFileNames("shared/transfers/" + requestId + ".*");
 
                             try
                             {

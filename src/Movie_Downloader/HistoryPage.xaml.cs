@@ -138,9 +138,7 @@ namespace Movie_Downloader
                         TubeplusPlay.movieType = movieType;
                         TubeplusPlay.lastPosition = lastP;
                         App.ViewModel.SelectedMovieID = -1;
-                        // This page path has a capital P in Plus while the class is TubeplusPlay;
-                        // the path must match the page's file name.
-                        NavigationService.Navigate(new Uri("/TubePlusPlay.xaml", UriKind.Relative));
+                        NavigationService.Navigate(new Uri("/TubeplusPlay.xaml", UriKind.Relative));
                     }
                 }
             }

@@ -509,7 +509,7 @@ namespace Movie_Downloader
             picture = new WriteableBitmap(bitmap);
             streamInfo.Stream.Close();
             streamInfo.Stream.Dispose();
-            this.SiteItems.Add(new ItemViewModel() { LineOne = "TUBELUS", LineTwo = "http://www.tubeplus.me", PagePicture = picture, ID = 3 });
+            this.SiteItems.Add(new ItemViewModel() { LineOne = "TUBEPLUS", LineTwo = "http://www.tubeplus.me", PagePicture = picture, ID = 3 });
 
             uriString = "Movie Downloader;component/images/movie2k.png";
             streamInfo = Application.GetResourceStream(new Uri(uriString, UriKind.Relative));

@@ -336,7 +336,7 @@ namespace Movie_Downloader
                     }
                     App.ViewModel.MediaStatus = "Playing";
                 }
-                else if (MediaPlayer.CurrentState == MediaElementState.Stopped)
+                else if (MediaPlayer.CurrentState == MediaElementState.Closed)
                 {
                     PausePlayGrid.Visibility = Visibility.Collapsed;                
                 }
@@ -371,7 +371,7 @@ namespace Movie_Downloader
                         MessageBox.Show("No video found.", "Flash Cinema", MessageBoxButton.OK);
                         NavigationService.GoBack();
                     }
-                    else if (error == MediaParsers.MEDIAERR.NOCODEC_ERR)
+                    else if (error == MediaParsers.MEDIAERR.CODEC_ERR)
                     {
                         MessageBox.Show("The media codec is not supported.", "Flash Cinema", MessageBoxButton.OK);
                         NavigationService.GoBack();
@@ -659,7 +659,7 @@ namespace Movie_Downloader
 
         /// <summary>
         /// A tap on empty space toggles the overlay. The Play/Pause pair is hidden when the player
-        /// is stopped. Otherwise it reflects the current state.
+        /// is closed. Otherwise it reflects the current state.
         /// </summary>
         private void LayoutRoot_ManipulationCompleted(object sender, ManipulationCompletedEventArgs e)
         {
@@ -676,7 +676,7 @@ namespace Movie_Downloader
                     else
                     {
                         BufferGrid.Visibility = Visibility.Visible;
-                        if (MediaPlayer.CurrentState == MediaElementState.Stopped)
+                        if (MediaPlayer.CurrentState == MediaElementState.Closed)
                         {
                             PausePlayGrid.Visibility = Visibility.Collapsed;                            
                         }

@@ -1,10 +1,11 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using System.Windows.Threading;
-using Movie_Downloader.MediaParsers;
+using MediaParsers;
 
 namespace Movie_Downloader
 {

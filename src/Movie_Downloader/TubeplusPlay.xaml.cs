@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using Microsoft.Phone.Controls;
 using System.Windows.Navigation;
 using System.Windows.Resources;
@@ -12,7 +11,6 @@ using System.IO.IsolatedStorage;
 using Microsoft.Phone.Shell;
 using System.ComponentModel;
 using System.Xml.Linq;
-using System.Windows.Controls.Primitives;
 using Microsoft.Phone.Tasks;
 
 namespace Movie_Downloader
@@ -600,8 +598,7 @@ namespace Movie_Downloader
                     App.ViewModel.MediaStatus = "Scanning " + server + " for videos: step 2/4";
                     HiddenBrowser.Tag = "played-step-2";
                     HiddenBrowser.LoadCompleted += VideoServerHandlers.PlayedTo_EventHandler;
-                    // For this site the id is used as the full address.
-                    HiddenBrowser.Navigate(new Uri(id));
+                    HiddenBrowser.Navigate(new Uri("http://played.to/" + id));
                 }
             }
             catch

@@ -2,10 +2,8 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Navigation;
 using System.IO;
 using System.IO.IsolatedStorage;
@@ -124,9 +122,9 @@ namespace Movie_Downloader
                 {
                     // GetFileNames returns bare names for any extension. The first match is used,
                     // and the folder is added back below.
-                    string[] movies = storage.GetFileNames("/shared/transfers/" + MovieID + ".*");
+                    string[] movies = storage.GetFileNames("shared/transfers/" + MovieID + ".*");
 
-                    IsolatedStorageFileStream inf = storage.OpenFile(MovieID + ".inf", FileMode.Open);
+                    IsolatedStorageFileStream inf = storage.FileExists(MovieID + ".inf") ? storage.OpenFile(MovieID + ".inf", FileMode.Open) : null;
 
                     if (movies != null && movies.Length > 0 && inf != null && inf.Length > 0)
                     {
@@ -342,7 +340,7 @@ namespace Movie_Downloader
 
                             NavigationService.GoBack();
                         }
-                        else if (error == MEDIAERR.REQUEST_ERR)
+                        else if (error == MEDIAERR.CODEC_ERR)
                         {
                             MessageBox.Show("The media codec is not supported.", "Flash Cinema", MessageBoxButton.OK);
 

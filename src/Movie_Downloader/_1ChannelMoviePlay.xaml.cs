@@ -1,10 +1,8 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
 using System.ComponentModel;
 using System.Windows.Navigation;
@@ -384,7 +382,7 @@ namespace Movie_Downloader
                         MessageBox.Show("No video found.", "Flash Cinema", MessageBoxButton.OK);
                         NavigationService.GoBack();
                     }
-                    else if (error == MediaParsers.MEDIAERR.NOTICE)
+                    else if (error == MediaParsers.MEDIAERR.CODEC_ERR)
                     {
                         MessageBox.Show("The media codec is not supported.", "Flash Cinema", MessageBoxButton.OK);
                         NavigationService.GoBack();

@@ -76,10 +76,7 @@ namespace System.Windows.Media
         protected abstract void GetDiagnosticAsync(MediaStreamSourceDiagnosticKind diagnosticKind);
 
         protected void ReportOpenMediaCompleted(IDictionary<MediaSourceAttributesKeys, string> mediaStreamAttributes,
-            IEnumerable<MediaStreamDescription> availableMediaStreams)
-        {
-            Element.Opened(Session, mediaStreamAttributes, availableMediaStreams.ToList());
-        }
+            IEnumerable<MediaStreamDescription> availableMediaStreams) { Element.Opened(Session, mediaStreamAttributes, availableMediaStreams.ToList()); }
         protected void ReportGetSampleCompleted(MediaStreamSample mediaStreamSample) { Element.SampleReported(Session, mediaStreamSample); }
         protected void ReportGetSampleProgress(double bufferingProgress) { Element.Progress(Session, bufferingProgress); }
         protected void ReportSeekCompleted(long timeSeekedTo) { }
@@ -109,8 +106,7 @@ namespace System.Windows.Controls
         MediaStreamSource streamSource;
         Uri source;
         volatile MediaElementState state;
-        long clock, runningSince;       // the play clock in 100 ns units; it runs only while Playing
-        long position;
+        long clock, runningSince, position;   // the play clock (100 ns units) runs only while Playing
         TimeSpan duration;
         string error;
         internal List<Track> Tracks = new List<Track>();
@@ -135,11 +131,7 @@ namespace System.Windows.Controls
         public Uri Source
         {
             get { return source; }
-            set
-            {
-                object s = Open(value != null, value, null);
-                Start(s, () => Plain(s, () => new HttpClient().GetByteArrayAsync(value).Result));
-            }
+            set { object s = Open(value != null, value, null); Start(s, () => Plain(s, () => new HttpClient().GetByteArrayAsync(value).Result)); }
         }
 
         public void SetSource(Stream stream)
@@ -151,8 +143,6 @@ namespace System.Windows.Controls
         public void SetSource(MediaStreamSource mediaStreamSource)
         {
             object s = Open(true, null, mediaStreamSource);
-            mediaStreamSource.Element = this;
-            mediaStreamSource.Session = s;
             Start(s, mediaStreamSource.Open);
         }
 
@@ -185,6 +175,7 @@ namespace System.Windows.Controls
                 s = session = open ? new object() : null;
                 source = uri;
                 streamSource = mediaStreamSource;
+                if (mediaStreamSource != null) { mediaStreamSource.Element = this; mediaStreamSource.Session = s; }
                 Tracks = new List<Track>();
                 VideoWidth = VideoHeight = 0;
                 clock = position = runningSince = 0;
@@ -227,31 +218,27 @@ namespace System.Windows.Controls
                 duration = Mp4Duration(data);
                 if (state == MediaElementState.Opening) SetState(MediaElementState.Playing);
             }
-            while (Live(s))
-            {
-                Thread.Sleep(20);
+            for (; Live(s); Thread.Sleep(20))
                 lock (gate)
                     if (Live(s) && state == MediaElementState.Playing && duration > TimeSpan.Zero && Clock() >= duration.Ticks)
                     {
                         SetState(MediaElementState.Paused);
                         clock = duration.Ticks;
                     }
-            }
         }
 
+        /// <summary>The length in an MP4's movie header (mvhd: version, flags, times, then time scale and duration), or zero.</summary>
         static TimeSpan Mp4Duration(byte[] b)
         {
-            for (int i = 4; i + 36 <= b.Length; i++)
-                if (b[i] == 'm' && b[i + 1] == 'v' && b[i + 2] == 'h' && b[i + 3] == 'd')
-                {
-                    bool v1 = b[i + 4] == 1;
-                    int p = i + (v1 ? 24 : 16);
-                    long scale = 0, length = 0;
-                    for (int k = 0; k < 4; k++) scale = scale << 8 | b[p + k];
-                    for (int k = 4; k < (v1 ? 12 : 8); k++) length = length << 8 | b[p + k];
-                    return scale > 0 ? TimeSpan.FromTicks(length * 10000000 / scale) : TimeSpan.Zero;
-                }
-            return TimeSpan.Zero;
+            int i = 4;
+            while (i + 36 <= b.Length && !(b[i] == 'm' && b[i + 1] == 'v' && b[i + 2] == 'h' && b[i + 3] == 'd')) i++;
+            if (i + 36 > b.Length) return TimeSpan.Zero;
+            bool v1 = b[i + 4] == 1;
+            int p = i + (v1 ? 24 : 16);
+            long scale = 0, length = 0;
+            for (int k = 0; k < 4; k++) scale = scale << 8 | b[p + k];
+            for (int k = 4; k < (v1 ? 12 : 8); k++) length = length << 8 | b[p + k];
+            return scale > 0 ? TimeSpan.FromTicks(length * 10000000 / scale) : TimeSpan.Zero;
         }
 
         internal void Failed(object s, string description)

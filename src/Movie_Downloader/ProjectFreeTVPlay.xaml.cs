@@ -1007,9 +1007,7 @@ namespace Movie_Downloader
 
                     this.HiddenBrowser.LoadCompleted += VideoServerHandlers.PlayedTo_EventHandler;
 
-                    // For this server the id is the whole page address rather than a path segment.
-                    // A relative or malformed id throws inside Uri and lands in the catch below.
-                    HiddenBrowser.Navigate(new Uri(id));
+                    HiddenBrowser.Navigate(new Uri("http://played.to/" + id));
 
                 }
 
