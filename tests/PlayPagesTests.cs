@@ -72,7 +72,7 @@ namespace Tests
         [Fact]
         public void ControlsPauseSeekResizeToggleTheOverlayAndObscuringPauses()
         {
-            var screens = Play(new PhoneSession(), 1, "Charade", 0, "tap LayoutRoot", "tap LayoutRoot", "wait 2", "tap PauseButton",
+            var screens = Play(new PhoneSession(), 1, "Charade", 0, "tap LayoutRoot", "tap LayoutRoot", "wait 3", "tap PauseButton",
                 "tap PlayButton", "slide PlayingProgress 1000000", "wait 1.5", "tap fullscreenBtn", "tap smallscreenBtn", "tap LayoutRoot", "obscure");
             // A tap hides the overlay; the next shows it, without play/pause while the player is still closed.
             Assert.DoesNotContain("BufferGrid", screens[7]);

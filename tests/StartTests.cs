@@ -37,7 +37,7 @@ namespace Tests
         [Fact]
         public void FeaturedTilesFillFromTheFrontPageAndOpenTheMovie()
         {
-            var screens = new PhoneSession().Run("wait 2", "tap Featured3", "wait 2");
+            var screens = new PhoneSession().Run("wait 3", "tap Featured3", "wait 3");
             Assert.DoesNotContain("progressLoading", screens[1]);
             string tile = screens[1].Split('\n').Single(l => l.Contains("Featured3 "));
             string link = tile.Substring(tile.IndexOf("tag=") + 4).Trim();

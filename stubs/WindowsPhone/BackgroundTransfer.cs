@@ -64,11 +64,6 @@ namespace Microsoft.Phone.BackgroundTransfer
             get { lock (requests) return requests.ToArray(); }
         }
 
-        public static BackgroundTransferRequest Find(string requestId)
-        {
-            lock (requests) return requests.Find(r => r.RequestId == requestId);
-        }
-
         public static void Add(BackgroundTransferRequest request)
         {
             lock (requests)

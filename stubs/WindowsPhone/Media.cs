@@ -109,6 +109,7 @@ namespace System.Windows.Controls
         long clock, runningSince, position;   // the play clock (100 ns units) runs only while Playing
         TimeSpan duration;
         string error;
+        bool unloaded;                  // set once its page is left: it plays no more and raises nothing
         internal List<Track> Tracks = new List<Track>();
         internal int VideoWidth, VideoHeight;
 
@@ -187,6 +188,13 @@ namespace System.Windows.Controls
             return s;
         }
 
+        /// <summary>Its page has been left: the media closes, as the phone closes it with the page.</summary>
+        internal void Unload()
+        {
+            unloaded = true;
+            Open(false, null, null);
+        }
+
         void Start(object s, Action work)
         {
             if (s != null) new Thread(() => { try { work(); } catch (Exception e) { Failed(s, e.Message); } }) { IsBackground = true, Name = "Media" }.Start();
@@ -203,7 +211,7 @@ namespace System.Windows.Controls
             clock = Clock();
             runningSince = newState == MediaElementState.Playing ? Stopwatch.GetTimestamp() : 0;
             state = newState;
-            Deployment.Current.Dispatcher.BeginInvoke(() => { if (CurrentStateChanged != null) CurrentStateChanged(this, new RoutedEventArgs()); });
+            if (!unloaded) Deployment.Current.Dispatcher.BeginInvoke(() => { if (CurrentStateChanged != null) CurrentStateChanged(this, new RoutedEventArgs()); });
         }
 
         /// <summary>Reads a plain source, takes its length from an MP4's movie header, then plays it until that length.</summary>
@@ -216,8 +224,10 @@ namespace System.Windows.Controls
             {
                 if (!Live(s)) return;
                 duration = Mp4Duration(data);
-                if (state == MediaElementState.Opening) SetState(MediaElementState.Playing);
+                if (state == MediaElementState.Opening) SetState(MediaElementState.Buffering);
             }
+            // Playing follows once the page has seen Buffering, as on the phone.
+            Deployment.Current.Dispatcher.BeginInvoke(() => { lock (gate) if (Live(s) && state == MediaElementState.Buffering) SetState(MediaElementState.Playing); });
             for (; Live(s); Thread.Sleep(20))
                 lock (gate)
                     if (Live(s) && state == MediaElementState.Playing && duration > TimeSpan.Zero && Clock() >= duration.Ticks)

@@ -110,6 +110,9 @@ namespace System.Windows.Navigation
 
         void Show(Microsoft.Phone.Controls.PhoneApplicationPage page, Uri uri, NavigationMode mode)
         {
+            var old = Content as Microsoft.Phone.Controls.PhoneApplicationPage;
+            if (old != null)
+                foreach (var media in old.Descendants().OfType<MediaElement>()) media.Unload();
             Content = page;
             page.Parent = this;
             page.NavigationService = service;
