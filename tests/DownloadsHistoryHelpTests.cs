@@ -136,6 +136,8 @@ namespace Tests
                 Assert.InRange(Progress(screens[3 + 3 * i]), 600000, 1623977);
                 Assert.StartsWith("[HistoryPage]", screens[4 + 3 * i]);
             }
+            // A replay updates its entry's position rather than adding one.
+            Assert.Contains("listboxHistory: 6 items", screens.Last());
         }
 
         [Fact]
