@@ -41,7 +41,6 @@ namespace Microsoft.Phone.BackgroundTransfer
         public long StatusCode { get; internal set; }
         public long BytesReceived { get; internal set; }
         public long TotalBytesToReceive { get; internal set; } = -1;
-        public Exception TransferError { get; internal set; }
         public event EventHandler<BackgroundTransferEventArgs> TransferStatusChanged;
         public event EventHandler<BackgroundTransferEventArgs> TransferProgressChanged;
 
@@ -114,9 +113,8 @@ namespace Microsoft.Phone.BackgroundTransfer
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                r.TransferError = e;
                 using (var store = IsolatedStorageFile.GetUserStoreForApplication())
                     if (store.FileExists(part)) store.DeleteFile(part);
                 if (r.Cancel.IsCancellationRequested) return;

@@ -23,7 +23,6 @@ namespace System.Windows.Controls
 
     public class Grid : Panel { }
     public class StackPanel : Panel { }
-    public class Canvas : Panel { }
 
     public class ContentControl : Control
     {
@@ -33,7 +32,6 @@ namespace System.Windows.Controls
 
     public class UserControl : ContentControl { }
     public class Button : ContentControl { public event RoutedEventHandler Click; }
-    public class ScrollViewer : ContentControl { }
 
     public class Border : FrameworkElement
     {

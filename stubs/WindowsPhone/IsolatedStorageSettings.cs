@@ -37,16 +37,6 @@ namespace System.IO.IsolatedStorage
         }
 
         public bool Contains(string key) { return values.ContainsKey(key); }
-        public void Add(string key, object value) { values.Add(key, value); Save(); }
-        public bool Remove(string key) { bool r = values.Remove(key); Save(); return r; }
-
-        public bool TryGetValue<T>(string key, out T value)
-        {
-            object v;
-            bool found = values.TryGetValue(key, out v);
-            value = found ? (T)v : default(T);
-            return found;
-        }
 
         public void Save()
         {

@@ -38,7 +38,6 @@ namespace System.Windows.Navigation
     {
         readonly PhoneApplicationFrameBase frame;
         internal NavigationService(PhoneApplicationFrameBase frame) { this.frame = frame; }
-        public bool CanGoBack { get { return frame.CanGoBack; } }
         public bool Navigate(Uri source) { return frame.Navigate(source); }
         public void GoBack() { frame.GoBack(); }
     }
@@ -55,7 +54,6 @@ namespace System.Windows.Navigation
         public event NavigatedEventHandler Navigated;
         public event NavigationFailedEventHandler NavigationFailed;
         public bool CanGoBack { get { return backStack.Count > 0; } }
-        public IEnumerable<object> BackStack { get { return backStack.ToArray(); } }
 
         public bool Navigate(Uri source)
         {
@@ -141,7 +139,7 @@ namespace System.Windows.Navigation
 
 namespace Microsoft.Phone.Controls
 {
-    public class ObscuredEventArgs : EventArgs { public bool IsLocked { get; set; } }
+    public class ObscuredEventArgs : EventArgs { }
 
     public class PhoneApplicationFrame : PhoneApplicationFrameBase
     {

@@ -9,7 +9,7 @@ namespace Microsoft.Phone.Shell
 {
     public enum IdleDetectionMode { Enabled, Disabled }
     public class LaunchingEventArgs : EventArgs { }
-    public class ActivatedEventArgs : EventArgs { public bool IsApplicationInstancePreserved { get; set; } }
+    public class ActivatedEventArgs : EventArgs { }
     public class DeactivatedEventArgs : EventArgs { }
     public class ClosingEventArgs : EventArgs { }
 
@@ -18,8 +18,6 @@ namespace Microsoft.Phone.Shell
         public static PhoneApplicationService Current { get; private set; }
         public PhoneApplicationService() { Current = this; }
         public IdleDetectionMode UserIdleDetectionMode { get; set; }
-        public IdleDetectionMode ApplicationIdleDetectionMode { get; set; }
-        public IDictionary<string, object> State { get; } = new Dictionary<string, object>();
         public event EventHandler<LaunchingEventArgs> Launching;
         public event EventHandler<ActivatedEventArgs> Activated;
         public event EventHandler<DeactivatedEventArgs> Deactivated;
@@ -60,10 +58,7 @@ namespace Microsoft.Phone.Shell
         internal void PerformClick() { if (Click != null) Click(this, EventArgs.Empty); }
     }
 
-    public class ApplicationBarIconButton : ApplicationBarMenuItem
-    {
-        public Uri IconUri { get; set; }
-    }
+    public class ApplicationBarIconButton : ApplicationBarMenuItem { }
 }
 
 namespace Microsoft.Phone.Tasks

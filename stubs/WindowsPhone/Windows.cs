@@ -37,7 +37,6 @@ namespace System.Windows
         public double Opacity { get; set; } = 1;
         public bool IsHitTestVisible { get; set; } = true;
         public event EventHandler<ManipulationStartedEventArgs> ManipulationStarted;
-        public event EventHandler<ManipulationDeltaEventArgs> ManipulationDelta;
         public event EventHandler<ManipulationCompletedEventArgs> ManipulationCompleted;
 
         /// <summary>A touch as the screen reports it: started, the change made meanwhile, completed with no translation.</summary>
@@ -208,7 +207,6 @@ namespace System.Windows.Input
 {
     public class ManipulationDelta { public Point Translation { get; set; } }
     public class ManipulationStartedEventArgs : RoutedEventArgs { public bool Handled { get; set; } }
-    public class ManipulationDeltaEventArgs : RoutedEventArgs { public bool Handled { get; set; } }
     public class ManipulationCompletedEventArgs : RoutedEventArgs
     {
         public ManipulationDelta TotalManipulation { get; } = new ManipulationDelta();
