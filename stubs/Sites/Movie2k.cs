@@ -1,7 +1,7 @@
 // Stands in for www.movie2k.to (and its image server img.movie2k.to): its start page and the movie pages that
 // Movie2k.xaml.cs scans (#maincontent5 with the http://img.movie2k.to/thumbs/ cover and its title="...", and
 // rows "tablemoviesindex2" in #content whose first <a> names the host after its icon and links the mirror
-// page). The mirror pages /Title-watch-movie-N.html (N = the host's link number) come with the play pages.
+// page). The mirror pages /Title-watch-movie-N.html (N = the host's link number) are built in Hosts.cs.
 namespace Sites;
 
 public static class Movie2k

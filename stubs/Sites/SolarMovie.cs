@@ -1,6 +1,6 @@
 // Stands in for www.solarmovie.eu: its start page and a movie's watch page, whose link table SolarMovie.xaml.cs
 // scans (title span of .withButtonInside before "<em", .coverImage img, .dataTable tbody rows "link_N" with
-// the host in the first <a>, a second <a>, and .viewsCell). The link pages /link/play/N come with the play pages.
+// the host in the first <a>, a second <a>, and .viewsCell). The link pages /link/play/N are built in Hosts.cs.
 namespace Sites;
 
 public static class SolarMovie
