@@ -89,14 +89,38 @@ namespace Tests
         }
 
         [Fact]
-        public void ADownloadedFlvPlaysFromItsFileAndSeeksInItAndAnMp4PlaysThroughSetSource()
+        public void ADownloadLeftRunningWhenTheAppClosesGoesOnAtTheNextLaunchAndStaysQueuedUntilCancelled()
+        {
+            var phone = new PhoneSession();
+            phone.Proxy = SlowProxy();
+            var screens = phone.Run("tap listboxSites 0", "wait 3", "link Night of the Living Dead", "wait 2", "button 0", "tap listboxServers 1", "wait 5",
+                "tap Image_ManipulationCompleted", "wait 1", "back", "back", "back", "back", "tap listboxMenu 0", "quit");
+            Assert.Matches(@"\[0\] Night of the Living Dead \| Downloaded: \d\.\dMB \(\d+%\)", screens[14]);
+
+            screens = phone.Run("tap listboxMenu 0", "wait 8", "tap listboxDownloaded 0", "wait 2", "back", "tap listboxDownloading 0 imgCancel_ManipulationCompleted");
+            Assert.Matches(@"\[0\] Night of the Living Dead \| (Downloaded: \d\.\dMB \(\d+%\)|Connecting|Waiting)\n", screens[1]);
+            Assert.Contains("[0] Night of the Living Dead | Completed", screens[2]);
+            Assert.Contains("listboxDownloaded: 1 items\n    [0] Night of the Living Dead", screens[2]);
+            Assert.Matches(@"MediaPlayer Playing audio \d+ samples \d+ bytes video [1-9]\d* samples", screens[4]);
+            Assert.Contains("listboxDownloading: 0 items", screens[6]);
+            Assert.Contains("listboxDownloading: 0 items\n  text \"downloaded\"\n  listboxDownloaded: 1 items", phone.Last("tap listboxMenu 0"));
+        }
+
+        /// <summary>The index of the movie of that id in the downloaded list of the screen.</summary>
+        static int Listed(string screen, string id)
+        {
+            return int.Parse(Regex.Match(screen, @"\[(\d+)\][^\n]*\(tag=" + id + @"\)").Groups[1].Value);
+        }
+
+        [Fact]
+        public void ADownloadedFlvPlaysFromItsFileAndSeeksInItAndAnMp4PlaysThroughSetSourceEachTimeItIsWatched()
         {
             var phone = new PhoneSession();
             string root = Downloaded(phone, "7", "flv");
             var screens = phone.Run("tap listboxMenu 0", "tap listboxDownloaded 0", "wait 3", "slide PlayingProgress 1000000", "wait 1.5");
             Assert.Contains("[0] Charade  (tag=7)", screens[1]);
             Assert.StartsWith("[WatchLocal]", screens[3]);
-            Assert.Matches(@"MediaPlayer Playing audio \d+ samples \d+ bytes video [1-9]\d* samples", screens[3]);
+            Assert.Matches(@"MediaPlayer Playing audio \d+ samples \d+ bytes video [1-9]\d* samples \d+ bytes 320x240", screens[3]);
             Assert.Contains(" max=1623977", screens[3]);
             Assert.InRange(Progress(screens[3]), 1, 999999);
             Assert.Contains("text \"Playing\"", screens[5]);
@@ -104,9 +128,18 @@ namespace Tests
 
             File.Delete(Path.Combine(root, "7.inf"));
             Downloaded(phone, "8", "mp4");
-            string screen = phone.Last("tap listboxMenu 0", "tap listboxDownloaded 0", "wait 1");
-            Assert.StartsWith("[WatchLocal]", screen);
-            Assert.Matches(@"MediaPlayer Playing at [0-9.]+s\n", screen);
+            Downloaded(phone, "9", "flv");
+            File.WriteAllText(Path.Combine(root, "9.inf"), "");
+            string list = phone.Last("tap listboxMenu 0");
+            string mp4 = "tap listboxDownloaded " + Listed(list, "8");
+            screens = phone.Run("tap listboxMenu 0", mp4, "wait 1", "back", mp4, "wait 1", "back", "tap listboxDownloaded " + Listed(list, "9"));
+            Assert.StartsWith("[WatchLocal]", screens[3]);
+            Assert.Matches(@"MediaPlayer Playing at [0-9.]+s\n", screens[3]);
+            Assert.Matches(@"MediaPlayer Playing at [0-9.]+s\n", screens[6]);
+            // An empty .inf: the movie is damaged, and the page goes back to a list that still holds both.
+            Assert.Contains("message: Movie file damaged", screens[8]);
+            Assert.StartsWith("[DownloadPage]", screens[8]);
+            Assert.Contains("listboxDownloaded: 2 items", screens[8]);
         }
 
         /// <summary>A movie watched on each site as its play page saves it: page, title, host, video id, site.</summary>
@@ -138,6 +171,9 @@ namespace Tests
             }
             // A replay updates its entry's position rather than adding one.
             Assert.Contains("listboxHistory: 6 items", screens.Last());
+            var saved = File.ReadAllLines(Path.Combine(Root(phone), "history1.1.txt"));
+            Assert.Equal(42, saved.Length);
+            Assert.All(saved.Where((line, i) => i % 7 == 5), position => Assert.InRange(long.Parse(position), 600001, 1623977));
         }
 
         [Fact]

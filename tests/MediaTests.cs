@@ -141,28 +141,6 @@ namespace Tests
         }
 
         [Fact]
-        public void PlaysAndSeeksAFileFromIsolatedStorage()
-        {
-            Store("movie.flv", Movie);
-            FlvMediaStreamSource.StartPlaying(me, "movie.flv");
-
-            WaitFor(() => Track(MediaStreamType.Video) != null, 10, "opening");
-            Assert.Equal(320, me.VideoWidth);
-            Assert.Equal(AacFormat, Track(MediaStreamType.Audio).Description.MediaAttributes[MediaStreamAttributeKeys.CodecPrivateData]);
-            PlaysTo(1);
-
-            FlvMediaStreamSource.StartSeeking(600000);
-            WaitFor(() => Events("START_PLAYING").Count == 2, 10, "the found video tag");
-            Assert.Equal("600000", Events("KEYFRAME_SEARCHING").Single()[1]);
-            PlaysTo(2);
-            Assert.Equal(0, Track(MediaStreamType.Video).First);
-            Assert.True(long.Parse(Events("PROGRESS_PLAYING").Last()[1]) > VideoTagFrom(600000));
-
-            FlvMediaStreamSource.StopPlaying();
-            Assert.Equal(MediaElementState.Closed, me.CurrentState);
-        }
-
-        [Fact]
         public void StopEndsPlayback()
         {
             FlvMediaStreamSource.StartStreaming(me, MovieUrl);

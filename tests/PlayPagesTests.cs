@@ -62,6 +62,22 @@ namespace Tests
         }
 
         [Fact]
+        public void StartStopsAPlayingPageAndResumeLooksTheMovieUpAgainAndPlaysIt()
+        {
+            var phone = new PhoneSession();
+            var screens = Play(phone, 0, "Night of the Living Dead", 1, "wait 2.5", "start", "wait 1", "resume", "wait 3",
+                "back", "back", "back", "back", "tap listboxMenu 1");
+            Assert.Contains("text \"Playing\"", screens[7]);
+            Assert.Contains("MediaPlayer Closed at 0.0s", screens[8]);
+            Assert.Contains("MediaPlayer Closed at 0.0s", screens[9]);
+            Assert.StartsWith("[SolarMoviePlay]", screens[10]);
+            Assert.Contains("text \"Scanning putlocker.com for videos: step 1/5\"", screens[10]);
+            Assert.Matches(@"MediaPlayer Playing audio [1-9]\d* samples \d+ bytes video [1-9]\d* samples", screens[11]);
+            Assert.Contains("listboxSites: 6 items", screens[15]);
+            Assert.Contains("listboxHistory: 1 items\n    [0] Night of the Living Dead", screens[16]);
+        }
+
+        [Fact]
         public void AHostPageWithoutAVideoSaysSoAndGoesBack()
         {
             var screens = Play(new PhoneSession(), 4, "Charade", 1, "wait 2");

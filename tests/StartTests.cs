@@ -56,11 +56,15 @@ namespace Tests
         }
 
         [Fact]
-        public void BackOnTheMainPageLeavesTheApp()
+        public void MusicPlayingWhenTheMainPageLoadsIsStoppedOnlyIfTheUserAgrees()
         {
-            var screens = new PhoneSession().Run("back", "screen");
-            Assert.Equal(2, screens.Count);
-            Assert.Contains("[the app has closed]", screens[1]);
+            const string Question = "message: This app will stop the current music. Would you like to continue?";
+            var screens = new PhoneSession().Run("music", "answer cancel", "tap listboxMenu 1", "back", "tap listboxMenu 1", "back", "tap listboxMenu 1", "back");
+            // Cancel leaves the music playing, so the question comes again; OK stops it.
+            Assert.Contains(Question, screens[4]);
+            Assert.StartsWith("[MainPage]", screens[4]);
+            Assert.Contains(Question, screens[6]);
+            Assert.DoesNotContain(Question, screens[8]);
         }
     }
 }

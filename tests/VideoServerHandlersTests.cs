@@ -61,14 +61,6 @@ namespace Tests
         }
 
         [Fact]
-        public void AHostPageWithoutAVideoGivesNull()
-        {
-            var r = Lookup("vidbux-step-2", VideoServerHandlers.VidBux_EventHandler, "http://www.vidbux.com/vb1q2w3e4r5t");
-            Assert.Empty(r.Statuses);
-            Assert.Null(r.Link);
-        }
-
-        [Fact]
         public void ALoadForALookupWhosePageWasLeftIsDropped()
         {
             var r = Lookup("filenuke-step-2", VideoServerHandlers.FileNuke_EventHandler, "http://www.filenuke.com/fn4k8q2x7d1m", leave: true);

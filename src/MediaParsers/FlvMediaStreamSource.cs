@@ -98,9 +98,9 @@ namespace MediaParsers
         private static FlvFile flvFile = null;
 
         /// <summary>
-        /// requestCount when this source was made. Every stop and new request bumps requestCount, so
-        /// a source that has been replaced hands out no more samples, even once isPlaying is set
-        /// again for the next one.
+        /// requestCount when this source was made. The stops and each new request bump requestCount,
+        /// and ClearParameters sets it back to 0 at each start, so a source replaced within one start
+        /// hands out no more samples, even once isPlaying is set again for the next one.
         /// </summary>
         private readonly int sourceCount = requestCount;
 

@@ -22,6 +22,7 @@ namespace Movie_Downloader
         public static int Current;
         public static GETMOVIELINKCOMPLETED GetMovieLinkCompleted;
         public static SETSCANNINGSTATUS SetScanningStatus;
+        static NavigationEventArgs lastLoad;
 
         // What the pages hold, as read through InvokeScript.
         const string Embedded = "document.getElementsByTagName('iframe')[0].src";
@@ -35,21 +36,80 @@ namespace Movie_Downloader
         const string MobileApi = "flashvars.domain + '/api/player.api.php?key=' + flashvars.filekey + '&file=' + flashvars.file";
         const string ApiUrl = "document.body.textContent.split('url=')[1].split('&')[0]";
 
-        public static void FileNuke_EventHandler(object sender, NavigationEventArgs e) { FormHost(sender, e, "filenuke.com", 4); }
-        public static void VidBux_EventHandler(object sender, NavigationEventArgs e) { FormHost(sender, e, "vidbux.com", 4); }
-        public static void AllMyVideo_EventHandler(object sender, NavigationEventArgs e) { FormHost(sender, e, "allmyvideos.net", 4); }
-        public static void VidXDen_EventHandler(object sender, NavigationEventArgs e) { FormHost(sender, e, "vidxden.com", 4); }
-        public static void PlayedTo_EventHandler(object sender, NavigationEventArgs e) { FormHost(sender, e, "played.to", 4); }
-        public static void ClickToView_EventHandler(object sender, NavigationEventArgs e) { FormHost(sender, e, "clicktoview.org", 5); }
-        public static void NosVideo_EventHandler(object sender, NavigationEventArgs e) { FormHost(sender, e, "nosvideo.com", 5); }
-        public static void PutLocker_EventHandler(object sender, NavigationEventArgs e) { FormHost(sender, e, "putlocker.com", 5); }
-        public static void SockShare_EventHandler(object sender, NavigationEventArgs e) { FormHost(sender, e, "sockshare.com", 5); }
-        public static void Flashx_EventHandler(object sender, NavigationEventArgs e) { Scan(sender, e, "flashx.tv", 3, 0, PlayerPlaylist, PlaylistTrack); }
-        public static void NowVideo_EventHandler(object sender, NavigationEventArgs e) { Scan(sender, e, "nowvideo.eu", 3, 0, MobileApi, ApiUrl); }
-        public static void NovaMov_EventHandler(object sender, NavigationEventArgs e) { Scan(sender, e, "novamov.com", 3, 0, MobileApi, ApiUrl); }
-        public static void VideoWeed_EventHandler(object sender, NavigationEventArgs e) { Scan(sender, e, "videoweed.es", 3, 0, MobileApi, ApiUrl); }
-        public static void MovShare_EventHandler(object sender, NavigationEventArgs e) { Scan(sender, e, "movshare.net", 3, 0, MobileApi, ApiUrl); }
-        public static void DivxStage_EventHandler(object sender, NavigationEventArgs e) { Scan(sender, e, "divxstage.eu", 3, 0, MobileApi, ApiUrl); }
+        public static void FileNuke_EventHandler(object sender, NavigationEventArgs e)
+        {
+            FormHost(sender, e, "filenuke.com", 4);
+        }
+
+        public static void VidBux_EventHandler(object sender, NavigationEventArgs e)
+        {
+            FormHost(sender, e, "vidbux.com", 4);
+        }
+
+        public static void AllMyVideo_EventHandler(object sender, NavigationEventArgs e)
+        {
+            FormHost(sender, e, "allmyvideos.net", 4);
+        }
+
+        public static void VidXDen_EventHandler(object sender, NavigationEventArgs e)
+        {
+            FormHost(sender, e, "vidxden.com", 4);
+        }
+
+        public static void PlayedTo_EventHandler(object sender, NavigationEventArgs e)
+        {
+            FormHost(sender, e, "played.to", 4);
+        }
+
+        public static void ClickToView_EventHandler(object sender, NavigationEventArgs e)
+        {
+            FormHost(sender, e, "clicktoview.org", 5);
+        }
+
+        public static void NosVideo_EventHandler(object sender, NavigationEventArgs e)
+        {
+            FormHost(sender, e, "nosvideo.com", 5);
+        }
+
+        public static void PutLocker_EventHandler(object sender, NavigationEventArgs e)
+        {
+            FormHost(sender, e, "putlocker.com", 5);
+        }
+
+        public static void SockShare_EventHandler(object sender, NavigationEventArgs e)
+        {
+            FormHost(sender, e, "sockshare.com", 5);
+        }
+
+        public static void Flashx_EventHandler(object sender, NavigationEventArgs e)
+        {
+            Scan(sender, e, "flashx.tv", 3, 0, PlayerPlaylist, PlaylistTrack);
+        }
+
+        public static void NowVideo_EventHandler(object sender, NavigationEventArgs e)
+        {
+            Scan(sender, e, "nowvideo.eu", 3, 0, MobileApi, ApiUrl);
+        }
+
+        public static void NovaMov_EventHandler(object sender, NavigationEventArgs e)
+        {
+            Scan(sender, e, "novamov.com", 3, 0, MobileApi, ApiUrl);
+        }
+
+        public static void VideoWeed_EventHandler(object sender, NavigationEventArgs e)
+        {
+            Scan(sender, e, "videoweed.es", 3, 0, MobileApi, ApiUrl);
+        }
+
+        public static void MovShare_EventHandler(object sender, NavigationEventArgs e)
+        {
+            Scan(sender, e, "movshare.net", 3, 0, MobileApi, ApiUrl);
+        }
+
+        public static void DivxStage_EventHandler(object sender, NavigationEventArgs e)
+        {
+            Scan(sender, e, "divxstage.eu", 3, 0, MobileApi, ApiUrl);
+        }
 
         static void FormHost(object sender, NavigationEventArgs e, string server, int total)
         {
@@ -66,6 +126,10 @@ namespace Movie_Downloader
             // Current is the lookup started last; Count has moved past Current + 1 once its page was left.
             if (Current != Count - 1)
                 return;
+            // A page navigated to again hooks its handler once more, so one load may arrive here twice.
+            if (e == lastLoad)
+                return;
+            lastLoad = e;
             try
             {
                 WebBrowser browser = (WebBrowser)sender;

@@ -168,6 +168,9 @@ namespace Movie_Downloader
                     }
                     else
                     {
+                        if (inf != null)
+                            inf.Close();
+
                         storage.Dispose();
 
                         MessageBox.Show("Movie file damaged", "Flash Cinema", MessageBoxButton.OK);
@@ -194,6 +197,10 @@ namespace Movie_Downloader
                 timer.Stop();
 
                 FlvMediaStreamSource.StopStreaming();
+
+                // Closed here so that the MP4 can be opened again on the next visit.
+                if (movieStream != null)
+                    movieStream.Close();
 
                 base.OnNavigatedFrom(e);
             }

@@ -90,8 +90,16 @@ namespace Phone
                     Find(scope, name).Touch(null);
                     break;
                 case "select": ((ListBox)page.FindName(w[1])).SelectedIndex = int.Parse(w[2]); break;
-                case "button": ((ApplicationBarMenuItem)page.ApplicationBar.Buttons[int.Parse(w[1])]).PerformClick(); break;
-                case "menu": ((ApplicationBarMenuItem)page.ApplicationBar.MenuItems[int.Parse(w[1])]).PerformClick(); break;
+                case "button":
+                case "menu":
+                    int n = int.Parse(w[1]);
+                    var items = page.ApplicationBar == null ? null : w[0] == "button" ? page.ApplicationBar.Buttons : page.ApplicationBar.MenuItems;
+                    if (items == null || n >= items.Count) throw new InvalidOperationException("the page has no " + w[0] + " " + n);
+                    var item = (ApplicationBarMenuItem)items[n];
+                    // A disabled button does nothing on the phone.
+                    if (!item.IsEnabled) throw new InvalidOperationException(w[0] + " " + n + " is disabled");
+                    item.PerformClick();
+                    break;
                 case "slide":
                     var slider = (Slider)page.FindName(w[1]);
                     slider.Touch(() => slider.Value = double.Parse(w[2], CultureInfo.InvariantCulture));
@@ -99,6 +107,10 @@ namespace Phone
                 case "back": Exited = !Frame.BackKey(); break;
                 case "obscure": Frame.Obscure(true); break;
                 case "unobscure": Frame.Obscure(false); break;
+                case "start": Frame.Deactivate(); break;
+                case "resume": Frame.Activate(); break;
+                case "music": Microsoft.Xna.Framework.Media.MediaPlayer.State = Microsoft.Xna.Framework.Media.MediaState.Playing; break;
+                case "answer": MessageBox.NextAnswer = w[1] == "cancel" ? MessageBoxResult.Cancel : MessageBoxResult.OK; break;
                 case "link":
                     // A tap on the first link of the shown web page whose text holds the words given.
                     var browser = page.Descendants().OfType<WebBrowser>().First(b => b.IsShown);

@@ -77,8 +77,6 @@ public static class Catalogue
         Movies = doc.Movies;
     }
 
-    public static Movie Find(int id) => Movies.FirstOrDefault(m => m.Id == id);
-
     public static HostLink FindLink(int link) => Movies.SelectMany(m => m.Hosts).FirstOrDefault(h => h.Link == link);
 
     sealed class CatalogueFile { public List<Movie> Movies { get; set; } = new(); }

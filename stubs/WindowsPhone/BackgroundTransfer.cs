@@ -1,10 +1,16 @@
-// Stand-in for Microsoft.Phone.BackgroundTransfer: requests live while the app runs and download with
-// HttpClient into isolated storage at their DownloadLocation, raising their events on the UI thread.
+// Stand-in for Microsoft.Phone.BackgroundTransfer: requests download with HttpClient into isolated storage at
+// their DownloadLocation, raising their events on the UI thread. As on the phone, the queue outlives the app:
+// it is kept as JSON in BackgroundTransfers.json beside the isolated storage (the local application data
+// folder), written at each add, remove and change of status, and read when the app first asks for it. A
+// request that had not finished then downloads again from its start, as the phone's service would have run it
+// meanwhile; a finished one stays Completed, with its byte counts, until it is removed.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Net.Http;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -31,16 +37,16 @@ namespace Microsoft.Phone.BackgroundTransfer
         internal readonly CancellationTokenSource Cancel = new CancellationTokenSource();
 
         public BackgroundTransferRequest(Uri requestUri) { RequestUri = requestUri; }
-        public Uri RequestUri { get; private set; }
-        public string RequestId { get; } = Guid.NewGuid().ToString();
+        [JsonInclude] public Uri RequestUri { get; private set; }
+        [JsonInclude] public string RequestId { get; private set; } = Guid.NewGuid().ToString();
         public string Method { get; set; }
         public Uri DownloadLocation { get; set; }
         public string Tag { get; set; }
         public TransferPreferences TransferPreferences { get; set; }
-        public TransferStatus TransferStatus { get; internal set; }
-        public long StatusCode { get; internal set; }
-        public long BytesReceived { get; internal set; }
-        public long TotalBytesToReceive { get; internal set; } = -1;
+        [JsonInclude] public TransferStatus TransferStatus { get; internal set; }
+        [JsonInclude] public long StatusCode { get; internal set; }
+        [JsonInclude] public long BytesReceived { get; internal set; }
+        [JsonInclude] public long TotalBytesToReceive { get; internal set; } = -1;
         public event EventHandler<BackgroundTransferEventArgs> TransferStatusChanged;
         public event EventHandler<BackgroundTransferEventArgs> TransferProgressChanged;
 
@@ -56,35 +62,72 @@ namespace Microsoft.Phone.BackgroundTransfer
 
     public static class BackgroundTransferService
     {
-        static readonly List<BackgroundTransferRequest> requests = new List<BackgroundTransferRequest>();
+        static readonly object gate = new object();
+        static readonly string QueueFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BackgroundTransfers.json");
+        static List<BackgroundTransferRequest> requests;
+
+        /// <summary>The queue, read from the phone's storage the first time; its unfinished requests go on downloading.</summary>
+        static List<BackgroundTransferRequest> Queue
+        {
+            get
+            {
+                lock (gate)
+                {
+                    if (requests == null)
+                    {
+                        requests = File.Exists(QueueFile)
+                            ? JsonSerializer.Deserialize<List<BackgroundTransferRequest>>(File.ReadAllText(QueueFile))
+                            : new List<BackgroundTransferRequest>();
+                        foreach (var r in requests)
+                            if (r.TransferStatus != TransferStatus.Completed) Task.Run(() => Download(r));
+                    }
+                    return requests;
+                }
+            }
+        }
+
+        static void Save()
+        {
+            lock (gate)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(QueueFile));
+                File.WriteAllText(QueueFile, JsonSerializer.Serialize(requests));
+            }
+        }
 
         public static IEnumerable<BackgroundTransferRequest> Requests
         {
-            get { lock (requests) return requests.ToArray(); }
+            get { lock (gate) return Queue.ToArray(); }
         }
 
         public static void Add(BackgroundTransferRequest request)
         {
-            lock (requests)
+            lock (gate)
             {
-                if (requests.Exists(r => r.DownloadLocation.ToString() == request.DownloadLocation.ToString()))
+                if (Queue.Exists(r => r.DownloadLocation.ToString() == request.DownloadLocation.ToString()))
                     throw new InvalidOperationException("A request with the same download location is already queued.");
                 requests.Add(request);
+                request.TransferStatus = TransferStatus.Waiting;
+                Save();
             }
-            request.TransferStatus = TransferStatus.Waiting;
             Task.Run(() => Download(request));
         }
 
         /// <summary>Removes the request; one still transferring is cancelled and its partial file deleted.</summary>
         public static void Remove(BackgroundTransferRequest request)
         {
-            lock (requests) requests.Remove(request);
+            lock (gate)
+            {
+                Queue.Remove(request);
+                Save();
+            }
             request.Cancel.Cancel();
         }
 
         static async Task Download(BackgroundTransferRequest r)
         {
             string path = r.DownloadLocation.ToString(), part = path + ".part";
+            r.BytesReceived = 0;
             try
             {
                 using (var http = new HttpClient())
@@ -93,6 +136,7 @@ namespace Microsoft.Phone.BackgroundTransfer
                     r.StatusCode = (int)response.StatusCode;
                     r.TotalBytesToReceive = response.Content.Headers.ContentLength ?? -1;
                     r.TransferStatus = TransferStatus.Transferring;
+                    Save();
                     r.Report(true);
                     using (var store = IsolatedStorageFile.GetUserStoreForApplication())
                     {
@@ -120,6 +164,7 @@ namespace Microsoft.Phone.BackgroundTransfer
                 if (r.Cancel.IsCancellationRequested) return;
             }
             r.TransferStatus = TransferStatus.Completed;
+            Save();
             r.Report(true);
         }
     }

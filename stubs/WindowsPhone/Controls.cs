@@ -31,7 +31,6 @@ namespace System.Windows.Controls
     }
 
     public class UserControl : ContentControl { }
-    public class Button : ContentControl { public event RoutedEventHandler Click; }
 
     public class Border : FrameworkElement
     {

@@ -109,7 +109,7 @@ namespace System.Windows.Controls
         long clock, runningSince, position;   // the play clock (100 ns units) runs only while Playing
         TimeSpan duration;
         string error;
-        bool unloaded;                  // set once its page is left: it plays no more and raises nothing
+        bool unloaded;                  // set while its page is left: it raises nothing
         internal List<Track> Tracks = new List<Track>();
         internal int VideoWidth, VideoHeight;
 
@@ -194,6 +194,9 @@ namespace System.Windows.Controls
             unloaded = true;
             Open(false, null, null);
         }
+
+        /// <summary>Its page is shown again: it may play and raise its events again.</summary>
+        internal void Reload() { unloaded = false; }
 
         void Start(object s, Action work)
         {

@@ -27,7 +27,6 @@ namespace System.Windows.Navigation
         public NavigationFailedEventArgs(Uri uri, Exception exception) { Uri = uri; Exception = exception; }
         public Uri Uri { get; private set; }
         public Exception Exception { get; private set; }
-        public bool Handled { get; set; }
     }
 
     public delegate void NavigatedEventHandler(object sender, NavigationEventArgs e);
@@ -109,8 +108,9 @@ namespace System.Windows.Navigation
         void Show(Microsoft.Phone.Controls.PhoneApplicationPage page, Uri uri, NavigationMode mode)
         {
             var old = Content as Microsoft.Phone.Controls.PhoneApplicationPage;
-            if (old != null)
+            if (old != null && old != page)
                 foreach (var media in old.Descendants().OfType<MediaElement>()) media.Unload();
+            foreach (var media in page.Descendants().OfType<MediaElement>()) media.Reload();
             Content = page;
             page.Parent = this;
             page.NavigationService = service;
@@ -133,6 +133,23 @@ namespace System.Windows.Navigation
             if (CanGoBack) { GoBack(); return true; }
             PhoneApplicationService.Current.Raise("Closing");
             return false;
+        }
+
+        /// <summary>The Start key: the shown page is navigated from, its media closes, and the app is deactivated.</summary>
+        internal void Deactivate()
+        {
+            var page = (Microsoft.Phone.Controls.PhoneApplicationPage)Content;
+            page.OnNavigatedFrom(new NavigationEventArgs(null, new Uri("app://external/")) { NavigationMode = NavigationMode.New });
+            foreach (var media in page.Descendants().OfType<MediaElement>()) media.Unload();
+            PhoneApplicationService.Current.Raise("Deactivated");
+        }
+
+        /// <summary>Back to the app: it is activated and the same page is navigated to again.</summary>
+        internal void Activate()
+        {
+            var page = (Microsoft.Phone.Controls.PhoneApplicationPage)Content;
+            PhoneApplicationService.Current.Raise("Activated");
+            Show(page, page.PageUri, NavigationMode.Back);
         }
     }
 }

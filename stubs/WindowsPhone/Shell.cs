@@ -1,5 +1,5 @@
-// Stand-in for Microsoft.Phone.Shell and Microsoft.Phone.Tasks: the lifetime service, the application bar
-// and the store's review task.
+// Stand-in for Microsoft.Phone.Shell, Microsoft.Phone.Tasks and Microsoft.Xna.Framework.Media: the lifetime
+// service, the application bar, the store's review task and the phone's music player.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -77,10 +77,10 @@ namespace Microsoft.Xna.Framework.Media
 {
     public enum MediaState { Stopped, Playing, Paused }
 
-    /// <summary>The phone's music player, which plays nothing here.</summary>
+    /// <summary>The phone's music player: it plays nothing here, but the host can leave it Playing, as another app would.</summary>
     public static class MediaPlayer
     {
-        public static MediaState State { get { return MediaState.Stopped; } }
-        public static void Stop() { }
+        public static MediaState State { get; internal set; }
+        public static void Stop() { State = MediaState.Stopped; }
     }
 }

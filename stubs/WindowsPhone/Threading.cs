@@ -25,11 +25,6 @@ namespace System.Windows.Threading
             return new DispatcherOperation();
         }
 
-        public DispatcherOperation BeginInvoke(Delegate d, params object[] args)
-        {
-            return BeginInvoke(() => d.DynamicInvoke(args));
-        }
-
         /// <summary>Runs the action on the UI thread and waits for it (the host's way in).</summary>
         public void Invoke(Action a)
         {
@@ -61,7 +56,6 @@ namespace System.Windows.Threading
     {
         Timer timer;
         public TimeSpan Interval { get; set; }
-        public bool IsEnabled { get { return timer != null; } }
         public event EventHandler Tick;
 
         public void Start()

@@ -11,7 +11,6 @@ namespace Microsoft.Phone.Controls
     {
         public NavigatingEventArgs(Uri uri) { Uri = uri; }
         public Uri Uri { get; private set; }
-        public bool Cancel { get; set; }
     }
 
     public class WebBrowser : FrameworkElement
@@ -47,7 +46,6 @@ namespace Microsoft.Phone.Controls
         {
             var args = new NavigatingEventArgs(uri);
             if (Navigating != null) Navigating(this, args);
-            if (args.Cancel) return;
             int load = ++loads;
             var ui = Deployment.Current.Dispatcher;
             Task.Run(() =>

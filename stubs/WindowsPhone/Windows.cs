@@ -20,7 +20,6 @@ namespace System.Windows
     {
         public double X { get; set; }
         public double Y { get; set; }
-        public Point(double x, double y) : this() { X = x; Y = y; }
     }
 
     public class RoutedEventArgs : EventArgs { }
@@ -136,7 +135,6 @@ namespace System.Windows
     public class ApplicationUnhandledExceptionEventArgs : EventArgs
     {
         public Exception ExceptionObject { get; set; }
-        public bool Handled { get; set; }
     }
 
     public class Settings { public bool EnableFrameRateCounter { get; set; } }
@@ -178,8 +176,9 @@ namespace System.Windows
 
     public static class MessageBox
     {
-        /// <summary>Every text shown, for the host's screen; the stand-in user always answers OK.</summary>
+        /// <summary>Every text shown, for the host's screen; the stand-in user answers OK unless the host set Cancel for the next OK/Cancel question.</summary>
         internal static readonly List<string> Shown = new List<string>();
+        internal static MessageBoxResult NextAnswer = MessageBoxResult.OK;
 
         public static MessageBoxResult Show(string messageBoxText)
         {
@@ -189,7 +188,10 @@ namespace System.Windows
         public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button)
         {
             lock (Shown) Shown.Add(messageBoxText);
-            return MessageBoxResult.OK;
+            if (button == MessageBoxButton.OK) return MessageBoxResult.OK;
+            var answer = NextAnswer;
+            NextAnswer = MessageBoxResult.OK;
+            return answer;
         }
     }
 }

@@ -18,9 +18,8 @@ namespace XamlGenerator
 
         static readonly string[] PresentationNamespaces =
         {
-            "System.Windows.Controls", "System.Windows.Controls.Primitives", "System.Windows.Shapes",
-            "System.Windows.Media", "System.Windows.Media.Imaging", "System.Windows.Media.Animation",
-            "System.Windows.Documents", "System.Windows", "Microsoft.Phone.Controls", "Microsoft.Phone.Shell",
+            "System.Windows.Controls", "System.Windows.Shapes", "System.Windows.Media", "System.Windows.Media.Imaging",
+            "System.Windows", "Microsoft.Phone.Controls", "Microsoft.Phone.Shell",
         };
 
         static readonly string[] Templates = { "DataTemplate", "ControlTemplate", "ItemsPanelTemplate" };
@@ -54,8 +53,7 @@ namespace XamlGenerator
                 if (root.Name.LocalName != "Application")
                     CollectFields(root, compilation, fields, new HashSet<string>());
 
-                var assembly = string.IsNullOrEmpty(file.AssemblyName) ? "Movie Downloader" : file.AssemblyName;
-                var uri = "/" + assembly + ";component/" + RelativePath(file.Path, file.ProjectDir);
+                var uri = "/" + file.AssemblyName + ";component/" + RelativePath(file.Path, file.ProjectDir);
                 spc.AddSource(xClass + ".g.cs", SourceText.From(Render(xClass, uri, fields), Encoding.UTF8));
             });
         }
