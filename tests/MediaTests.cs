@@ -138,6 +138,14 @@ namespace Tests
             PlaysTo(1);
             Assert.Equal(0, Track(MediaStreamType.Video).First);
             Assert.Equal(320, me.VideoWidth);
+
+            // Less than the 64 KB search window is left: the tag is found in what there is; then none is left to find.
+            FlvMediaStreamSource.StartSeeking(Movie.Length - 20000);
+            WaitFor(() => Events("START_PLAYING").Count == 3, 10, "the tag near the end");
+            Assert.Equal(VideoTagFrom(Movie.Length - 20000).ToString(), Events("START_PLAYING").Last()[1]);
+            FlvMediaStreamSource.StartSeeking(Movie.Length - 8);
+            WaitFor(() => Error() != null, 10, "an error");
+            Assert.Equal("SEEKING_ERR", Error());
         }
 
         [Fact]
@@ -159,9 +167,11 @@ namespace Tests
         [InlineData("http://www.nowvideo.eu/videos/movie.mp4", "FORMAT_ERR")]   // an MP4 begins 00 00 00
         [InlineData("http://www.solarmovie.eu/", "CODEC_ERR")]                 // a web page
         [InlineData("http://unreachable.example/movie.flv", "NOVIDEO_ERR")]
-        public void RefusesWhatIsNotAnFlvStream(string url, string error)
+        [InlineData("http://www.nowvideo.eu/videos/movie.mp4", "SEEKING_ERR", 0)]   // shorter than the 128 KB read first; no video tag
+        public void RefusesWhatIsNotAnFlvStream(string url, string error, long from = -1)
         {
-            FlvMediaStreamSource.StartStreaming(me, url);
+            if (from < 0) FlvMediaStreamSource.StartStreaming(me, url);
+            else FlvMediaStreamSource.StartStreamingFrom(me, url, from);
 
             WaitFor(() => Error() != null, 10, "an error");
             Assert.Equal(error, Error());
@@ -187,6 +197,22 @@ namespace Tests
 
             FlvMediaStreamSource.StartPlaying(me, "onestream.flv");
 
+            WaitFor(() => Error() != null, 10, "an error");
+            Assert.Equal("CODEC_ERR", Error());
+            WaitFor(() => me.CurrentState == MediaElementState.Closed, 5, "closing");
+        }
+
+        [Fact]
+        public void PlaysAStoredFileToItsEndAndRefusesOneCutOffInItsHeader()
+        {
+            Store("movie.flv", Movie);
+            FlvMediaStreamSource.StartPlaying(me, "movie.flv");
+            PlaysTo(7.9);
+            WaitFor(() => me.CurrentState == MediaElementState.Paused && me.Tracks.All(t => t.Ended), 3, "both streams to end");
+
+            Store("cut.flv", Movie.Take(9).ToArray());
+            FlvMediaStreamSource.StopPlaying();
+            FlvMediaStreamSource.StartPlaying(me, "cut.flv");
             WaitFor(() => Error() != null, 10, "an error");
             Assert.Equal("CODEC_ERR", Error());
             WaitFor(() => me.CurrentState == MediaElementState.Closed, 5, "closing");
@@ -226,7 +252,7 @@ namespace Tests
             void U(int n, long v) { for (int i = n - 1; i >= 0; i--) bits.Add((int)(v >> i) & 1); }
             void Ue(long v) { int n = 0; while ((v + 1) >> (n + 1) != 0) n++; U(n, 0); U(n + 1, v + 1); }
             U(8, profile); U(8, 0); U(8, 30); Ue(0);
-            if (profile == 100) { Ue(1); Ue(0); Ue(0); U(1, 0); U(1, 0); }
+            if (profile == 244) { Ue(1); Ue(0); Ue(0); U(1, 0); U(1, 0); }
             Ue(1); Ue(0); Ue(0); Ue(7); U(1, 0);
             Ue(widthMbs - 1); Ue(heightMapUnits - 1);
             if (!cut)
@@ -244,8 +270,8 @@ namespace Tests
 
         [Theory]
         [InlineData(66, 20, 15, true, 0, false, 320, 240)]
-        [InlineData(100, 120, 68, true, 4, false, 1920, 1080)]    // High profile, 8 lines cropped
-        [InlineData(77, 45, 18, false, 0, false, 720, 576)]       // field coded: map units are two lines of macroblocks
+        [InlineData(244, 120, 68, true, 4, false, 1920, 1080)]    // High 4:4:4 profile, 8 lines cropped
+        [InlineData(77, 120, 34, false, 2, false, 1920, 1080)]    // field coded: map units and crop units are two lines each
         [InlineData(66, 120, 68, true, 0, true, 1920, 2176)]      // cut off: the missing bits read as zeros
         public void ReadsTheFrameSizeFromTheSps(int profile, int widthMbs, int heightMapUnits, bool frameMbsOnly, int cropBottom, bool cut, int width, int height)
         {

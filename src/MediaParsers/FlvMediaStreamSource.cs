@@ -98,9 +98,9 @@ namespace MediaParsers
         private static FlvFile flvFile = null;
 
         /// <summary>
-        /// requestCount when this source was made. The stops and each new request bump requestCount,
-        /// and ClearParameters sets it back to 0 at each start, so a source replaced within one start
-        /// hands out no more samples, even once isPlaying is set again for the next one.
+        /// requestCount when this source was made. The stops, each start and each new request bump
+        /// requestCount, so a replaced source hands out no more samples, even once isPlaying is set
+        /// again for the next one.
         /// </summary>
         private readonly int sourceCount = requestCount;
 
@@ -116,7 +116,8 @@ namespace MediaParsers
 
                 BUFFER_SIZE = 512 * 1024;
                 audioFormat = 0;
-                requestCount = 0;
+                // requestCount only grows, so no request or source of an earlier start matches again.
+                requestCount++;
 
                 StreamLength = 0;   // only for streaming
                 firstTimestamp = 0;
@@ -365,7 +366,13 @@ namespace MediaParsers
                 networkRequest.BeginGetResponse(StreamAsyncCompleted,
                     new Movie_Downloader.Request(requestCount++, networkRequest));
             }
-            catch { }
+            catch
+            {
+                if (fnError != null)
+                {
+                    fnError(MEDIAERR.NOVIDEO_ERR);
+                }
+            }
         }
 
         private static void StreamFromAsyncCompleted(IAsyncResult res)
@@ -410,9 +417,14 @@ namespace MediaParsers
 
                                 if (bytesRead == 0)
                                 {
-                                    Thread.Sleep(100);
+                                    break;
                                 }
                             }
+                        }
+
+                        if (readCount == 0)
+                        {
+                            break;
                         }
 
                         mediaStream.Write(networkBuffer, 0, readCount);
@@ -637,7 +649,13 @@ namespace MediaParsers
                 networkRequest.BeginGetResponse(StreamFromAsyncCompleted,
                     new Movie_Downloader.Request(requestCount++, networkRequest));
             }
-            catch { }
+            catch
+            {
+                if (fnError != null)
+                {
+                    fnError(MEDIAERR.NOVIDEO_ERR);
+                }
+            }
         }
 
         public static void StopStreaming()
@@ -781,7 +799,13 @@ namespace MediaParsers
                     });
                 }
             }
-            catch { }
+            catch
+            {
+                if (fnError != null)
+                {
+                    fnError(MEDIAERR.NOVIDEO_ERR);
+                }
+            }
         }
 
         public static void StopPlaying()
@@ -876,9 +900,11 @@ namespace MediaParsers
                         int readCount = seekingStream.Read(arr, size, arr.Length - size);
                         size += readCount;
 
+                        // A zero-byte Read is the end of the stream: the window is what was read.
                         if (readCount == 0)
                         {
-                            Thread.Sleep(100);
+                            Array.Resize(ref arr, size);
+                            break;
                         }
                     }
 
@@ -917,8 +943,9 @@ namespace MediaParsers
                             size = 0;
 
                             // Reads land after the carried tail, at offset arr.Length - pos plus
-                            // what has been read so far. A Read that returns 0 is treated as "not
-                            // yet arrived" and retried after 100 ms, not as end of stream.
+                            // what has been read so far. A Read that returns 0 is the end of the
+                            // stream: the window ends with what was read, and when nothing was,
+                            // no keyframe is left and SEEKING_ERR is reported.
                             while (size < pos)
                             {
                                 int readCount = seekingStream.Read(tmpArr, size + arr.Length - pos, pos - size);
@@ -926,8 +953,19 @@ namespace MediaParsers
 
                                 if (readCount == 0)
                                 {
-                                    Thread.Sleep(100);
+                                    Array.Resize(ref tmpArr, size + arr.Length - pos);
+                                    break;
                                 }
+                            }
+
+                            if (size == 0)
+                            {
+                                if (fnError != null)
+                                {
+                                    fnError(MEDIAERR.SEEKING_ERR);
+                                }
+
+                                return;
                             }
 
                             bytesReceived += size;
@@ -1423,7 +1461,16 @@ namespace MediaParsers
                     ReportOpenMediaCompleted(mediaSourceAttributes, mediaStreamDescriptions);
                 }
             }
-            catch { }
+            catch
+            {
+                // A file that cannot be parsed at all, such as one cut off in its header.
+                if (fnError != null)
+                {
+                    fnError(MEDIAERR.CODEC_ERR);
+                }
+
+                ErrorOccurred("Media codec not found");
+            }
         }
 
         protected override void GetSampleAsync(MediaStreamType mediaStreamType)
@@ -1626,6 +1673,13 @@ namespace MediaParsers
                                         nextPos = flvFile.FlvFileBody.Tags[flvFile.FlvFileBody.Tags.Count - 1].NextOffset;
                                     }
 
+                                    // Complete to read whole file stream: the stream ends
+                                    if (nextPos >= mediaStream.Length)
+                                    {
+                                        return new MediaStreamSample(audioStreamDescription,
+                                                                        null, 0, 0, 0, emptyDict);
+                                    }
+
                                     // Parse new tags
                                     flvFile.FlvFileBody.Tags.Clear();
                                     long nextPosMax = nextPos + BUFFER_SIZE;
@@ -1663,12 +1717,6 @@ namespace MediaParsers
                                             // this call and yields no sample.
                                             return null;
                                         }
-                                    }
-
-                                    // Complete to read whole file stream
-                                    if (nextPos >= mediaStream.Length)
-                                    {
-                                        return null;
                                     }
                                 }
                             }
@@ -1902,6 +1950,13 @@ namespace MediaParsers
                                         nextPos = flvFile.FlvFileBody.Tags[flvFile.FlvFileBody.Tags.Count - 1].NextOffset;
                                     }
 
+                                    // Complete to read whole file stream: the stream ends
+                                    if (nextPos >= mediaStream.Length)
+                                    {
+                                        return new MediaStreamSample(videoStreamDescription,
+                                                                        null, 0, 0, 0, emptyDict);
+                                    }
+
                                     // Parse new tags
                                     flvFile.FlvFileBody.Tags.Clear();
                                     long nextPosMax = nextPos + BUFFER_SIZE;
@@ -1936,12 +1991,6 @@ namespace MediaParsers
                                         {
                                             return null;
                                         }
-                                    }
-
-                                    // Complete to read whole file stream
-                                    if (nextPos >= mediaStream.Length)
-                                    {
-                                        return null;
                                     }
                                 }
                             }

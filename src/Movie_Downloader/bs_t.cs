@@ -159,14 +159,25 @@ namespace Movie_Downloader
             bs_read_u(4);
             bs_read_u8();
             bs_read_ue();
-            // Only the High profiles carry chroma, bit depth and scaling-matrix fields, which must
-            // be consumed before the common fields.
+            // Only the High profiles (and the scalable, multiview and depth ones built on them)
+            // carry chroma, bit depth and scaling-matrix fields, which must be consumed before
+            // the common fields.
             switch (profile_idc)
             {
                 case 100:
                 case 110:
                 case 122:
                 case 144:
+                case 244:
+                case 44:
+                case 83:
+                case 86:
+                case 118:
+                case 128:
+                case 138:
+                case 139:
+                case 134:
+                case 135:
                     {
                         uint chroma_format_idc = bs_read_ue();
                         if (chroma_format_idc == 3)
@@ -242,9 +253,10 @@ namespace Movie_Downloader
             // Width is (macroblocks × 16) minus twice each crop offset. For example, (119 + 1) ×
             // 16 − 0 = 1920.
             width = ((pic_width_in_mbs_minus1 + 1) * 16) - (frame_crop_left_offset * 2) - (frame_crop_right_offset * 2);
-            // Field-coded streams (flag 0) double the map-unit height. For example, 67 + 1 map
-            // units at frame-only gives 68 × 16 = 1088, and cropping 4 at the bottom gives 1080.
-            height = ((2 - frame_mbs_only_flag) * (pic_height_in_map_units_minus1 + 1) * 16) - (frame_crop_top_offset * 2) - (frame_crop_bottom_offset * 2);
+            // Field-coded streams (flag 0) double the map-unit height and the crop unit. For
+            // example, 67 + 1 map units at frame-only gives 68 × 16 = 1088, and cropping 4 at the
+            // bottom gives 1080; field-coded, 33 + 1 map units and cropping 2 give the same.
+            height = ((2 - frame_mbs_only_flag) * (pic_height_in_map_units_minus1 + 1) * 16) - ((2 - frame_mbs_only_flag) * frame_crop_top_offset * 2) - ((2 - frame_mbs_only_flag) * frame_crop_bottom_offset * 2);
 
         }
 
