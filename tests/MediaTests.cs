@@ -114,6 +114,16 @@ namespace Tests
             Assert.True(long.Parse(Events("PROGRESS_PLAYING").Last()[1]) > Movie.Length - 32 * 1024);
             Assert.True(Track(MediaStreamType.Video).Bytes > 1000000 && Track(MediaStreamType.Audio).Samples > 330);
             Assert.Empty(Events("CODEC_ERR"));
+
+            // At the end the source waits for more. Started again right after a stop, that wait ends with the old
+            // start and takes none of the new one's frames (40 ms apart).
+            WaitFor(() => me.CurrentState == MediaElementState.Buffering, 5, "the end");
+            FlvMediaStreamSource.StopStreaming();
+            FlvMediaStreamSource.StartStreaming(me, MovieUrl);
+            PlaysTo(1);
+            var video = Track(MediaStreamType.Video);
+            FlvMediaStreamSource.StopStreaming();
+            Assert.Equal((video.Last - video.First) / 400000 + 1, video.Samples);
         }
 
         [Fact]
