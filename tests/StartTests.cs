@@ -27,11 +27,12 @@ namespace Tests
         }
 
         [Fact]
-        public void WithoutAConfigAnswerMicrosoftAdsStayCollapsed()
+        public void WithoutAnAnswerMicrosoftAdsStayCollapsedAndTheLoadingIndicatorStops()
         {
             var screen = new PhoneSession { Proxy = "http://127.0.0.1:9" }.Last("wait 1", "screen");
             Assert.DoesNotContain("microsoftAd", screen);
             Assert.Contains("adduplexAd", screen);
+            Assert.DoesNotContain("progressLoading", screen);
         }
 
         [Fact]

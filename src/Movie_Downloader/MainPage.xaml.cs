@@ -165,9 +165,7 @@ namespace Movie_Downloader
                                     App.ViewModel.FeaturedLink6 = href;
                                     App.ViewModel.Featured6 = img;
 
-                                    // The indicator is collapsed, and the scan stops, only when
-                                    // the sixth slot is filled.
-                                    progressLoading.Visibility = Visibility.Collapsed;
+                                    // The scan stops once the sixth slot is filled.
                                     break;
                                 }
                             }
@@ -178,6 +176,10 @@ namespace Movie_Downloader
                             indMovieItem = cs.IndexOf("<div class=\"featured_movie_item\">", indMovieItem + 1);
                         }
                     }
+
+                    // The indicator is collapsed however many slots were filled, also when no
+                    // data came.
+                    progressLoading.Visibility = Visibility.Collapsed;
                 }
                 catch { }
             });
