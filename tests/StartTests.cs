@@ -60,12 +60,13 @@ namespace Tests
         public void MusicPlayingWhenTheMainPageLoadsIsStoppedOnlyIfTheUserAgrees()
         {
             const string Question = "message: This app will stop the current music. Would you like to continue?";
-            var screens = new PhoneSession().Run("music", "answer cancel", "tap listboxMenu 1", "back", "tap listboxMenu 1", "back", "tap listboxMenu 1", "back");
-            // Cancel leaves the music playing, so the question comes again; OK stops it.
-            Assert.Contains(Question, screens[4]);
-            Assert.StartsWith("[MainPage]", screens[4]);
-            Assert.Contains(Question, screens[6]);
-            Assert.DoesNotContain(Question, screens[8]);
+            var screens = new PhoneSession().Run("music", "tap listboxMenu 1", "back", "tap listboxMenu 1", "back",
+                "music", "answer cancel", "tap listboxMenu 1", "back");
+            // OK stops the music, so the question does not come again; Cancel leaves the app with it playing.
+            Assert.Contains(Question, screens[3]);
+            Assert.StartsWith("[MainPage]", screens[3]);
+            Assert.DoesNotContain(Question, screens[5]);
+            Assert.Equal("[the app has closed]\n", screens[9]);
         }
     }
 }

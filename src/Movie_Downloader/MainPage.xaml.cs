@@ -70,13 +70,14 @@ namespace Movie_Downloader
                     App.ViewModel.LoadData();
                 }
 
-                // If music is already playing, Cancel leaves by going back and OK stops the music.
+                // If music is already playing, Cancel leaves the app with the music playing and OK
+                // stops the music. This is the first page, so there is no page to go back to.
                 if (Microsoft.Xna.Framework.Media.MediaPlayer.State == Microsoft.Xna.Framework.Media.MediaState.Playing)
                 {
                     if (MessageBox.Show("This app will stop the current music. Would you like to continue?", "Flash Cinema", 
                         MessageBoxButton.OKCancel) == MessageBoxResult.Cancel)
                     {
-                        NavigationService.GoBack();
+                        Application.Current.Terminate();
                     }
                     else
                     {

@@ -69,6 +69,7 @@ namespace Phone
                 return "error: " + e.Message + "\n";
             }
             ui.Invoke(() => { });
+            if (Application.Current.Terminated) Exited = true;
             return Exited ? "[the app has closed]\n" : Screen();
         }
 

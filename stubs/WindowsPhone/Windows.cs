@@ -150,6 +150,10 @@ namespace System.Windows
 
         public Application() { Current = this; }
 
+        /// <summary>Set by Terminate: the app has ended itself, without Closing, as on the phone; the host then stops.</summary>
+        internal bool Terminated { get; private set; }
+        public void Terminate() { Terminated = true; }
+
         internal static void RaiseUnhandled(Exception e)
         {
             var args = new ApplicationUnhandledExceptionEventArgs { ExceptionObject = e };
