@@ -89,21 +89,27 @@ namespace Tests
         }
 
         [Fact]
-        public void ADownloadLeftRunningWhenTheAppClosesGoesOnAtTheNextLaunchAndStaysQueuedUntilCancelled()
+        public void ADownloadLeftRunningWhenTheAppClosesGoesOnAtTheNextLaunchOrFailsWhenItsFileIsGoneAndStaysQueuedUntilCancelled()
         {
             var phone = new PhoneSession();
             phone.Proxy = SlowProxy();
             var screens = phone.Run("tap listboxSites 0", "wait 3", "link Night of the Living Dead", "wait 2", "button 0", "tap listboxServers 1", "wait 5",
-                "tap Image_ManipulationCompleted", "wait 1", "back", "back", "back", "back", "tap listboxMenu 0", "quit");
-            Assert.Matches(@"\[0\] Night of the Living Dead \| Downloaded: \d\.\dMB \(\d+%\)", screens[14]);
+                "tap Image_ManipulationCompleted", "tap Image_ManipulationCompleted", "wait 1", "back", "back", "back", "back", "tap listboxMenu 0", "quit");
+            Assert.Matches(@"\[0\] Night of the Living Dead \| Downloaded: \d\.\dMB \(\d+%\)\n    \[1\] Night of the Living Dead \| ", screens[15]);
+            // Meanwhile the host has lost the second one's file: the queued request now asks for one it answers with 404.
+            string queue = Path.Combine(phone.Storage, "BackgroundTransfers.json"), json = File.ReadAllText(queue);
+            int last = json.LastIndexOf("/videos/movie.flv");
+            File.WriteAllText(queue, json.Substring(0, last) + "/videos/movie.gone" + json.Substring(last + "/videos/movie.flv".Length));
 
             screens = phone.Run("tap listboxMenu 0", "wait 8", "tap listboxDownloaded 0", "wait 2", "back", "tap listboxDownloading 0 imgCancel_ManipulationCompleted");
             Assert.Matches(@"\[0\] Night of the Living Dead \| (Downloaded: \d\.\dMB \(\d+%\)|Connecting|Waiting)\n", screens[1]);
-            Assert.Contains("[0] Night of the Living Dead | Completed", screens[2]);
+            Assert.Contains("[0] Night of the Living Dead | Completed\n    [1] Night of the Living Dead | Downloading failed", screens[2]);
             Assert.Contains("listboxDownloaded: 1 items\n    [0] Night of the Living Dead", screens[2]);
             Assert.Matches(@"MediaPlayer Playing audio \d+ samples \d+ bytes video [1-9]\d* samples", screens[4]);
-            Assert.Contains("listboxDownloading: 0 items", screens[6]);
-            Assert.Contains("listboxDownloading: 0 items\n  text \"downloaded\"\n  listboxDownloaded: 1 items", phone.Last("tap listboxMenu 0"));
+            Assert.Contains("listboxDownloading: 1 items\n    [0] Night of the Living Dead | Downloading failed", screens[6]);
+            // At the next launch the failed one is still failed, not taken for a downloaded movie.
+            Assert.Contains("listboxDownloading: 1 items\n    [0] Night of the Living Dead | Downloading failed\n  text \"downloaded\"\n  listboxDownloaded: 1 items",
+                phone.Last("tap listboxMenu 0"));
         }
 
         /// <summary>The index of the movie of that id in the downloaded list of the screen.</summary>

@@ -113,9 +113,10 @@ namespace Movie_Downloader
                                 item.DownloadProgress = "Pausing";
                                 break;
                             case TransferStatus.Completed:
-                                // A completed request whose byte counts differ is reported as
+                                // As in the status handler, only HTTP 200 or 206 with all expected
+                                // bytes received counts as success; anything else is reported as
                                 // failed.
-                                if (request.BytesReceived == request.TotalBytesToReceive)
+                                if ((request.StatusCode == 200 || request.StatusCode == 206) && request.BytesReceived == request.TotalBytesToReceive)
                                 {
                                     item.DownloadProgress = "Completed";
 
