@@ -79,6 +79,10 @@ namespace Movie_Downloader
                 
                     if (request.Tag.Contains("SOLBETO_MOVIE_"))
                     {
+                        // Detached first, so a request handed back by an earlier scan or by
+                        // AddBackgroundTransfer does not get its handlers a second time.
+                        request.TransferStatusChanged -= new EventHandler<BackgroundTransferEventArgs>(transfer_TransferStatusChanged);
+                        request.TransferProgressChanged -= new EventHandler<BackgroundTransferEventArgs>(transfer_TransferProgressChanged);
                         request.TransferStatusChanged += new EventHandler<BackgroundTransferEventArgs>(transfer_TransferStatusChanged);
                         request.TransferProgressChanged += new EventHandler<BackgroundTransferEventArgs>(transfer_TransferProgressChanged);
                     
