@@ -178,29 +178,27 @@ namespace Movie_Downloader
                     {
                        
                         IsolatedStorageFileStream iso = store.OpenFile("history1.1.txt", System.IO.FileMode.Open);
-                        StreamReader sr = new StreamReader(iso);
-
-                        // A file whose line count is not a multiple of seven ends with a partial
-                        // item whose missing fields are null, or the parse throws.
-                        while (!sr.EndOfStream)
+                        // Disposing the reader closes the file, also when the parse below throws.
+                        using (StreamReader sr = new StreamReader(iso))
                         {
-                            ItemViewModel newItem = new ItemViewModel();
-                            newItem.LineOne = sr.ReadLine();
-                            newItem.LineTwo = sr.ReadLine();
-                            newItem.LineThree = sr.ReadLine();
-                            newItem.MovieID = sr.ReadLine();
-                            newItem.PageName = sr.ReadLine();
-                            // Value must parse as a number; a malformed file throws here and stops
-                            // loading, keeping the items read so far.
-                            newItem.Value = Int64.Parse(sr.ReadLine());
-                            newItem.MovieType = sr.ReadLine();
-                            newItem.ID = ViewModel.RecentItems.Count;
-                            ViewModel.RecentItems.Add(newItem);
+                            // A file whose line count is not a multiple of seven ends with a partial
+                            // item whose missing fields are null, or the parse throws.
+                            while (!sr.EndOfStream)
+                            {
+                                ItemViewModel newItem = new ItemViewModel();
+                                newItem.LineOne = sr.ReadLine();
+                                newItem.LineTwo = sr.ReadLine();
+                                newItem.LineThree = sr.ReadLine();
+                                newItem.MovieID = sr.ReadLine();
+                                newItem.PageName = sr.ReadLine();
+                                // Value must parse as a number; a malformed file throws here and stops
+                                // loading, keeping the items read so far.
+                                newItem.Value = Int64.Parse(sr.ReadLine());
+                                newItem.MovieType = sr.ReadLine();
+                                newItem.ID = ViewModel.RecentItems.Count;
+                                ViewModel.RecentItems.Add(newItem);
+                            }
                         }
-
-                        // Close the file.
-                        sr.Close();
-                        iso.Close();
                     }
 
                     store.Dispose();
