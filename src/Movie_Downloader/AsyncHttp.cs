@@ -67,18 +67,34 @@ namespace Movie_Downloader
 
                     result.Read(data, 0, (int)sts);
 
+                    // Closing the response closes its stream and releases the connection.
+                    httpWebResponse.Close();
+
                     string resStr = System.Text.Encoding.UTF8.GetString(data, 0, data.Length);
                     if (fnCompleted != null)
                     {
                         fnCompleted(data);
                     }
                 }
+                else
+                {
+                    // A stale response is still ended and closed, so its connection is released;
+                    // a failure there is dropped like the response itself.
+                    try
+                    {
+                        req.EndGetResponse(res).Close();
+                    }
+                    catch
+                    {
+                    }
+                }
             }
             catch
             {
-                // Any failure, including one on a stale request, reports null to the stored
-                // callback; this throws if no callback was ever set.
-                fnCompleted(null);
+                // Any failure of the newest request reports null to the stored callback, if one
+                // was set.
+                if (fnCompleted != null)
+                    fnCompleted(null);
             }
         }
         public static void SendGetRequest(string url, CALLBACK callbackCompleted)
