@@ -53,16 +53,24 @@ namespace Tests
             Assert.Contains("button 0: scan\n", screen);
         }
 
-        [Fact]
-        public void BackClosesTheHostsThenStepsBackThroughTheSiteThenLeaves()
+        /// <summary>The start page is visited again through the movie page's link home: back walks the pages in the
+        /// order they were shown, the start page, the movie, the start page, then leaves.</summary>
+        [Theory]
+        [InlineData(2, "_1Channel", "http://www.1channel.ch/", "watch-2102-Charade")]
+        [InlineData(3, "Tubeplus", "http://www.tubeplus.me/", "player/2102/Charade/")]
+        public void BackClosesTheHostsThenStepsBackThroughTheSiteThenLeaves(int site, string page, string start, string movie)
         {
-            var screens = Scan(3, "Charade", "back", "back", "wait 2", "back");
+            var screens = Scan(site, "Charade", "back", "link Home", "wait 2", "back", "wait 2", "back", "wait 2", "back");
             Assert.DoesNotContain("listboxServers", screens[6]);
-            Assert.Contains("WebBrowser at http://www.tubeplus.me/player/2102/Charade/", screens[6]);
+            Assert.Contains("WebBrowser at " + start + movie + "\n", screens[6]);
             Assert.Contains("button 0: scan\n", screens[6]);
-            Assert.StartsWith("[Tubeplus]", screens[8]);
-            Assert.Contains("WebBrowser at http://www.tubeplus.me/\n", screens[8]);
-            Assert.StartsWith("[MainPage]", screens[9]);
+            Assert.Contains("WebBrowser at " + start + "\n", screens[8]);
+            Assert.StartsWith("[" + page + "]", screens[10]);
+            Assert.Contains("WebBrowser at " + start + movie + "\n", screens[10]);
+            Assert.Contains("button 0: scan\n", screens[10]);
+            Assert.StartsWith("[" + page + "]", screens[12]);
+            Assert.Contains("WebBrowser at " + start + "\n", screens[12]);
+            Assert.StartsWith("[MainPage]", screens[13]);
         }
     }
 }

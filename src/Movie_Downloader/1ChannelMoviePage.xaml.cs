@@ -14,7 +14,7 @@ namespace Movie_Downloader
     {
         /// <summary>
         /// Stack of visited addresses whose top is the page currently shown. An address is pushed
-        /// only once, so going back to an earlier entry does not push it again.
+        /// unless it is already on top, so going back to the entry below does not push it again.
         /// </summary>
         private Stack<Uri> browserHistory;
 
@@ -101,7 +101,7 @@ namespace Movie_Downloader
                         // And go to previous page, if any
                         if (browserHistory.Count > 0)
                         {
-                            // The address is already in the stack, so WebBrowser_Navigating does
+                            // The address is already on top, so WebBrowser_Navigating does
                             // not push it again.
                             WebBrowser.Navigate(browserHistory.Peek());
                             e.Cancel = true;
@@ -129,11 +129,11 @@ namespace Movie_Downloader
                 stackpanelLoading.Visibility = System.Windows.Visibility.Visible;
                 stackpanelBackground.Visibility = System.Windows.Visibility.Visible;
 
-                // If the page is not in history yet, add it to history stack
-                if (!browserHistory.Contains(e.Uri))
+                // If the page is not on top of the history yet, add it to history stack
+                if (browserHistory.Count == 0 || browserHistory.Peek() != e.Uri)
                 {
-                     // Contains compares whole Uri values, so revisiting an earlier address leaves
-                     // the stack unchanged.
+                     // Uri values compare whole, so revisiting an earlier address pushes it again
+                     // above the later entries.
                      browserHistory.Push(e.Uri);
                 }
             }

@@ -20,8 +20,8 @@ namespace Movie_Downloader
     {
         /// <summary>
         /// The page keeps its own back stack of visited URIs instead of using the browser's
-        /// history. Each URI is held only once, so going back to a page already on the stack does
-        /// not push it again.
+        /// history. A URI already on top is not pushed again, so going back to the page below
+        /// does not push it twice.
         /// </summary>
         private Stack<Uri> browserHistory;
         private List<String> movieIDs, movieServers;  
@@ -80,7 +80,7 @@ namespace Movie_Downloader
                     // The top entry is the page on screen. If another entry remains under it, the
                     // browser goes there and the page stays. If the stack empties, back falls
                     // through and leaves the page. Going to the peeked URI raises Navigating
-                    // again, but the Contains check keeps it from being pushed twice.
+                    // again, but the check on the top keeps it from being pushed twice.
                     browserHistory.Pop();
 
                     if (browserHistory.Count > 0)
@@ -112,7 +112,7 @@ namespace Movie_Downloader
                 this.stackpanelLoading.Visibility = Visibility.Visible;
                 this.stackpanelBackground.Visibility = Visibility.Visible;
 
-                if (!browserHistory.Contains(e.Uri))
+                if (browserHistory.Count == 0 || browserHistory.Peek() != e.Uri)
                 {
                     browserHistory.Push(e.Uri);
                 }

@@ -19,8 +19,8 @@ namespace Movie_Downloader
     public partial class Movie2k : PhoneApplicationPage
     {
         /// <summary>
-        /// The page keeps its own back stack of visited URIs. Each URI is held only once, so
-        /// revisiting a page already on the stack does not push it again.
+        /// The page keeps its own back stack of visited URIs. A URI already on top is not pushed
+        /// again, so going back to the page below does not push it twice.
         /// </summary>
         private Stack<Uri> browserHistory;
         private List<String> movieIDs, movieServers;
@@ -77,8 +77,8 @@ namespace Movie_Downloader
                     }
                     catch { }
                     // The top entry is the page on screen. If another entry remains, the browser
-                    // goes there and the page stays; otherwise back leaves the page. The Contains
-                    // check in Navigating stops the revisited URI from being pushed twice.
+                    // goes there and the page stays; otherwise back leaves the page. The check on
+                    // the top in Navigating stops the revisited URI from being pushed twice.
                     browserHistory.Pop();
 
                     if (browserHistory.Count > 0)
@@ -110,7 +110,7 @@ namespace Movie_Downloader
                 this.stackpanelLoading.Visibility = Visibility.Visible;
                 this.stackpanelBackground.Visibility = Visibility.Visible;
 
-                if (!browserHistory.Contains(e.Uri))
+                if (browserHistory.Count == 0 || browserHistory.Peek() != e.Uri)
                 {
                     browserHistory.Push(e.Uri);
                 }

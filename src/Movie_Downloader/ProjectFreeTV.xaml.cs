@@ -96,9 +96,9 @@ namespace Movie_Downloader
                 stackpanelLoading.Visibility = Visibility.Visible;
                 stackpanelBackground.Visibility = Visibility.Visible;
 
-                // A page already on the stack is not pushed again, so revisiting it does not grow
+                // A page already on top is not pushed again, so going back to it does not grow
                 // the back history.
-                if (!browserHistory.Contains(e.Uri))
+                if (browserHistory.Count == 0 || browserHistory.Peek() != e.Uri)
                 {
                     browserHistory.Push(e.Uri);
                 }

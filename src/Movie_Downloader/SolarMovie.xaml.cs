@@ -116,9 +116,9 @@ namespace Movie_Downloader
                 }
                 stackpanelLoading.Visibility = Visibility.Visible;
                 stackpanelBackground.Visibility = Visibility.Visible;
-                // Skips addresses already in the stack, so revisiting a page does not add it again
+                // Skips the address already on top, so going back to a page does not add it again
                 // and back does not loop between the same two pages.
-                if (!browserHistory.Contains(e.Uri))
+                if (browserHistory.Count == 0 || browserHistory.Peek() != e.Uri)
                     browserHistory.Push(e.Uri);
             }
             catch

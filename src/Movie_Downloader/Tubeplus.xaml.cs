@@ -14,7 +14,7 @@ namespace Movie_Downloader
     {
         /// <summary>
         /// Stack of visited addresses whose top is the page currently shown. An address is pushed
-        /// only once, so going back to an earlier entry does not push it again.
+        /// unless it is already on top, so going back to the entry below does not push it again.
         /// </summary>
         private Stack<Uri> browserHistory;
 
@@ -104,8 +104,8 @@ namespace Movie_Downloader
                         // And go to previous page, if any
                         if (browserHistory.Count > 0)
                         {
-                            // Navigating to the new top fires WebBrowser_Navigating with an
-                            // address already in the stack, so nothing is pushed and the top stays
+                            // Navigating to the new top fires WebBrowser_Navigating with the
+                            // address already on top, so nothing is pushed and the top stays
                             // correct.
                             WebBrowser.Navigate(browserHistory.Peek());
                             e.Cancel = true;
@@ -138,11 +138,11 @@ namespace Movie_Downloader
                 stackpanelLoading.Visibility = System.Windows.Visibility.Visible;
                 stackpanelBackground.Visibility = System.Windows.Visibility.Visible;
 
-                // If the page is not in history yet, add it to history stack
-                if (!browserHistory.Contains(e.Uri))
+                // If the page is not on top of the history yet, add it to history stack
+                if (browserHistory.Count == 0 || browserHistory.Peek() != e.Uri)
                 {
-                    // Contains compares whole Uri values. Revisiting an earlier address leaves the
-                    // stack unchanged, and the later entries stay above it.
+                    // Uri values compare whole. Revisiting an earlier address pushes it again, above
+                    // the later entries.
                     browserHistory.Push(e.Uri);
                 }
             }

@@ -82,8 +82,9 @@ public static class SitesServer
 
     public static string E(object text) => WebUtility.HtmlEncode(text?.ToString());
 
+    /// <summary>A page of the site: a link home ("/") above the body, as the sites' headers have.</summary>
     public static IResult Html(string title, string body, string head = "") =>
-        Results.Content($"<!DOCTYPE html>\n<html><head><meta charset=\"utf-8\"><title>{E(title)}</title>{head}</head>\n<body>\n{body}\n</body></html>\n",
+        Results.Content($"<!DOCTYPE html>\n<html><head><meta charset=\"utf-8\"><title>{E(title)}</title>{head}</head>\n<body>\n<p class=\"nav\"><a href=\"/\">Home</a></p>\n{body}\n</body></html>\n",
             "text/html; charset=utf-8");
 
     /// <summary>A site's start page: its name and a link to each movie's page.</summary>
