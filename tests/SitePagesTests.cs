@@ -26,7 +26,7 @@ namespace Tests
         [InlineData(5, "ProjectFreeTV", "87% said work", true)]
         public void ScanListsEachKnownHostOnceInPageOrder(int site, string page, string firstStatistic, bool scanOnStartPage)
         {
-            var screens = Scan(site, "Night of the Living Dead", "tap listboxServers 1");
+            var screens = Scan(site, "Night of the Living Dead", "tap WebBrowser", "button 0", "tap listboxServers 1");
             Assert.StartsWith("[" + page + "]", screens[1]);
             Assert.Contains("stackpanelLoading", screens[1]);
             Assert.DoesNotContain("stackpanelLoading", screens[2]);
@@ -40,8 +40,13 @@ namespace Tests
             for (int i = 0; i < rows.Count; i++) Assert.EndsWith(i % 2 == 0 ? "  (Gray)" : "  (DarkGray)", rows[i]);
             Assert.Contains("button 0: scan (disabled)", screens[5]);
 
+            // A touch on the browser hides the list and lets the page be scanned again.
+            Assert.DoesNotContain("listboxServers", screens[6]);
+            Assert.Contains("button 0: scan\n", screens[6]);
+            Assert.Equal(rows, Rows(screens[7]));
+
             // The host's play page is another page's; tapping a host must not break this one.
-            Assert.StartsWith("[", screens[6]);
+            Assert.StartsWith("[", screens[8]);
         }
 
         [Fact]

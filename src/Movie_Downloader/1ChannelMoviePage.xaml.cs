@@ -174,9 +174,13 @@ namespace Movie_Downloader
         {
             try
             {
-                // Any touch on the browser hides the server list without re-enabling the scan
-                // button.
-                listboxServers.Visibility = System.Windows.Visibility.Collapsed;
+                // A touch on the browser hides the server list and, like the back key, re-enables
+                // the scan button.
+                if (listboxServers.Visibility == System.Windows.Visibility.Visible)
+                {
+                    listboxServers.Visibility = System.Windows.Visibility.Collapsed;
+                    (this.ApplicationBar.Buttons[0] as ApplicationBarIconButton).IsEnabled = true;
+                }
             }
             catch
             {

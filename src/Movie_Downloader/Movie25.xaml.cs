@@ -149,7 +149,11 @@ namespace Movie_Downloader
         {
             try
             {
-                this.listboxServers.Visibility = Visibility.Collapsed;
+                if (this.listboxServers.Visibility == Visibility.Visible)
+                {
+                    this.listboxServers.Visibility = Visibility.Collapsed;
+                    (ApplicationBar.Buttons[0] as ApplicationBarIconButton).IsEnabled = true;
+                }
             }
             catch { }
         }
@@ -352,8 +356,8 @@ namespace Movie_Downloader
                     i++;
                 }
 
-                // Scan stays disabled while the list is shown; closing the list with back turns it
-                // on again.
+                // Scan stays disabled while the list is shown; closing the list with back or a
+                // touch on the browser turns it on again.
                 if (App.ViewModel.ServerItems.Count > 0)
                 {
                     this.listboxServers.Visibility = Visibility.Visible;

@@ -132,8 +132,12 @@ namespace Movie_Downloader
         {
             try
             {
-                // Touching the browser hides the list so the page can be used again.
-                listboxServers.Visibility = Visibility.Collapsed;
+                // Touching the browser hides the list so the page can be used, and scanned, again.
+                if (listboxServers.Visibility == Visibility.Visible)
+                {
+                    listboxServers.Visibility = Visibility.Collapsed;
+                    (ApplicationBar.Buttons[0] as ApplicationBarIconButton).IsEnabled = true;
+                }
             }catch{}
         }
 

@@ -161,7 +161,11 @@ namespace Movie_Downloader
         {
             try
             {
-                listboxServers.Visibility = Visibility.Collapsed;
+                if (listboxServers.Visibility == Visibility.Visible)
+                {
+                    listboxServers.Visibility = Visibility.Collapsed;
+                    (ApplicationBar.Buttons[0] as ApplicationBarIconButton).IsEnabled = true;
+                }
             }
             catch
             {

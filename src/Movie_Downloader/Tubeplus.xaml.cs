@@ -185,9 +185,13 @@ namespace Movie_Downloader
         {
             try
             {
-                // Any touch on the browser hides the server list, but unlike the back key it does
-                // not re-enable the scan button.
-                listboxServers.Visibility = System.Windows.Visibility.Collapsed;
+                // A touch on the browser hides the server list and, like the back key, re-enables
+                // the scan button.
+                if (listboxServers.Visibility == System.Windows.Visibility.Visible)
+                {
+                    listboxServers.Visibility = System.Windows.Visibility.Collapsed;
+                    (this.ApplicationBar.Buttons[0] as ApplicationBarIconButton).IsEnabled = true;
+                }
             }
             catch
             {
@@ -230,8 +234,8 @@ namespace Movie_Downloader
 
         /// <summary>
         /// Scans the loaded page for host links and fills App.ViewModel.ServerItems. The scan
-        /// button stays disabled while the list is shown and is re-enabled only when nothing is
-        /// found.
+        /// button stays disabled while the list is shown and is re-enabled when nothing is found
+        /// or the list is closed.
         /// </summary>
         private void OnScanClick(object sender, EventArgs e)
         {
