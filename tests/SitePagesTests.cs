@@ -33,6 +33,7 @@ namespace Tests
             Assert.Equal(scanOnStartPage, screens[2].Contains("button 0: scan\n"));
             Assert.Contains("button 0: scan\n", screens[4]);
 
+            // Project Free TV has no rating after its last link (nosvideo.com): that link is listed all the same.
             var rows = Rows(screens[5]);
             Assert.Equal(new[] { "filenuke.com", "putlocker.com", "allmyvideos.net", "nowvideo.eu", "nosvideo.com" },
                 rows.Select(r => r.Substring(8, r.IndexOf(" |") - 8)));

@@ -299,9 +299,10 @@ namespace Movie_Downloader
                         int upperLimit = s.IndexOf(".", lowerLimit); int upperLimit_ = s.IndexOf("id=");
 
                         // The rating is taken from the first "Said Work" text after this link, so
-                        // it belongs to the link that precedes it in the page.
+                        // it belongs to the link that precedes it in the page. A link with none
+                        // after it gets an empty rating.
                         int start = source.IndexOf("Said Work", final);
-                        int limit = source.IndexOf("<", start);
+                        int limit = start >= 0 ? source.IndexOf("<", start) : -1;
 
                         if (upperLimit >= 0 && upperLimit_ >= 0)
                         {

@@ -21,7 +21,8 @@ public sealed class Movie
 }
 
 /// <summary>One host that carries a movie: its domain, the video's id there, the sites' statistics
-/// (views; works = percent "said work") and the file behind it: flv, mp4, or none (a host page without video).</summary>
+/// (views; works = percent "said work", 0 when not rated) and the file behind it: flv, mp4, or none (a host page
+/// without video).</summary>
 public sealed class HostLink
 {
     public string Host { get; set; }
