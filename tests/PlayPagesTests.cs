@@ -61,20 +61,31 @@ namespace Tests
             Assert.Contains("MediaPlayer Playing at 0.0s", screens[8]);
         }
 
-        [Fact]
-        public void StartStopsAPlayingPageAndResumeLooksTheMovieUpAgainAndPlaysIt()
+        /// <summary>The movie goes on from where it was stopped, not from its start: the FLV is read on from the byte
+        /// position it had reached.</summary>
+        [Theory]
+        [InlineData(0, "SolarMoviePlay", "Night of the Living Dead", "putlocker.com", "step 1/5")]
+        [InlineData(5, "ProjectFreeTVPlay", "His Girl Friday", "movshare.net", "step 2/3")]
+        public void StartStopsAPlayingPageAndResumeLooksTheMovieUpAgainAndPlaysIt(int site, string page, string movie, string server, string firstStep)
         {
             var phone = new PhoneSession();
-            var screens = Play(phone, 0, "Night of the Living Dead", 1, "wait 2.5", "start", "wait 1", "resume", "wait 3",
+            var screens = Play(phone, site, movie, 1, "wait 4", "start", "wait 1", "resume", "wait 3",
                 "back", "back", "back", "back", "tap listboxMenu 1");
             Assert.Contains("text \"Playing\"", screens[7]);
             Assert.Contains("MediaPlayer Closed at 0.0s", screens[8]);
             Assert.Contains("MediaPlayer Closed at 0.0s", screens[9]);
-            Assert.StartsWith("[SolarMoviePlay]", screens[10]);
-            Assert.Contains("text \"Scanning putlocker.com for videos: step 1/5\"", screens[10]);
+            Assert.StartsWith("[" + page + "]", screens[10]);
+            Assert.Contains($"text \"Scanning {server} for videos: {firstStep}\"", screens[10]);
             Assert.Matches(@"MediaPlayer Playing audio [1-9]\d* samples \d+ bytes video [1-9]\d* samples", screens[11]);
+            Assert.True(Progress(screens[11]) > Progress(screens[7]), screens[7] + screens[11]);
             Assert.Contains("listboxSites: 6 items", screens[15]);
-            Assert.Contains("listboxHistory: 1 items\n    [0] Night of the Living Dead", screens[16]);
+            Assert.Contains("listboxHistory: 1 items\n    [0] " + movie, screens[16]);
+        }
+
+        /// <summary>The progress slider's value on a screen: the FLV's byte position.</summary>
+        static double Progress(string screen)
+        {
+            return double.Parse(screen.Split("PlayingProgress value=")[1].Split(' ')[0]);
         }
 
         [Fact]

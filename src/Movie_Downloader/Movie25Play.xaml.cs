@@ -182,15 +182,23 @@ namespace Movie_Downloader
                 VideoServerHandlers.SetScanningStatus =
                     new SETSCANNINGSTATUS(SetScanningStatus);
 
-                // A selected server item means a fresh start. The static state is cleared here so
-                // nothing resumes and movieType falls through to plain StartStreaming in
-                // GetMovieLinkCompleted.
+                // A selected server item means a fresh start. On a new visit the static state is
+                // cleared here so nothing resumes and movieType falls through to plain
+                // StartStreaming in GetMovieLinkCompleted; back in the app, the movie goes on from
+                // its position, in the type it played.
                 if (App.ViewModel.SelectedMovieID >= 0)
                 {
-                    server = string.Empty;
-                    id = string.Empty;
-                    movieType = string.Empty;
-                    lastPosition = -1;
+                    if (e.NavigationMode == NavigationMode.New)
+                    {
+                        server = string.Empty;
+                        id = string.Empty;
+                        movieType = string.Empty;
+                        lastPosition = -1;
+                    }
+                    else if (lastPosition >= 0)
+                    {
+                        movieType = App.ViewModel.MovieType;
+                    }
                     GetMovieLink(App.ViewModel.ServerItems[App.ViewModel.SelectedMovieID].MovieID,
                         App.ViewModel.ServerItems[App.ViewModel.SelectedMovieID].LineOne);
                 }

@@ -239,10 +239,18 @@ namespace Movie_Downloader
                 {
                     // A film newly picked from the catalogue starts fresh: the resume state is
                     // cleared so that it does not inherit the previous film's position or type.
-                    Movie2kPlay.server = string.Empty;
-                    Movie2kPlay.id = string.Empty;
-                    Movie2kPlay.movieType = string.Empty;
-                    Movie2kPlay.lastPosition = -1;
+                    // Back in the app, the film goes on from its position, in the type it played.
+                    if (e.NavigationMode == NavigationMode.New)
+                    {
+                        Movie2kPlay.server = string.Empty;
+                        Movie2kPlay.id = string.Empty;
+                        Movie2kPlay.movieType = string.Empty;
+                        Movie2kPlay.lastPosition = -1;
+                    }
+                    else if (Movie2kPlay.lastPosition >= 0)
+                    {
+                        Movie2kPlay.movieType = App.ViewModel.MovieType;
+                    }
                     GetMovieLink(App.ViewModel.ServerItems[App.ViewModel.SelectedMovieID].MovieID,
                                        App.ViewModel.ServerItems[App.ViewModel.SelectedMovieID].LineOne);
                 }

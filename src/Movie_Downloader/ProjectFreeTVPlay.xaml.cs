@@ -295,21 +295,36 @@ namespace Movie_Downloader
 
                 VideoServerHandlers.SetScanningStatus = new SETSCANNINGSTATUS(this.SetScanningStatus);
 
-                // A non-negative SelectedMovieID means a fresh pick from the server list. The
-                // static resume fields are reset so the previous movie's position is not applied.
-                // A negative ID means the page was opened from history, and the static id, server,
-                // movieType and lastPosition left in place are reused.
+                // A non-negative SelectedMovieID means a fresh pick from the server list. On a new
+                // visit the static resume fields are reset so the previous movie's position is not
+                // applied; back in the app, the movie goes on from its position, in the type it
+                // played. A negative ID means the page was opened from history, and the static id,
+                // server, movieType and lastPosition left in place are reused.
                 if (App.ViewModel.SelectedMovieID >= 0)
 
                 {
 
-                    server = string.Empty;
+                    if (e.NavigationMode == NavigationMode.New)
 
-                    id = string.Empty;
+                    {
 
-                    movieType = string.Empty;
+                        server = string.Empty;
 
-                    lastPosition = -1;
+                        id = string.Empty;
+
+                        movieType = string.Empty;
+
+                        lastPosition = -1;
+
+                    }
+
+                    else if (lastPosition >= 0)
+
+                    {
+
+                        movieType = App.ViewModel.MovieType;
+
+                    }
 
                     this.GetMovieLink(App.ViewModel.ServerItems[App.ViewModel.SelectedMovieID].MovieID, App.ViewModel.ServerItems[App.ViewModel.SelectedMovieID].LineOne);
 
@@ -707,9 +722,9 @@ namespace Movie_Downloader
 
                     App.ViewModel.MovieLink = link;
 
-                    // movieType is set only by history replay. ".flv" resumes the stream at
-                    // lastPosition. An empty value, as after a fresh pick, streams FLV from the
-                    // start, and FORMAT_ERR can still switch it to MP4.
+                    // movieType is set by history replay and by a return to the app. ".flv"
+                    // resumes the stream at lastPosition. An empty value, as after a fresh pick,
+                    // streams FLV from the start, and FORMAT_ERR can still switch it to MP4.
                     if (movieType == ".mp4")
 
                     {

@@ -133,10 +133,18 @@ namespace Movie_Downloader
                 VideoServerHandlers.SetScanningStatus = new SETSCANNINGSTATUS(SetScanningStatus);
                 if (App.ViewModel.SelectedMovieID >= 0)
                 {
-                    server = string.Empty;
-                    id = string.Empty;
-                    movieType = string.Empty;
-                    lastPosition = -1;
+                    // Back in the app, the movie goes on from its position, in the type it played.
+                    if (e.NavigationMode == System.Windows.Navigation.NavigationMode.New)
+                    {
+                        server = string.Empty;
+                        id = string.Empty;
+                        movieType = string.Empty;
+                        lastPosition = -1;
+                    }
+                    else if (lastPosition >= 0)
+                    {
+                        movieType = App.ViewModel.MovieType;
+                    }
                     GetMovieLink(App.ViewModel.ServerItems[App.ViewModel.SelectedMovieID].MovieID, App.ViewModel.ServerItems[App.ViewModel.SelectedMovieID].LineOne);
                 }
                 else

@@ -185,16 +185,24 @@ namespace Movie_Downloader
                 VideoServerHandlers.GetMovieLinkCompleted = new GETMOVIELINKCOMPLETED(GetMovieLinkCompleted);
                 VideoServerHandlers.SetScanningStatus = new SETSCANNINGSTATUS(SetScanningStatus);
 
-                // A non-negative SelectedMovieID means a new pick from the server list, so the
-                // saved id, server, type and position are cleared first; otherwise the page
-                // resumes from history using the static id and server, and lastPosition stays as
-                // set by the caller.
+                // A non-negative SelectedMovieID means a new pick from the server list, so on a new
+                // visit the saved id, server, type and position are cleared first, and back in the
+                // app the movie goes on from its position, in the type it played; otherwise the
+                // page resumes from history using the static id and server, and lastPosition stays
+                // as set by the caller.
                 if (App.ViewModel.SelectedMovieID >= 0)
                 {
-                    server = string.Empty;
-                    id = string.Empty;
-                    movieType = string.Empty;
-                    lastPosition = -1;
+                    if (e.NavigationMode == NavigationMode.New)
+                    {
+                        server = string.Empty;
+                        id = string.Empty;
+                        movieType = string.Empty;
+                        lastPosition = -1;
+                    }
+                    else if (lastPosition >= 0)
+                    {
+                        movieType = App.ViewModel.MovieType;
+                    }
                     GetMovieLink(App.ViewModel.ServerItems[App.ViewModel.SelectedMovieID].MovieID, App.ViewModel.ServerItems[App.ViewModel.SelectedMovieID].LineOne);
                 }
                 else
@@ -435,9 +443,9 @@ namespace Movie_Downloader
                 if (link != null)
                 {
                     App.ViewModel.MovieLink = link;
-                    // The page-level movieType, set outside this file, chooses the player: ".mp4"
-                    // plays directly through MediaElement, anything else goes to the FLV stream
-                    // source.
+                    // The page-level movieType, set by history or by a return to the app, chooses
+                    // the player: ".mp4" plays directly through MediaElement, anything else goes
+                    // to the FLV stream source.
                     if (movieType == ".mp4")
                     {
                         TextBuffered.Visibility = Visibility.Collapsed;

@@ -173,15 +173,23 @@ namespace Movie_Downloader
                 VideoServerHandlers.GetMovieLinkCompleted = new GETMOVIELINKCOMPLETED(GetMovieLinkCompleted);
                 VideoServerHandlers.SetScanningStatus = new SETSCANNINGSTATUS(SetScanningStatus);
 
-                // A fresh pick from the server list resets the static resume fields. The else
-                // branch reuses id and server left by the caller, with lastPosition as the resume
-                // point.
+                // A fresh pick from the server list resets the static resume fields on a new visit;
+                // back in the app, the movie goes on from its position, in the type it played. The
+                // else branch reuses id and server left by the caller, with lastPosition as the
+                // resume point.
                 if (App.ViewModel.SelectedMovieID >= 0)
                 {
-                    server = string.Empty;
-                    id = string.Empty;
-                    movieType = string.Empty;
-                    lastPosition = -1;
+                    if (e.NavigationMode == NavigationMode.New)
+                    {
+                        server = string.Empty;
+                        id = string.Empty;
+                        movieType = string.Empty;
+                        lastPosition = -1;
+                    }
+                    else if (lastPosition >= 0)
+                    {
+                        movieType = App.ViewModel.MovieType;
+                    }
                     GetMovieLink(App.ViewModel.ServerItems[App.ViewModel.SelectedMovieID].MovieID, App.ViewModel.ServerItems[App.ViewModel.SelectedMovieID].LineOne);
                 }
                 else
