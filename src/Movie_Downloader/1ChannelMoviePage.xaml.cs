@@ -257,11 +257,14 @@ namespace Movie_Downloader
                 }
 
                 // Walks the version links by index until a script call throws past the last one.
-                // If the views lookup throws, the loop also ends, even when the link existed.
+                // If the views lookup throws, the loop also ends, even when the link existed; that
+                // link is listed with "0 views".
                 while (!bad)
                 {
-                    // Reset each pass so a failed lookup cannot reuse the previous link.
+                    // Reset each pass so a failed lookup cannot reuse the previous link or view
+                    // count.
                     x = String.Empty;
+                    views = "0 views";
 
                     // Get movie ID and server
                     try

@@ -287,6 +287,11 @@ namespace Movie_Downloader
 
                 while (!done)
                 {
+                    // Reset each pass so a failed lookup cannot reuse the previous row's link or
+                    // rating.
+                    id = string.Empty;
+                    said = "0";
+
                     try
                     {
                         server = (string)WebBrowser.InvokeScript("eval", "document.getElementsByClassName('links_quality_about')[0].getElementsByClassName('playing_button')[" + i + "].innerHTML");

@@ -311,7 +311,8 @@ namespace Movie_Downloader
 
                             // Walks back from "% said work" to the nearest '>' and keeps the text
                             // up to the end of that phrase. Example: "<b>85% said work" gives "85%
-                            // said work".
+                            // said work". An entry without it shows no statistic.
+                            statistic = String.Empty;
                             int i4 = x.IndexOf("% said work");
                             int i4to = i4 + "% said work".Length;
                             for (; i4 >= 0 && x[i4] != '>'; i4--) ;
