@@ -242,9 +242,12 @@ namespace Movie_Downloader
                 String views = String.Empty;
 
                 // Get movie title
+                // Without a title the page gets "Unknown title"; a title read is kept when only
+                // the thumbnail lookup throws, and the thumbnail is then null.
+                App.ViewModel.MovieTitle = "Unknown title";
+                App.ViewModel.MovieThumb = null;
                 try
                 {
-                    // Title and thumbnail fall back together if either lookup throws.
                     App.ViewModel.MovieTitle = (String)WebBrowser.InvokeScript("eval", new string[] { "document.getElementsByClassName('index_container')[0].getElementsByClassName('titles')[0].getElementsByTagName('a')[0].innerHTML" });
                     App.ViewModel.MovieTitle = App.ViewModel.MovieTitle.Trim();
                     App.ViewModel.MovieThumb = (String)WebBrowser.InvokeScript("eval", new string[] { "document.getElementsByClassName('movie_thumb')[0].getElementsByTagName('img')[0].src" });
@@ -252,8 +255,6 @@ namespace Movie_Downloader
                 }
                 catch
                 {
-                    App.ViewModel.MovieTitle = "Unknown title";
-                    App.ViewModel.MovieThumb = null;
                 }
 
                 // Walks the version links by index until a script call throws past the last one.

@@ -271,10 +271,11 @@ namespace Movie_Downloader
                 // last playing_button or said_work element.
                 string server = string.Empty, id = string.Empty, info = string.Empty, said = string.Empty;
 
+                // A page without these elements gets "Unknown title" and no thumbnail; the scan
+                // still runs, and a title read is kept when only the thumbnail is missing.
+                App.ViewModel.MovieTitle = "Unknown title"; App.ViewModel.MovieThumb = null;
                 try
                 {
-                    // A page without these elements gets "Unknown title" and no thumbnail; the
-                    // scan still runs.
                     App.ViewModel.MovieTitle = (string)WebBrowser.InvokeScript("eval", 
                         "document.getElementsByClassName('movie_play_text')[0].getElementsByTagName('a')[0].innerHTML");
                     App.ViewModel.MovieTitle = App.ViewModel.MovieTitle.Trim();
@@ -283,7 +284,7 @@ namespace Movie_Downloader
                         "document.getElementsByClassName('movie_pic')[0].getElementsByTagName('img')[0].src");
                     App.ViewModel.MovieThumb = App.ViewModel.MovieThumb.Trim();
                 }
-                catch { App.ViewModel.MovieTitle = "Unknown title"; App.ViewModel.MovieThumb = null; }
+                catch { }
 
                 while (!done)
                 {

@@ -262,12 +262,13 @@ namespace Movie_Downloader
                 #region GET CURRENT MOVIE THUMB AND TITLE
                 try
                 {
+                    // Without a poster begin is 4 (-1 + 5), and there is no thumbnail.
                     int begin = source.IndexOf("src=\"http://www.free-tv-video-online.me/img/posters/") + 5;
                     int end = source.IndexOf("\"", begin);
-                    App.ViewModel.MovieThumb = source.Substring(begin, end - begin).Trim();
+                    App.ViewModel.MovieThumb = begin >= 5 ? source.Substring(begin, end - begin).Trim() : null;
 
-                    // The h1 search starts after the poster, so the title used is the first
-                    // heading after it.
+                    // The h1 search starts after the poster, if any, so the title used is the
+                    // first heading after it.
                     begin = source.ToLower().IndexOf("<h1", begin);
                     begin = source.IndexOf(">", begin);
                     end = source.IndexOf("<", begin);

@@ -310,9 +310,9 @@ namespace Movie_Downloader
                     // kept as the title.
                     App.ViewModel.MovieTitle = (string)WebBrowser.InvokeScript("eval", new string[] { "document.getElementsByClassName('withButtonInside')[0].getElementsByTagName('span')[0].innerHTML" });
                     int posEM = App.ViewModel.MovieTitle.IndexOf("<em");
-                    // If "<em" is missing, IndexOf returns -1 and Substring throws, which falls
-                    // back to "Unknown title".
-                    App.ViewModel.MovieTitle = App.ViewModel.MovieTitle.Substring(0, posEM).Trim();
+                    // If "<em" is missing, as for a title without a year, the whole span is the
+                    // title.
+                    App.ViewModel.MovieTitle = App.ViewModel.MovieTitle.Substring(0, posEM >= 0 ? posEM : App.ViewModel.MovieTitle.Length).Trim();
                     
 
                     App.ViewModel.MovieThumb = (string)WebBrowser.InvokeScript("eval", new string[] { "document.getElementsByClassName('coverImage')[0].getElementsByTagName('img')[0].src" });

@@ -256,10 +256,12 @@ namespace Movie_Downloader
                 String statistic = String.Empty;
 
                 // Get movie title
+                // Both fall back first, so the thumbnail is never left from a previous page, and a
+                // title read is kept when only the thumbnail lookup throws.
+                App.ViewModel.MovieTitle = "Unknown title";
+                App.ViewModel.MovieThumb = null;
                 try
                 {
-                    // Title and thumbnail are read together. If either lookup throws, both fall
-                    // back, so the thumbnail is never left from a previous page.
                     App.ViewModel.MovieTitle = (String)WebBrowser.InvokeScript("eval", new string[] { "document.getElementById('title').getElementsByTagName('h1')[0].innerHTML" });
                     App.ViewModel.MovieTitle = App.ViewModel.MovieTitle.Trim();
                     App.ViewModel.MovieThumb = (String)WebBrowser.InvokeScript("eval", new string[] { "document.getElementsByTagName('link')[0].href" });
@@ -267,8 +269,6 @@ namespace Movie_Downloader
                 }
                 catch
                 {
-                    App.ViewModel.MovieTitle = "Unknown title";
-                    App.ViewModel.MovieThumb = null;
                 }
 
                 // Walks the 'online' entries by index until the script call throws, which happens
