@@ -16,7 +16,7 @@ namespace Movie_Downloader
         /// Stack of visited addresses whose top is the page currently shown. An address is pushed
         /// unless it is already on top, so going back to the entry below does not push it again.
         /// </summary>
-        private Stack<Uri> browserHistory;
+        private Stack<Uri> browserHistory = new Stack<Uri>();
 
         /// <summary>
         /// Holds the full link, not an ID, and is filled in the same order as ServerItems on each

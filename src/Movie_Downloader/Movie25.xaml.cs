@@ -23,7 +23,7 @@ namespace Movie_Downloader
         /// history. A URI already on top is not pushed again, so going back to the page below
         /// does not push it twice.
         /// </summary>
-        private Stack<Uri> browserHistory;
+        private Stack<Uri> browserHistory = new Stack<Uri>();
         private List<String> movieIDs, movieServers;  
 
         //Constructor

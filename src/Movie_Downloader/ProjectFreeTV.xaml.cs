@@ -13,7 +13,7 @@ namespace Movie_Downloader
 {
     public partial class ProjectFreeTV : PhoneApplicationPage
     {
-        Stack<Uri> browserHistory;
+        Stack<Uri> browserHistory = new Stack<Uri>();
 
         List<string> movieIDs;
         List<string> movieServers;

@@ -16,7 +16,7 @@ namespace Movie_Downloader
         /// Pages visited inside the built-in browser, newest on top, used to handle the hardware
         /// back key.
         /// </summary>
-        Stack<Uri> browserHistory;
+        Stack<Uri> browserHistory = new Stack<Uri>();
         List<string> movieIDs;
         List<string> movieServers;
 

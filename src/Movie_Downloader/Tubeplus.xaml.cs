@@ -16,7 +16,7 @@ namespace Movie_Downloader
         /// Stack of visited addresses whose top is the page currently shown. An address is pushed
         /// unless it is already on top, so going back to the entry below does not push it again.
         /// </summary>
-        private Stack<Uri> browserHistory;
+        private Stack<Uri> browserHistory = new Stack<Uri>();
 
         /// <summary>
         /// Filled in the same order as App.ViewModel.ServerItems during a scan and reset on every
@@ -50,9 +50,10 @@ namespace Movie_Downloader
                 // keeps the browser's history and the loading state.
                 if (e.NavigationMode == System.Windows.Navigation.NavigationMode.New)
                 {
-                    // The history is recreated here rather than in the constructor. OnBackKeyPress
-                    // and WebBrowser_Navigating use it, so it must exist before the first browser
-                    // navigation.
+                    // The history is recreated here on each new visit. OnBackKeyPress and
+                    // WebBrowser_Navigating use it, so it must exist before the first browser
+                    // navigation; a page shown again without a new visit keeps the one it has,
+                    // empty when the page was created again.
                     browserHistory = new Stack<Uri>();
                     browserHistory.Clear();
                     stackpanelLoading.Visibility = System.Windows.Visibility.Visible;
