@@ -458,7 +458,12 @@ namespace Movie_Downloader
                     NavigationService.GoBack();
                 }
             }
-            catch { }
+            catch
+            {
+                // A link that cannot be played (not an address) is no video either.
+                MessageBox.Show("No video found", "Flash Cinema", MessageBoxButton.OK);
+                NavigationService.GoBack();
+            }
         }
 
         void GetMovieLink(string id, string server)

@@ -582,6 +582,8 @@ namespace Movie_Downloader
             }
             catch
             {
+                MessageBox.Show("No video found", "Flash Cinema", MessageBoxButton.OK);
+                this.NavigationService.GoBack();
             }
         }
 

@@ -789,7 +789,15 @@ namespace Movie_Downloader
 
             }
 
-            catch { }
+            catch
+
+            {
+
+                MessageBox.Show("No video found", "Flash Cinema", MessageBoxButton.OK);
+
+                this.NavigationService.GoBack();
+
+            }
 
         }
 

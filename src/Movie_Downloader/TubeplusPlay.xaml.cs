@@ -483,7 +483,10 @@ namespace Movie_Downloader
                 }
             }
             catch 
-            { }
+            {
+                MessageBox.Show("No video found", "Flash Cinema", MessageBoxButton.OK);
+                NavigationService.GoBack();
+            }
         }
         /// <summary>
         /// Picks the hosting site by a substring of the server name and starts its multi-step scan

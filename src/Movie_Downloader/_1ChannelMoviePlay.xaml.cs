@@ -462,7 +462,11 @@ namespace Movie_Downloader
                     NavigationService.GoBack();
                 }
             }
-            catch { }
+            catch
+            {
+                MessageBox.Show("No video found", "Flash Cinema", MessageBoxButton.OK);
+                NavigationService.GoBack();
+            }
         }
 
         private void GetMovieLink(string id, string server)
