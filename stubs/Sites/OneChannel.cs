@@ -1,5 +1,5 @@
 // Stands in for www.1channel.ch: its front page (featured_movie_item tiles, which MainPage.xaml.cs parses, and
-// a list of movies) and the watch pages /watch-ID-Title that 1ChannelMoviePage.xaml.cs scans (.index_container
+// a list of movies) and the watch pages /watch-ID-Title that 1Channel.xaml.cs scans (.index_container
 // .titles a, .movie_thumb img, .movie_version_link a whose href carries Base64 url= and domain= each followed
 // by &, and .version_veiws). The host names are written by the page's own script, as on the real site.
 using System.Text;
