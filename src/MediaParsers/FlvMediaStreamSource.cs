@@ -171,7 +171,7 @@ namespace MediaParsers
         private static void StreamAsyncCompleted(IAsyncResult res)
         {
             int localCount = ((Movie_Downloader.Request)res.AsyncState).id;
-            bool connErr = false;
+            bool responseReceived = false;
 
             try
             {
@@ -184,8 +184,8 @@ namespace MediaParsers
                     networkResponse = (HttpWebResponse)networkRequest.EndGetResponse(res);
                     StreamLength = networkResponse.ContentLength;
                     // Once the response has arrived, later exceptions no longer raise NOVIDEO_ERR
-                    // in the catch below. The flag name is used as it stands.
-                    connErr = true;
+                    // in the catch below.
+                    responseReceived = true;
                     
                     lock (readingLock)
                     {
@@ -330,7 +330,7 @@ namespace MediaParsers
             }
             catch 
             {
-                if (!connErr)
+                if (!responseReceived)
                 {
                     if (fnError != null && localCount == requestCount - 1)
                     {
@@ -378,7 +378,7 @@ namespace MediaParsers
         private static void StreamFromAsyncCompleted(IAsyncResult res)
         {
             int localCount = ((Movie_Downloader.Request)res.AsyncState).id;
-            bool connErr = false;
+            bool responseReceived = false;
 
             try
             {
@@ -386,7 +386,7 @@ namespace MediaParsers
                 {
                     networkResponse = (HttpWebResponse)networkRequest.EndGetResponse(res);
                     StreamLength = networkResponse.ContentLength;
-                    connErr = true;
+                    responseReceived = true;
                     
                     lock (readingLock)
                     {
@@ -462,7 +462,7 @@ namespace MediaParsers
                             byte soundFormat = (byte)((soundInfo >> 4) & 0xf);
                             audioFormat = soundFormat;
 
-                            string aacString = null;
+                            string codecPrivateData = null;
 
                             if (soundFormat == 2)
                             {
@@ -503,7 +503,7 @@ namespace MediaParsers
                                     CodecDelay = 0,
                                 };
 
-                                aacString = mp3wf.ToHexString();
+                                codecPrivateData = mp3wf.ToHexString();
                             }
                             else
                             {
@@ -533,11 +533,11 @@ namespace MediaParsers
 
                                 wfx.Size = 0;
 
-                                aacString = wfx.ToHexString();
+                                codecPrivateData = wfx.ToHexString();
                             }
 
                             var audioAttributes = new Dictionary<MediaStreamAttributeKeys, string>();
-                            audioAttributes[MediaStreamAttributeKeys.CodecPrivateData] = aacString;
+                            audioAttributes[MediaStreamAttributeKeys.CodecPrivateData] = codecPrivateData;
                             audioStreamDescription = new MediaStreamDescription(MediaStreamType.Audio, audioAttributes);
 
                             mediaStreamDescriptions.Add(audioStreamDescription);
@@ -549,20 +549,20 @@ namespace MediaParsers
                             // Video
                             mediaStream.Seek(videoSamples[0].Offset, SeekOrigin.Begin);
 
-                            BinaryReader spsArr = new BinaryReader(mediaStream);
-                            configurationVersion = spsArr.ReadByte();
-                            avcProfileIndication = spsArr.ReadByte();
-                            avcCompatibleProfiles = spsArr.ReadByte();
-                            avcLevelIndication = spsArr.ReadByte();
-                            lengthSizeMinusOne = spsArr.ReadByte();
+                            BinaryReader configReader = new BinaryReader(mediaStream);
+                            configurationVersion = configReader.ReadByte();
+                            avcProfileIndication = configReader.ReadByte();
+                            avcCompatibleProfiles = configReader.ReadByte();
+                            avcLevelIndication = configReader.ReadByte();
+                            lengthSizeMinusOne = configReader.ReadByte();
                             naluLengthSize = (byte)(1 + (lengthSizeMinusOne & 0x3));
 
-                            numOfSequenceParameterSets = (byte)(spsArr.ReadByte() & 0x1f);
+                            numOfSequenceParameterSets = (byte)(configReader.ReadByte() & 0x1f);
                             sequenceParameters = new List<byte[]>(numOfSequenceParameterSets);
 
                             for (uint n = 0; n < numOfSequenceParameterSets; ++n)
                             {
-                                byte[] seqArr = new byte[FlvUtils.BytesToUInt16BE(spsArr.ReadBytes(2))];
+                                byte[] seqArr = new byte[FlvUtils.BytesToUInt16BE(configReader.ReadBytes(2))];
                                 lock (streamingLock)
                                 {
                                     mediaStream.Read(seqArr, 0, seqArr.Length);
@@ -570,12 +570,12 @@ namespace MediaParsers
                                 sequenceParameters.Add(seqArr);
                             }
 
-                            numOfPictureParameterSets = spsArr.ReadByte();
+                            numOfPictureParameterSets = configReader.ReadByte();
                             pictureParameters = new List<byte[]>(numOfPictureParameterSets);
 
                             for (uint m = 0; m < numOfPictureParameterSets; ++m)
                             {
-                                byte[] picArr = new byte[FlvUtils.BytesToUInt16BE(spsArr.ReadBytes(2))];
+                                byte[] picArr = new byte[FlvUtils.BytesToUInt16BE(configReader.ReadBytes(2))];
                                 lock (streamingLock)
                                 {
                                     mediaStream.Read(picArr, 0, picArr.Length);
@@ -614,7 +614,7 @@ namespace MediaParsers
             }
             catch 
             {
-                if (!connErr)
+                if (!responseReceived)
                 {
                     if (fnError != null && localCount == requestCount - 1)
                     {
@@ -865,7 +865,7 @@ namespace MediaParsers
         private static void SeekAsyncCompleted(IAsyncResult res)
         {
             int localCount = ((Movie_Downloader.Request)res.AsyncState).id;
-            bool connErr = false;
+            bool responseReceived = false;
 
             try
             {
@@ -873,7 +873,7 @@ namespace MediaParsers
                 {
                     networkResponse = (HttpWebResponse)networkRequest.EndGetResponse(res);
 
-                    connErr = true;
+                    responseReceived = true;
                     long streamLength = networkResponse.ContentLength;
 
                     Stream seekingStream = networkResponse.GetResponseStream();
@@ -1087,7 +1087,7 @@ namespace MediaParsers
             {
                 if (fnError != null && localCount == requestCount - 1)
                 {
-                    if (!connErr)
+                    if (!responseReceived)
                     {
                         fnError(MEDIAERR.SEEKING_ERR);
                     }
@@ -1275,7 +1275,7 @@ namespace MediaParsers
                         byte soundFormat = (byte)((soundInfo >> 4) & 0xf);
                         audioFormat = soundFormat;
 
-                        string mp3String = null;
+                        string codecPrivateData = null;
 
                         // MP3
                         if (soundFormat == 2)
@@ -1322,7 +1322,7 @@ namespace MediaParsers
                                 CodecDelay = 0,
                             };
 
-                            mp3String = mp3wf.ToHexString();
+                            codecPrivateData = mp3wf.ToHexString();
                         }
                         else
                         {
@@ -1352,11 +1352,11 @@ namespace MediaParsers
 
                             wfx.Size = 0;
 
-                            mp3String = wfx.ToHexString();
+                            codecPrivateData = wfx.ToHexString();
                         }
 
                         var audioAttributes = new Dictionary<MediaStreamAttributeKeys, string>();
-                        audioAttributes[MediaStreamAttributeKeys.CodecPrivateData] = mp3String;
+                        audioAttributes[MediaStreamAttributeKeys.CodecPrivateData] = codecPrivateData;
                         audioStreamDescription = new MediaStreamDescription(MediaStreamType.Audio, audioAttributes);
 
                         mediaStreamDescriptions.Add(audioStreamDescription);
@@ -1376,24 +1376,24 @@ namespace MediaParsers
                             mediaStream.Seek(videoSamples[0].Offset, SeekOrigin.Begin);
                         }
 
-                        BinaryReader spsArr = new BinaryReader(mediaStream);
-                        configurationVersion = spsArr.ReadByte();
-                        avcProfileIndication = spsArr.ReadByte();
-                        avcCompatibleProfiles = spsArr.ReadByte();
-                        avcLevelIndication = spsArr.ReadByte();
-                        lengthSizeMinusOne = spsArr.ReadByte();
+                        BinaryReader configReader = new BinaryReader(mediaStream);
+                        configurationVersion = configReader.ReadByte();
+                        avcProfileIndication = configReader.ReadByte();
+                        avcCompatibleProfiles = configReader.ReadByte();
+                        avcLevelIndication = configReader.ReadByte();
+                        lengthSizeMinusOne = configReader.ReadByte();
                         // Only the low 2 bits are used. For example, 0xFF gives a NAL length size
                         // of 4.
                         naluLengthSize = (byte)(1 + (lengthSizeMinusOne & 0x3));
 
                         // Only the low 5 bits hold the SPS count. For example, 0xE1 gives 1.
-                        numOfSequenceParameterSets = (byte)(spsArr.ReadByte() & 0x1f);
+                        numOfSequenceParameterSets = (byte)(configReader.ReadByte() & 0x1f);
                         sequenceParameters = new List<byte[]>(numOfSequenceParameterSets);
 
                         for (uint n = 0; n < numOfSequenceParameterSets; ++n)
                         {
                             // Each parameter set is preceded by a 2-byte big-endian length.
-                            byte[] seqArr = new byte[FlvUtils.BytesToUInt16BE(spsArr.ReadBytes(2))];
+                            byte[] seqArr = new byte[FlvUtils.BytesToUInt16BE(configReader.ReadBytes(2))];
                             lock (streamingLock)
                             {
                                 mediaStream.Read(seqArr, 0, seqArr.Length);
@@ -1401,12 +1401,12 @@ namespace MediaParsers
                             sequenceParameters.Add(seqArr);
                         }
 
-                        numOfPictureParameterSets = spsArr.ReadByte();
+                        numOfPictureParameterSets = configReader.ReadByte();
                         pictureParameters = new List<byte[]>(numOfPictureParameterSets);
 
                         for (uint m = 0; m < numOfPictureParameterSets; ++m)
                         {
-                            byte[] picArr = new byte[FlvUtils.BytesToUInt16BE(spsArr.ReadBytes(2))];
+                            byte[] picArr = new byte[FlvUtils.BytesToUInt16BE(configReader.ReadBytes(2))];
                             lock (streamingLock)
                             {
                                 mediaStream.Read(picArr, 0, picArr.Length);
@@ -1547,7 +1547,7 @@ namespace MediaParsers
                                 lock (streamingLock)
                                 {
                                     // Saving remaining bytes on temp strem
-                                    long backgroundpos = 0;
+                                    long cutPos = 0;
 
                                     // The cut point is the lower of the two read positions. Bytes
                                     // the slower track has not consumed yet must survive the swap.
@@ -1555,11 +1555,11 @@ namespace MediaParsers
                                     // everything from 280000 onward is kept.
                                     if (audioPos > videoPos)
                                     {
-                                        backgroundpos = videoPos;
+                                        cutPos = videoPos;
                                     }
                                     else
                                     {
-                                        backgroundpos = audioPos;
+                                        cutPos = audioPos;
                                     }
 
                                     // Initializing foreground stream position at playing point
@@ -1568,7 +1568,7 @@ namespace MediaParsers
                                     // playingPos accumulates the bytes dropped off the front of
                                     // mediaStream, so playingPos + audioPos/videoPos stays an
                                     // absolute byte position for progress reports.
-                                    playingPos += backgroundpos;
+                                    playingPos += cutPos;
                                     
                                     backgroundBuffer = new byte[backgroundStream.Length];
                                     backgroundStream.Seek(0, SeekOrigin.Begin);
@@ -1579,9 +1579,9 @@ namespace MediaParsers
 
                                     // The new foreground stream is the unplayed remainder followed
                                     // by everything downloaded in the background. Every offset is
-                                    // then shifted down by backgroundpos. Example: with
-                                    // backgroundpos 280000, a tag at 300000 moves to 20000.
-                                    mediaStream.Seek(backgroundpos, SeekOrigin.Begin);
+                                    // then shifted down by cutPos. Example: with
+                                    // cutPos 280000, a tag at 300000 moves to 20000.
+                                    mediaStream.Seek(cutPos, SeekOrigin.Begin);
                                     remainBytes = new byte[mediaStream.Length - mediaStream.Position];
                                     mediaStream.Read(remainBytes, 0, remainBytes.Length);
                                     (mediaStream as MemoryStream).Close();
@@ -1601,7 +1601,7 @@ namespace MediaParsers
                                         // Tag parsing resumes where the last parsed tag ended,
                                         // shifted into the new coordinates. With no tags parsed
                                         // yet it starts at 0.
-                                        nextPos = flvFile.FlvFileBody.Tags[flvFile.FlvFileBody.Tags.Count - 1].NextOffset - backgroundpos;
+                                        nextPos = flvFile.FlvFileBody.Tags[flvFile.FlvFileBody.Tags.Count - 1].NextOffset - cutPos;
                                     }
                                     
                                     flvFile.FlvFileBody.Tags.Clear();
@@ -1611,7 +1611,7 @@ namespace MediaParsers
                                     // appended below are parsed at already-shifted positions.
                                     for (int n = videoSampleIndex; n < videoSamples.Count; n++)
                                     {
-                                        videoSamples[n].Offset -= backgroundpos;
+                                        videoSamples[n].Offset -= cutPos;
                                     }
 
                                     while (nextPos < mediaStream.Length)
@@ -1686,8 +1686,7 @@ namespace MediaParsers
 
                                     while (nextPos < mediaStream.Length && nextPos < nextPosMax)
                                     {
-                                        FlvTag newtag = null;
-                                        newtag = new FlvTag(mediaStream, ref nextPos);
+                                        FlvTag newtag = new FlvTag(mediaStream, ref nextPos);
 
                                         // New audio/video data sample added
                                         if (newtag.NextOffset >= 0)
@@ -1849,21 +1848,21 @@ namespace MediaParsers
                                 lock (streamingLock)
                                 {
                                     // Saving remaining bytes on temp strem
-                                    long backgroundpos = 0;
+                                    long cutPos = 0;
 
                                     if (audioPos > videoPos)
                                     {
-                                        backgroundpos = videoPos;
+                                        cutPos = videoPos;
                                     }
                                     else
                                     {
-                                        backgroundpos = audioPos;
+                                        cutPos = audioPos;
                                     }
 
                                     // Initializing foreground stream position at playing point
                                     audioPos = 0;
                                     videoPos = 0;
-                                    playingPos += backgroundpos;
+                                    playingPos += cutPos;
                                     
                                     backgroundBuffer = new byte[backgroundStream.Length];
                                     backgroundStream.Seek(0, SeekOrigin.Begin);
@@ -1872,7 +1871,7 @@ namespace MediaParsers
                                     backgroundStream.Dispose();
                                     backgroundStream = new MemoryStream();
 
-                                    mediaStream.Seek(backgroundpos, SeekOrigin.Begin);
+                                    mediaStream.Seek(cutPos, SeekOrigin.Begin);
                                     remainBytes = new byte[mediaStream.Length - mediaStream.Position];
                                     mediaStream.Read(remainBytes, 0, remainBytes.Length);
                                     (mediaStream as MemoryStream).Close();
@@ -1887,7 +1886,7 @@ namespace MediaParsers
 
                                     if (flvFile.FlvFileBody.Tags.Count > 0)
                                     {
-                                        nextPos = flvFile.FlvFileBody.Tags[flvFile.FlvFileBody.Tags.Count - 1].NextOffset - backgroundpos;
+                                        nextPos = flvFile.FlvFileBody.Tags[flvFile.FlvFileBody.Tags.Count - 1].NextOffset - cutPos;
                                     }
 
                                     flvFile.FlvFileBody.Tags.Clear();
@@ -1896,7 +1895,7 @@ namespace MediaParsers
                                     // be played, so only those offsets are rebased.
                                     for (int n = audioSampleIndex; n < audioSamples.Count; n++)
                                     {
-                                        audioSamples[n].Offset -= backgroundpos;
+                                        audioSamples[n].Offset -= cutPos;
                                     }
 
                                     while (nextPos < mediaStream.Length)
@@ -2027,14 +2026,14 @@ namespace MediaParsers
                             // Header Specific Idx 5 - AVC Nalu
                             mediaStream.Seek(mediaSampleData.Offset, SeekOrigin.Begin);
 
-                            BinaryReader spsArr = new BinaryReader(mediaStream);
+                            BinaryReader naluReader = new BinaryReader(mediaStream);
                             uint bytesRemaining = mediaSampleData.Count;
 
                             // The Nal network rbsp (payload) can be comprised of zero, one or more Inits
                             // Make sure we have at least sizeof(dword) left to read in the buffer
                             while (bytesRemaining > sizeof(uint))
                             {
-                                uint naluSize = spsArr.ReadUInt32();
+                                uint naluSize = naluReader.ReadUInt32();
                                 ulong dataLength = OldSkool.swaplong(naluSize);
 
                                 // The Nal unit must fit inside what is left of this tag
@@ -2044,7 +2043,7 @@ namespace MediaParsers
                                 }
 
                                 videoSampleStream.Write(startCode, 0, startCode.Length);
-                                videoSampleStream.Write(spsArr.ReadBytes((int)dataLength), 0, (int)dataLength);
+                                videoSampleStream.Write(naluReader.ReadBytes((int)dataLength), 0, (int)dataLength);
                                 // Example: a 1000-byte tag holding one 996-byte unit leaves 1000 -
                                 // (4 + 996) = 0, and the loop ends.
                                 bytesRemaining -= ((uint)sizeof(uint) + (uint)dataLength);
@@ -2146,6 +2145,6 @@ namespace MediaParsers
     }
 
     public delegate void CallbackError(MEDIAERR mode);
-    public delegate void CallbackBuffering(BUFFERINGMODE mode, long vals1, long vals2);
-    public delegate void CallbackPlaying(MEDIAMODE mode, long vals1, long vals2);
+    public delegate void CallbackBuffering(BUFFERINGMODE mode, long downloaded, long total);
+    public delegate void CallbackPlaying(MEDIAMODE mode, long position, long total);
 }

@@ -27,14 +27,14 @@ namespace MediaParsers
             for (int i = 0; i < chars.Length / 2; i += 2)
             {
                 int i0 = i, i1 = (1 + i), j0 = (chars.Length - 2 - i), j1 = (chars.Length - 1 - i);
-                char aux_0 = chars[i0], aux_1 = chars[i1];
-                char aux_0a = chars[j0], aux_1a = chars[j1];
+                char front0 = chars[i0], front1 = chars[i1];
+                char back0 = chars[j0], back1 = chars[j1];
 
-                chars[j0] = aux_0;
-                chars[j1] = aux_1;
+                chars[j0] = front0;
+                chars[j1] = front1;
 
-                chars[i0] = aux_0a;
-                chars[i1] = aux_1a;
+                chars[i0] = back0;
+                chars[i1] = back1;
             }
 
             return new string(chars);

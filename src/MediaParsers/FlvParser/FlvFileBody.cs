@@ -11,7 +11,7 @@ namespace MediaParsers.FlvParser
         public FlvFileBody(Stream stream, ref Int64 offset, Int64 limit = -1)
         {
             // This 32-bit value is read only to step past it, because tags follow it.
-            UInt32 firstTag = stream.ReadUInt32(ref offset);
+            UInt32 previousTagSize0 = stream.ReadUInt32(ref offset);
 
             while (offset < stream.Length)
             {
