@@ -40,9 +40,7 @@ namespace Movie_Downloader
                     // in place.
                     if (App.ViewModel.SelectedMovieID >= 0)
                     {
-                        ItemViewModel viewitem = null;
-
-                        viewitem = new ItemViewModel();
+                        ItemViewModel viewitem = new ItemViewModel();
                         viewitem.LineOne = App.ViewModel.MovieTitle;
                         viewitem.LineTwo = App.ViewModel.MovieThumb;
                         viewitem.MovieType = App.ViewModel.MovieType;
@@ -657,8 +655,8 @@ namespace Movie_Downloader
                 (sender as StackPanel).Opacity = 1;
 
                 // A touch with zero translation in both axes counts as a tap. Any drag is ignored.
-                Point manipulation = e.TotalManipulation.Translation;
-                if (manipulation.X == 0)
+                Point translation = e.TotalManipulation.Translation;
+                if (translation.X == 0)
                 {
                     if (e.TotalManipulation.Translation.Y == 0)
                     {
@@ -675,8 +673,8 @@ namespace Movie_Downloader
         {
             try
             {
-                Point manipulation = e.TotalManipulation.Translation;
-                if (manipulation.X == 0)
+                Point translation = e.TotalManipulation.Translation;
+                if (translation.X == 0)
                 {
                     if (e.TotalManipulation.Translation.Y == 0)
                     {
@@ -780,8 +778,8 @@ namespace Movie_Downloader
             {
                 (sender as Image).Opacity = 1;
 
-                Point manipulation = e.TotalManipulation.Translation;
-                if (manipulation.X == 0)
+                Point translation = e.TotalManipulation.Translation;
+                if (translation.X == 0)
                 {
                     if (e.TotalManipulation.Translation.Y == 0)
                     {
@@ -826,8 +824,8 @@ namespace Movie_Downloader
             {
                 (sender as Image).Opacity = 1;
 
-                Point manipulation = e.TotalManipulation.Translation;
-                if (manipulation.X == 0)
+                Point translation = e.TotalManipulation.Translation;
+                if (translation.X == 0)
                 {
                     if (e.TotalManipulation.Translation.Y == 0)
                     {
@@ -856,8 +854,8 @@ namespace Movie_Downloader
             {
                 (sender as Image).Opacity = 1;
 
-                Point manipulation = e.TotalManipulation.Translation;
-                if (manipulation.X == 0)
+                Point translation = e.TotalManipulation.Translation;
+                if (translation.X == 0)
                 {
                     if (e.TotalManipulation.Translation.Y == 0)
                     {
@@ -880,8 +878,8 @@ namespace Movie_Downloader
         {
             (sender as Image).Opacity = 1;
 
-            Point manipulation = e.TotalManipulation.Translation;
-            if (manipulation.X == 0)
+            Point translation = e.TotalManipulation.Translation;
+            if (translation.X == 0)
             {
                 if (e.TotalManipulation.Translation.Y == 0)
                 {
@@ -905,8 +903,8 @@ namespace Movie_Downloader
         {
             (sender as Image).Opacity = 1;
 
-            Point manipulation = e.TotalManipulation.Translation;
-            if (manipulation.X == 0)
+            Point translation = e.TotalManipulation.Translation;
+            if (translation.X == 0)
             {
                 if (e.TotalManipulation.Translation.Y == 0)
                 {

@@ -52,8 +52,7 @@ namespace Movie_Downloader
                     // history updates the entries that already exist.
                     if (App.ViewModel.SelectedMovieID >= 0)
                     {
-                        ItemViewModel rvm = null;
-                        rvm = new ItemViewModel();
+                        ItemViewModel rvm = new ItemViewModel();
                         rvm.LineOne = App.ViewModel.MovieTitle;
                         rvm.LineTwo = App.ViewModel.MovieThumb;
                         rvm.MovieType = App.ViewModel.MovieType;
@@ -87,14 +86,14 @@ namespace Movie_Downloader
                     App.SaveHistory();
                 }
 
-                PhoneApplicationFrame f = (Application.Current as App).RootFrame;
+                PhoneApplicationFrame frame = (Application.Current as App).RootFrame;
                 // A new delegate for the same target and method compares equal, so this removes
                 // the handler added in OnNavigatedTo.
-                f.Obscured -= new EventHandler<ObscuredEventArgs>(OnObscured);
-                f.Unobscured -= new EventHandler(Unobscured);
+                frame.Obscured -= new EventHandler<ObscuredEventArgs>(OnObscured);
+                frame.Unobscured -= new EventHandler(Unobscured);
                 timer.Stop();
                 MediaParsers.FlvMediaStreamSource.StopStreaming();
-                // Bumping Count means the scan number stored in Current at line 392 no longer
+                // Bumping Count means the scan number stored in Current by GetMovieLink no longer
                 // matches the latest counter once the page is left. OnNavigatedFrom does the same,
                 // so the counter can advance twice on one back press.
                 VideoServerHandlers.Count++;
@@ -160,9 +159,9 @@ namespace Movie_Downloader
         {
             try
             {
-                PhoneApplicationFrame f = (Application.Current as App).RootFrame;
-                f.Obscured += new EventHandler<ObscuredEventArgs>(OnObscured);
-                f.Unobscured += new EventHandler(Unobscured);
+                PhoneApplicationFrame frame = (Application.Current as App).RootFrame;
+                frame.Obscured += new EventHandler<ObscuredEventArgs>(OnObscured);
+                frame.Unobscured += new EventHandler(Unobscured);
                 // The MediaElement waits for 10 seconds of media before it starts or resumes
                 // playing.
                 this.MediaPlayer.BufferingTime = TimeSpan.FromSeconds(10);
@@ -219,9 +218,9 @@ namespace Movie_Downloader
         {
             try
             {
-                PhoneApplicationFrame f = (Application.Current as App).RootFrame;
-                f.Obscured -= new EventHandler<ObscuredEventArgs>(OnObscured);
-                f.Unobscured -= new EventHandler(Unobscured);
+                PhoneApplicationFrame frame = (Application.Current as App).RootFrame;
+                frame.Obscured -= new EventHandler<ObscuredEventArgs>(OnObscured);
+                frame.Unobscured -= new EventHandler(Unobscured);
                 timer.Stop();
                 MediaParsers.FlvMediaStreamSource.StopStreaming();
                 VideoServerHandlers.Count++;
@@ -369,7 +368,7 @@ namespace Movie_Downloader
                 {
                     if (error == MediaParsers.MEDIAERR.SEEKING_ERR)
                     {
-                        // A failed seek unlocks the slider that was disabled at line 624.
+                        // A failed seek unlocks the slider that PlayingProgress_ManipulationCompleted disabled.
                         IsSeeking = false;
                         PlayingProgress.IsHitTestVisible = true;
                         App.ViewModel.MediaStatus = "Seeking failed";
@@ -470,7 +469,7 @@ namespace Movie_Downloader
         {
             try
             {
-                // The hidden browser is shown while scanning and is covered again by line 237 once
+                // The hidden browser is shown while scanning and is covered again by OnBuffering once
                 // buffering reports arrive.
                 HiddenGrid.Visibility = Visibility.Visible;
                 // Each scan takes a new number from the counter and stores it in Current. The
@@ -494,11 +493,11 @@ namespace Movie_Downloader
                     HiddenBrowser.Tag = "nowvideo-step-2";
                     this.HiddenBrowser.LoadCompleted += new LoadCompletedEventHandler(
                         VideoServerHandlers.NowVideo_EventHandler);
-                    // When "video/" is missing, IndexOf returns -1 and i becomes 5, so the id is
+                    // When "video/" is missing, IndexOf returns -1 and start becomes 5, so the id is
                     // cut from index 5 instead of after a marker. The same applies to the other
                     // hosts that use this pattern.
-                    int i = id.IndexOf("video/") + "video/".Length;
-                    id = id.Substring(i);
+                    int start = id.IndexOf("video/") + "video/".Length;
+                    id = id.Substring(start);
                     this.HiddenBrowser.Navigate(new Uri("http://www.nowvideo.eu/mobile/index.php?id=" + id));
                 }
                 else if (server.ToLower().Contains("clickto"))
@@ -557,8 +556,8 @@ namespace Movie_Downloader
                     this.HiddenBrowser.LoadCompleted += new LoadCompletedEventHandler(
                         VideoServerHandlers.SockShare_EventHandler);
                     // This host is loaded through its embed page rather than the file page.
-                    string id2 = id.Replace("/file/", "/embed/");
-                    this.HiddenBrowser.Navigate(new Uri(id2));
+                    string url = id.Replace("/file/", "/embed/");
+                    this.HiddenBrowser.Navigate(new Uri(url));
                 }
                 else if (server.ToLower().Contains("novamov"))
                 {
@@ -566,8 +565,8 @@ namespace Movie_Downloader
                     HiddenBrowser.Tag = "novamov-step-2";
                     this.HiddenBrowser.LoadCompleted += new LoadCompletedEventHandler(
                         VideoServerHandlers.NovaMov_EventHandler);
-                    int i = id.IndexOf("video/") + "video/".Length;
-                    id = id.Substring(i);
+                    int start = id.IndexOf("video/") + "video/".Length;
+                    id = id.Substring(start);
                     this.HiddenBrowser.Navigate(new Uri("http://www.novamov.com/mobile/index.php?id=" + id));
                 }
                 else if (server.ToLower().Contains("videoweed"))
@@ -576,8 +575,8 @@ namespace Movie_Downloader
                     HiddenBrowser.Tag = "videoweed-step-2";
                     this.HiddenBrowser.LoadCompleted += new LoadCompletedEventHandler(
                         VideoServerHandlers.VideoWeed_EventHandler);
-                    int i = id.IndexOf("video/") + "video/".Length;
-                    id = id.Substring(i);
+                    int start = id.IndexOf("video/") + "video/".Length;
+                    id = id.Substring(start);
                     this.HiddenBrowser.Navigate(new Uri("http://www.videoweed.es/mobile/index.php?id=" + id));
                 }
                 else if (server.ToLower().Contains("movshare"))
@@ -586,8 +585,8 @@ namespace Movie_Downloader
                     HiddenBrowser.Tag = "movshare-step-2";
                     this.HiddenBrowser.LoadCompleted += new LoadCompletedEventHandler(
                         VideoServerHandlers.MovShare_EventHandler);
-                    int i = id.IndexOf("video/") + "video/".Length;
-                    id = id.Substring(i);
+                    int start = id.IndexOf("video/") + "video/".Length;
+                    id = id.Substring(start);
                     this.HiddenBrowser.Navigate(new Uri("http://www.movshare.net/mobile/index.php?id=" + id));
                 }
 
@@ -597,8 +596,8 @@ namespace Movie_Downloader
                     HiddenBrowser.Tag = "divxstage-step-2";
                     this.HiddenBrowser.LoadCompleted += new LoadCompletedEventHandler(
                         VideoServerHandlers.DivxStage_EventHandler);
-                    int i = id.IndexOf("video/") + "video/".Length;
-                    id = id.Substring(i);
+                    int start = id.IndexOf("video/") + "video/".Length;
+                    id = id.Substring(start);
                     this.HiddenBrowser.Navigate(new Uri("http://www.divxstage.eu/mobile/index.php?id=" + id));
                 }
 
@@ -608,11 +607,11 @@ namespace Movie_Downloader
                     HiddenBrowser.Tag = "flashx-step-2";
                     this.HiddenBrowser.LoadCompleted += new LoadCompletedEventHandler(
                         VideoServerHandlers.Flashx_EventHandler);
-                    int i = id.IndexOf("video/") + "video/".Length;
-                    // A "/" must follow the hash. Otherwise j is -1, Substring throws, and the
+                    int start = id.IndexOf("video/") + "video/".Length;
+                    // A "/" must follow the hash. Otherwise end is -1, Substring throws, and the
                     // catch below reports "No video found".
-                    int j = id.IndexOf("/", i);
-                    id = id.Substring(i, j - i);
+                    int end = id.IndexOf("/", start);
+                    id = id.Substring(start, end - start);
                     this.HiddenBrowser.Navigate(new Uri("http://play.flashx.tv/nuevo/player/cst.php?hash=" + id));
                 }
                 else if (server.ToLower().Contains("played"))

@@ -69,10 +69,8 @@ namespace Movie_Downloader
                 {
                     if (App.ViewModel.SelectedMovieID >= 0)
                     {
-                        ItemViewModel obj = null;
-
                         // Add a recent video
-                        obj = new ItemViewModel();
+                        ItemViewModel obj = new ItemViewModel();
                         obj.LineOne = App.ViewModel.MovieTitle;
                         obj.LineTwo = App.ViewModel.MovieThumb;
                         obj.MovieType = App.ViewModel.MovieType;
@@ -326,8 +324,8 @@ namespace Movie_Downloader
                     {
                         // The reported position is what the back key later stores in history.
                         Movie2kPlay.lastPosition = read;
-                        this.PlayingProgress.Value = (double)read;
-                        this.PlayingProgress.Maximum = (double)total;
+                        this.PlayingProgress.Value = read;
+                        this.PlayingProgress.Maximum = total;
                         this.PlayingProgress.IsHitTestVisible = true;
                         if (MediaPlayer.CurrentState != System.Windows.Media.MediaElementState.Paused)
                         {
@@ -352,8 +350,8 @@ namespace Movie_Downloader
                     else if (mode == MEDIAMODE.START_PLAYING)
                     {
                         // Unlike a playing report, this branch does not update lastPosition.
-                        this.PlayingProgress.Value = (double)read;
-                        this.PlayingProgress.Maximum = (double)total;
+                        this.PlayingProgress.Value = read;
+                        this.PlayingProgress.Maximum = total;
                         this.PlayingProgress.IsHitTestVisible = true;
                         if (MediaPlayer.CurrentState != System.Windows.Media.MediaElementState.Paused)
                         {

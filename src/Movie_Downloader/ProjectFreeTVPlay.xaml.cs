@@ -83,27 +83,25 @@ namespace Movie_Downloader
 
                     {
 
-                        ItemViewModel sm;
+                        ItemViewModel newItem = new ItemViewModel();
 
-                        sm = new ItemViewModel();
+                        newItem.LineOne = App.ViewModel.MovieTitle;
 
-                        sm.LineOne = App.ViewModel.MovieTitle;
+                        newItem.LineTwo = App.ViewModel.MovieThumb;
 
-                        sm.LineTwo = App.ViewModel.MovieThumb;
+                        newItem.MovieType = App.ViewModel.MovieType;
 
-                        sm.MovieType = App.ViewModel.MovieType;
+                        newItem.LineThree = App.ViewModel.ServerItems[App.ViewModel.SelectedMovieID].LineOne;
 
-                        sm.LineThree = App.ViewModel.ServerItems[App.ViewModel.SelectedMovieID].LineOne;
+                        newItem.MovieID = App.ViewModel.ServerItems[App.ViewModel.SelectedMovieID].MovieID;
 
-                        sm.MovieID = App.ViewModel.ServerItems[App.ViewModel.SelectedMovieID].MovieID;
-
-                        sm.PageName = "projectfreetv";
+                        newItem.PageName = "projectfreetv";
 
                         // ID is the list count before the insert. With 5 items the new entry gets
                         // ID 5 but sits at index 0.
-                        sm.ID = App.ViewModel.RecentItems.Count;
+                        newItem.ID = App.ViewModel.RecentItems.Count;
 
-                        sm.Value = lastPosition;
+                        newItem.Value = lastPosition;
 
                         // The list is capped at 16 entries. At 16 the oldest, last entry is
                         // dropped before the insert, so the count stays 16.
@@ -115,7 +113,7 @@ namespace Movie_Downloader
 
                         }
 
-                        App.ViewModel.RecentItems.Insert(0, sm);
+                        App.ViewModel.RecentItems.Insert(0, newItem);
 
                     }
 
@@ -403,9 +401,9 @@ namespace Movie_Downloader
 
                         lastPosition = read;
 
-                        this.PlayingProgress.Value = (double)read;
+                        this.PlayingProgress.Value = read;
 
-                        this.PlayingProgress.Maximum = (double)total;
+                        this.PlayingProgress.Maximum = total;
 
                         this.PlayingProgress.IsHitTestVisible = true;
 
@@ -449,9 +447,9 @@ namespace Movie_Downloader
 
                     {
 
-                        this.PlayingProgress.Value = (double)read;
+                        this.PlayingProgress.Value = read;
 
-                        this.PlayingProgress.Maximum = (double)total;
+                        this.PlayingProgress.Maximum = total;
 
                         this.PlayingProgress.IsHitTestVisible = true;
 
@@ -942,9 +940,7 @@ namespace Movie_Downloader
 
                     this.HiddenBrowser.LoadCompleted += VideoServerHandlers.SockShare_EventHandler;
 
-                    string link;
-
-                    link = "http://www.sockshare.com/embed/" + id;
+                    string link = "http://www.sockshare.com/embed/" + id;
 
                     HiddenBrowser.Navigate(new Uri(link));
 

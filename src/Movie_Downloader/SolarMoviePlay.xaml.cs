@@ -37,8 +37,7 @@ namespace Movie_Downloader
                 {
                     if (App.ViewModel.SelectedMovieID >= 0)
                     {
-                        ItemViewModel newItem = null;
-                        newItem = new ItemViewModel();
+                        ItemViewModel newItem = new ItemViewModel();
                         newItem.LineOne = App.ViewModel.MovieTitle;
                         newItem.LineTwo = App.ViewModel.MovieThumb;
                         newItem.MovieType = App.ViewModel.MovieType;
@@ -227,14 +226,13 @@ namespace Movie_Downloader
 
         public void OnBuffering(MediaParsers.BUFFERINGMODE mode, long downloaded, long total)
         {
-            Action mAction = null;
             try
             {
                 if (mode != MediaParsers.BUFFERINGMODE.PREPARE_BUFFERING && IsSeeking)
                 {
                     return;
                 }
-                Deployment.Current.Dispatcher.BeginInvoke(mAction ?? (mAction = new Action(delegate()
+                Deployment.Current.Dispatcher.BeginInvoke(new Action(delegate()
                 {
                     try
                     {
@@ -253,7 +251,7 @@ namespace Movie_Downloader
                         }
                     }
                     catch { }
-                })));
+                }));
             }
             catch { }
         }

@@ -58,8 +58,7 @@ namespace Movie_Downloader
                 {
                     if (App.ViewModel.SelectedMovieID >= 0)
                     {
-                        ItemViewModel movie = null;
-                        movie = new ItemViewModel();
+                        ItemViewModel movie = new ItemViewModel();
                         movie.LineOne = App.ViewModel.MovieTitle;
                         movie.LineTwo = App.ViewModel.MovieThumb;
                         movie.MovieType = App.ViewModel.MovieType;
@@ -344,11 +343,11 @@ namespace Movie_Downloader
             {
                 if (MediaPlayer.CurrentState == MediaElementState.Playing)
                 {
-                    string str = (string)MediaPlayer.Tag;
+                    string tag = (string)MediaPlayer.Tag;
                     // The saved position is applied only on the first Playing state after an MP4
                     // source is set; clearing the Tag right after stops later Play states, such as
                     // after a pause, from jumping back to it.
-                    if (str == "FirstTime" && lastPosition >= 0)
+                    if (tag == "FirstTime" && lastPosition >= 0)
                     {
                         MediaPlayer.Position = TimeSpan.FromSeconds(lastPosition);
                     }
