@@ -236,9 +236,9 @@ namespace Movie_Downloader
                 movieServers = new List<String>();
                 movieServers.Clear();
 
-                int pid = 0;
+                int i = 0;
                 bool bad = false;
-                String x = String.Empty;
+                String link = String.Empty;
                 String views = String.Empty;
 
                 // Get movie title
@@ -264,21 +264,21 @@ namespace Movie_Downloader
                 {
                     // Reset each pass so a failed lookup cannot reuse the previous link or view
                     // count.
-                    x = String.Empty;
+                    link = String.Empty;
                     views = "0 views";
 
                     // Get movie ID and server
                     try
                     {
-                        x = (String)WebBrowser.InvokeScript("eval", new string[]
+                        link = (String)WebBrowser.InvokeScript("eval", new string[]
                         {
-                            "document.getElementsByClassName('movie_version_link')[" + pid.ToString() + "].getElementsByTagName('a')[0].href"
+                            "document.getElementsByClassName('movie_version_link')[" + i.ToString() + "].getElementsByTagName('a')[0].href"
                         });
-                        if(x == null) x = String.Empty;
+                        if(link == null) link = String.Empty;
 
                         views = (String)WebBrowser.InvokeScript("eval", new string[]
                         {
-                            "document.getElementsByClassName('version_veiws')[" + pid.ToString() + "].innerHTML"
+                            "document.getElementsByClassName('version_veiws')[" + i.ToString() + "].innerHTML"
                         });
 
                         // A missing view count is shown as "0 views".
@@ -299,38 +299,38 @@ namespace Movie_Downloader
                         // The link carries Base64-encoded 'domain' and 'url' query values. Both
                         // must be present, and each must be followed by another '&'. Otherwise
                         // IndexOf returns -1, Substring throws, and the entry is skipped.
-                        if (x.Contains("&url=") && x.Contains("&domain="))
+                        if (link.Contains("&url=") && link.Contains("&domain="))
                         {
-                            int index1 = x.IndexOf("&domain=");
-                            int index2 = x.IndexOf("&", index1 + 1);
+                            int domainPos = link.IndexOf("&domain=");
+                            int domainEnd = link.IndexOf("&", domainPos + 1);
 
-                            int index3 = x.IndexOf("&url=");
-                            int index4 = x.IndexOf("&", index3 + 1);
+                            int urlPos = link.IndexOf("&url=");
+                            int urlEnd = link.IndexOf("&", urlPos + 1);
 
 
                             // The offsets 8 and 5 are the lengths of "&domain=" and "&url=", which
                             // skip past each key.
-                            String x2 = x.Substring(index1 + 8, index2 - index1 - 8);
-                            String x3 = x.Substring(index3 + 5, index4 - index3 - 5);
+                            String domain = link.Substring(domainPos + 8, domainEnd - domainPos - 8);
+                            String url = link.Substring(urlPos + 5, urlEnd - urlPos - 5);
 
                             // Invalid Base64 throws here, and the entry is skipped.
-                            byte[] bb = Convert.FromBase64String(x2);
-                            x2 = System.Text.Encoding.UTF8.GetString(bb, 0, bb.Length);
+                            byte[] bb = Convert.FromBase64String(domain);
+                            domain = System.Text.Encoding.UTF8.GetString(bb, 0, bb.Length);
 
-                            bb = Convert.FromBase64String(x3);
-                            x3 = System.Text.Encoding.UTF8.GetString(bb, 0, bb.Length);
+                            bb = Convert.FromBase64String(url);
+                            url = System.Text.Encoding.UTF8.GetString(bb, 0, bb.Length);
 
                             // If we found server add it to items
-                            if (x2 != String.Empty && CheckServer(ref x2))
+                            if (domain != String.Empty && CheckServer(ref domain))
                             {
-                                movieIDs.Add(x);
-                                movieServers.Add(x2);
+                                movieIDs.Add(link);
+                                movieServers.Add(domain);
 
                                 ItemViewModel item = new ItemViewModel();
-                                item.LineOne = x2.ToLower();
+                                item.LineOne = domain.ToLower();
                                 item.LineTwo = "statistic: " + views;
-                                item.MovieID = x3;
-                                item.LineThree = "http://www.google.com/s2/favicons?domain=" + x2;
+                                item.MovieID = url;
+                                item.LineThree = "http://www.google.com/s2/favicons?domain=" + domain;
                                 // ID is the item's position in ServerItems at the moment it is
                                 // added.
                                 item.ID = App.ViewModel.ServerItems.Count;
@@ -352,9 +352,9 @@ namespace Movie_Downloader
                     {
                     }
 
-                    // pid counts every link, including skipped ones, to stay aligned with the
+                    // i counts every link, including skipped ones, to stay aligned with the
                     // page's element index.
-                    pid++;
+                    i++;
                 }
 
                 if (App.ViewModel.ServerItems.Count > 0)

@@ -86,17 +86,17 @@ namespace Movie_Downloader
                 httpWebResponse = (HttpWebResponse)req.EndGetResponse(res);
 
                 Stream result = httpWebResponse.GetResponseStream();
-                long sts = result.Length;
+                long length = result.Length;
                 // The whole body is read into one array, whose length is known because the
                 // response is buffered.
-                byte[] data = new byte[sts];
+                byte[] data = new byte[length];
 
-                result.Read(data, 0, (int)sts);
+                result.Read(data, 0, (int)length);
 
                 result.Close();
                 result.Dispose();
 
-                string resStr = System.Text.Encoding.GetEncoding("utf-8").GetString(data, 0, (int)sts);
+                string resStr = System.Text.Encoding.GetEncoding("utf-8").GetString(data, 0, (int)length);
 
                 if (resStr.Contains("ADS: MICROSOFT"))
                 {
@@ -141,22 +141,22 @@ namespace Movie_Downloader
                         store.DeleteFile("history1.1.txt");
 
                     IsolatedStorageFileStream iso = store.CreateFile("history1.1.txt");
-                    StreamWriter sr = new StreamWriter(iso);
+                    StreamWriter sw = new StreamWriter(iso);
 
                     for (int i = 0; i < ViewModel.RecentItems.Count; i++)
                     {
-                        sr.WriteLine(ViewModel.RecentItems[i].LineOne);
-                        sr.WriteLine(ViewModel.RecentItems[i].LineTwo);
-                        sr.WriteLine(ViewModel.RecentItems[i].LineThree);
-                        sr.WriteLine(ViewModel.RecentItems[i].MovieID);
-                        sr.WriteLine(ViewModel.RecentItems[i].PageName);
-                        sr.WriteLine(ViewModel.RecentItems[i].Value);
-                        sr.WriteLine(ViewModel.RecentItems[i].MovieType);
+                        sw.WriteLine(ViewModel.RecentItems[i].LineOne);
+                        sw.WriteLine(ViewModel.RecentItems[i].LineTwo);
+                        sw.WriteLine(ViewModel.RecentItems[i].LineThree);
+                        sw.WriteLine(ViewModel.RecentItems[i].MovieID);
+                        sw.WriteLine(ViewModel.RecentItems[i].PageName);
+                        sw.WriteLine(ViewModel.RecentItems[i].Value);
+                        sw.WriteLine(ViewModel.RecentItems[i].MovieType);
 
                     }
 
                     // Close the file.
-                    sr.Close();
+                    sw.Close();
                     iso.Close();
 
                     store.Dispose();
@@ -230,8 +230,7 @@ namespace Movie_Downloader
             try
             {
                 HttpWebRequest req = (HttpWebRequest)res.AsyncState;
-                HttpWebResponse httpWebResponse = null;
-                httpWebResponse = (HttpWebResponse)req.EndGetResponse(res);
+                HttpWebResponse httpWebResponse = (HttpWebResponse)req.EndGetResponse(res);
 
                 Stream result = httpWebResponse.GetResponseStream();
 

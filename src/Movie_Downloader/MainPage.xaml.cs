@@ -102,36 +102,36 @@ namespace Movie_Downloader
                 {
                     if (data != null)
                     {
-                        string cs = System.Text.Encoding.UTF8.GetString(data, 0, data.Length);
+                        string html = System.Text.Encoding.UTF8.GetString(data, 0, data.Length);
                         // Each featured block runs from its marker to the first following
                         // "</div>". The link and the image must both lie inside that span.
-                        int indMovieItem = cs.IndexOf("<div class=\"featured_movie_item\">");
+                        int indMovieItem = html.IndexOf("<div class=\"featured_movie_item\">");
                         while (indMovieItem >= 0)
                         {
-                            int indEndMovieItem = cs.IndexOf("</div>", indMovieItem);
+                            int indEndMovieItem = html.IndexOf("</div>", indMovieItem);
                             if (indEndMovieItem >= 0)
                             {
-                                string detailLine = cs.Substring(indMovieItem, indEndMovieItem - indMovieItem);
-                                // 8 is the length of `a href="`. For `a href="/watch-1"`, ind2 is
-                                // 0 and ind3 is 16, so Substring(8, 8) gives "/watch-1".
-                                int ind2 = detailLine.IndexOf("a href=\"");
-                                int ind3 = -1;
-                                if (ind2 >= 0)
-                                    ind3 = detailLine.IndexOf("\"", ind2 + 8);
+                                string detailLine = html.Substring(indMovieItem, indEndMovieItem - indMovieItem);
+                                // 8 is the length of `a href="`. For `a href="/watch-1"`, hrefPos is
+                                // 0 and hrefEnd is 16, so Substring(8, 8) gives "/watch-1".
+                                int hrefPos = detailLine.IndexOf("a href=\"");
+                                int hrefEnd = -1;
+                                if (hrefPos >= 0)
+                                    hrefEnd = detailLine.IndexOf("\"", hrefPos + 8);
                                 // href stays null when the marker or its closing quote is missing,
                                 // and that null is stored in the slot.
                                 string href = null;
-                                if (ind2 >= 0 && ind3 >= 0)
-                                    href = detailLine.Substring(ind2 + 8, ind3 - ind2 - 8);
+                                if (hrefPos >= 0 && hrefEnd >= 0)
+                                    href = detailLine.Substring(hrefPos + 8, hrefEnd - hrefPos - 8);
                                 // 9 is the length of `img src="`, used the same way as the 8
                                 // above.
-                                int ind4 = detailLine.IndexOf("img src=\"");
-                                int ind5 = -1;
-                                if (ind4 >= 0)
-                                    ind5 = detailLine.IndexOf("\"", ind4 + 9);
+                                int imgPos = detailLine.IndexOf("img src=\"");
+                                int imgEnd = -1;
+                                if (imgPos >= 0)
+                                    imgEnd = detailLine.IndexOf("\"", imgPos + 9);
                                 string img = null;
-                                if (ind4 >= 0 && ind5 >= 0)
-                                    img = detailLine.Substring(ind4 + 9, ind5 - ind4 - 9);
+                                if (imgPos >= 0 && imgEnd >= 0)
+                                    img = detailLine.Substring(imgPos + 9, imgEnd - imgPos - 9);
 
                                 // Slots fill in order from 1 to 6, and the first one equal to
                                 // String.Empty takes the item. A slot given a null image no longer
@@ -174,7 +174,7 @@ namespace Movie_Downloader
                             // The search resumes one character past the current marker. It also
                             // runs when no "</div>" followed, and returns -1 once no marker is
                             // left.
-                            indMovieItem = cs.IndexOf("<div class=\"featured_movie_item\">", indMovieItem + 1);
+                            indMovieItem = html.IndexOf("<div class=\"featured_movie_item\">", indMovieItem + 1);
                         }
                     }
 

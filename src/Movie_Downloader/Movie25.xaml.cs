@@ -309,16 +309,16 @@ namespace Movie_Downloader
                     {
                         if (server.Contains("url=http://"))
                         {
-                            int p1 = server.IndexOf("url=http://");
-                            int s1 = server.IndexOf("/", p1 + "url=http://".Length);
+                            int urlPos = server.IndexOf("url=http://");
+                            int slashPos = server.IndexOf("/", urlPos + "url=http://".Length);
 
-                            int i1 = server.IndexOf("'", p1);
+                            int quotePos = server.IndexOf("'", urlPos);
 
-                            if (i1 >= 0 && s1 >= 0)
+                            if (quotePos >= 0 && slashPos >= 0)
                             {
-                                id = server.Substring(p1 + 4, i1 - (p1 + 4));
+                                id = server.Substring(urlPos + 4, quotePos - (urlPos + 4));
 
-                                server = server.Substring(p1 + "url=http://".Length, s1 - (p1 + "url=http://".Length));
+                                server = server.Substring(urlPos + "url=http://".Length, slashPos - (urlPos + "url=http://".Length));
                             }
 
                             id = id.Trim();

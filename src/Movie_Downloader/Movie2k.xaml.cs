@@ -269,7 +269,7 @@ namespace Movie_Downloader
                 bool done = false;
                 // The loop stops only when a script call throws, which happens once i passes the
                 // last tr in #content.
-                string x = string.Empty, id = string.Empty, info = string.Empty;
+                string server = string.Empty, id = string.Empty, info = string.Empty;
 
                 try
                 {
@@ -296,25 +296,25 @@ namespace Movie_Downloader
                 {
                     // Reset each pass so a failed lookup cannot reuse the previous row's server and
                     // link.
-                    x = string.Empty;
+                    server = string.Empty;
                     id = string.Empty;
 
                     try
                     {
-                        x = (string)WebBrowser.InvokeScript("eval", "document.getElementById('content').getElementsByTagName('tr')[" + i + "].id");
-                        if (x == null) x = string.Empty;
-                        x = x.Trim();
+                        server = (string)WebBrowser.InvokeScript("eval", "document.getElementById('content').getElementsByTagName('tr')[" + i + "].id");
+                        if (server == null) server = string.Empty;
+                        server = server.Trim();
 
                         // Only rows with id "tablemoviesindex2" are read as host links. The first
                         // anchor in such a row gives the host name and its href gives the link.
-                        if (x == "tablemoviesindex2")
+                        if (server == "tablemoviesindex2")
                         {
-                            x = (string)WebBrowser.InvokeScript("eval", "document.getElementById('content').getElementsByTagName('tr')[" + i + "].getElementsByTagName('a')[0].innerHTML");
+                            server = (string)WebBrowser.InvokeScript("eval", "document.getElementById('content').getElementsByTagName('tr')[" + i + "].getElementsByTagName('a')[0].innerHTML");
                             // The host name is the text after the first '>'. For example, "<img
                             // src=...>Putlocker" gives "Putlocker". With no '>', hi is -1 and the
                             // whole text is kept.
-                            int hi = x.IndexOf(">");
-                            x = x.Substring(hi + 1);
+                            int hi = server.IndexOf(">");
+                            server = server.Substring(hi + 1);
 
                             id = (string)WebBrowser.InvokeScript("eval", "document.getElementById('content').getElementsByTagName('tr')[" + i + "].getElementsByTagName('a')[0].href");
                         }
@@ -326,22 +326,22 @@ namespace Movie_Downloader
                         id = id.Trim();
                         // Non-breaking space entities would otherwise remain in the host name and
                         // break the match.
-                        x = x.Replace("&nbsp;", "");
-                        x = x.Trim();
+                        server = server.Replace("&nbsp;", "");
+                        server = server.Trim();
                         // This site gives no rating, so every row shows the same placeholder text.
                         info = "statistic: unknown";
 
-                        if (x != string.Empty && id != string.Empty && CheckServer(ref x))
+                        if (server != string.Empty && id != string.Empty && CheckServer(ref server))
                         {
                             movieIDs.Add(id);
-                            movieServers.Add(x);
+                            movieServers.Add(server);
 
                             ItemViewModel item = new ItemViewModel();
-                            item.LineOne = x.ToLower();
+                            item.LineOne = server.ToLower();
                             item.LineTwo = info.ToLower();
                             item.MovieID = id;
 
-                            item.LineThree = "http://www.google.com/s2/favicons?domain=" + x;
+                            item.LineThree = "http://www.google.com/s2/favicons?domain=" + server;
 
                             // ID equals the item's index in ServerItems, movieIDs and
                             // movieServers, which are all appended together. It is bound to the

@@ -248,9 +248,8 @@ namespace Movie_Downloader
 
                 bool stop = false;
 
-                string s = string.Empty;
+                string server = string.Empty;
                 string id = string.Empty;
-                string hostname = string.Empty;
                 string stats = string.Empty;
 
                 // The scan reads the HTML as currently loaded, so a page that is still loading may
@@ -288,7 +287,7 @@ namespace Movie_Downloader
                     // Each link runs from the marker to the next double quote, the end of the
                     // attribute value.
                     int final = source.IndexOf("\"", index);
-                    s = source.Substring(index, final - index);
+                    server = source.Substring(index, final - index);
 
                     try
                     {
@@ -297,7 +296,7 @@ namespace Movie_Downloader
                         // 31, the next "." gives "putlocker", and the text after "id=" gives
                         // "AB12".
                         int lowerLimit = "free-tv-video-online.me/player/".Length;
-                        int upperLimit = s.IndexOf(".", lowerLimit); int upperLimit_ = s.IndexOf("id=");
+                        int upperLimit = server.IndexOf(".", lowerLimit); int idPos = server.IndexOf("id=");
 
                         // The rating is taken from the first "Said Work" text after this link, so
                         // it belongs to the link that precedes it in the page. A link with none
@@ -305,7 +304,7 @@ namespace Movie_Downloader
                         int start = source.IndexOf("Said Work", final);
                         int limit = start >= 0 ? source.IndexOf("<", start) : -1;
 
-                        if (upperLimit >= 0 && upperLimit_ >= 0)
+                        if (upperLimit >= 0 && idPos >= 0)
                         {
                             if (start >= 0 && limit >= 0)
                             {
@@ -329,28 +328,28 @@ namespace Movie_Downloader
                             }
 
                             // Everything after "id=" up to the closing quote is the movie ID.
-                            id = s.Substring(upperLimit_ + 3);
-                            s = s.Substring(lowerLimit, upperLimit - lowerLimit);
+                            id = server.Substring(idPos + 3);
+                            server = server.Substring(lowerLimit, upperLimit - lowerLimit);
 
                             id = id.Trim();
-                            s = s.Trim();
+                            server = server.Trim();
 
                             stats = "statistic: " + stats;
 
                             // A link counts only when both host and ID are non-empty and the host
-                            // is recognised. CheckServer also rewrites s to the host's full
+                            // is recognised. CheckServer also rewrites server to the host's full
                             // domain.
-                            if (s != string.Empty && id != string.Empty && CheckServer(ref s))
+                            if (server != string.Empty && id != string.Empty && CheckServer(ref server))
                             {
                                 movieIDs.Add(id);
-                                movieServers.Add(s);
+                                movieServers.Add(server);
 
                                 ItemViewModel item = new ItemViewModel();
-                                item.LineOne = s.ToLower();
+                                item.LineOne = server.ToLower();
                                 item.LineTwo = stats.ToLower();
 
                                 item.MovieID = id;
-                                item.LineThree = @"http://www.google.com/s2/favicons?domain=" + s;
+                                item.LineThree = @"http://www.google.com/s2/favicons?domain=" + server;
                                 // ID is the item's position in the list before it is added, so IDs
                                 // run 0, 1, 2 in step with movieIDs and movieServers, which are
                                 // appended together just above.

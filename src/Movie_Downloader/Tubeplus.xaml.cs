@@ -250,9 +250,9 @@ namespace Movie_Downloader
                 movieServers = new List<String>();
                 movieServers.Clear();
 
-                int pid = 0;
+                int i = 0;
                 bool bad = false;
-                String x = String.Empty;
+                String server = String.Empty;
                 String id = String.Empty;
                 String statistic = String.Empty;
 
@@ -273,17 +273,17 @@ namespace Movie_Downloader
                 }
 
                 // Walks the 'online' entries by index until the script call throws, which happens
-                // once pid is past the last entry.
+                // once i is past the last entry.
                 while (!bad)
                 {
                     // Get movie ID and server
                     try
                     {
-                        x = (String)WebBrowser.InvokeScript("eval", new string[]
+                        server = (String)WebBrowser.InvokeScript("eval", new string[]
                         {
-                            "document.getElementsByClassName('wonline')[0].getElementsByClassName('online')[" + pid.ToString() + "].innerHTML"
+                            "document.getElementsByClassName('wonline')[0].getElementsByClassName('online')[" + i.ToString() + "].innerHTML"
                         });
-                        if (x == null) x = String.Empty;
+                        if (server == null) server = String.Empty;
                     }
                     catch
                     {
@@ -297,48 +297,48 @@ namespace Movie_Downloader
                         // of quotes encloses one argument: the first is the ID, the second is
                         // skipped and the third is the host. Example: show('42','a','filenuke')
                         // gives id "42" and host "filenuke".
-                        if (x.Contains("javascript:show"))
+                        if (server.Contains("javascript:show"))
                         {
-                            int index1 = x.IndexOf("javascript:show");
-                            int index2 = x.IndexOf("'", index1);
-                            int index3 = x.IndexOf("'", index2+1);
-                            id = x.Substring(index2 + 1, index3 - index2 - 1);
+                            int pos = server.IndexOf("javascript:show");
+                            int idOpen = server.IndexOf("'", pos);
+                            int idClose = server.IndexOf("'", idOpen+1);
+                            id = server.Substring(idOpen + 1, idClose - idOpen - 1);
 
-                            int index4 = x.IndexOf("'", index3 + 1);
-                            int index5 = x.IndexOf("'", index4 + 1);
+                            int skipOpen = server.IndexOf("'", idClose + 1);
+                            int skipClose = server.IndexOf("'", skipOpen + 1);
 
-                            index1 = x.IndexOf("'", index5 + 1);
-                            int index6 = x.IndexOf("'", index1 + 1);
+                            pos = server.IndexOf("'", skipClose + 1);
+                            int hostClose = server.IndexOf("'", pos + 1);
 
                             // Walks back from "% said work" to the nearest '>' and keeps the text
                             // up to the end of that phrase. Example: "<b>85% said work" gives "85%
                             // said work". An entry without it shows no statistic.
                             statistic = String.Empty;
-                            int i4 = x.IndexOf("% said work");
-                            int i4to = i4 + "% said work".Length;
-                            for (; i4 >= 0 && x[i4] != '>'; i4--) ;
-                            if (i4 >= 0)
+                            int statStart = server.IndexOf("% said work");
+                            int statEnd = statStart + "% said work".Length;
+                            for (; statStart >= 0 && server[statStart] != '>'; statStart--) ;
+                            if (statStart >= 0)
                             {
-                                statistic = x.Substring(i4+1, i4to - i4-1);
+                                statistic = server.Substring(statStart+1, statEnd - statStart-1);
                             }
 
-                            x = x.Substring(index1 + 1, index6 - index1 - 1);
+                            server = server.Substring(pos + 1, hostClose - pos - 1);
                             id = id.Trim();
-                            x = x.Trim();
+                            server = server.Trim();
 
                             // If we found server add it to items
-                            if (x != String.Empty && id != String.Empty && CheckServer(ref x))
+                            if (server != String.Empty && id != String.Empty && CheckServer(ref server))
                             {
                                 movieIDs.Add(id);
-                                movieServers.Add(x);
+                                movieServers.Add(server);
 
                                 ItemViewModel item = new ItemViewModel();
-                                item.LineOne = x.ToLower();
+                                item.LineOne = server.ToLower();
                                 item.LineTwo = "statistic: " + statistic;
                                 item.MovieID = id;
                                 // The icon comes from Google's public favicon service for the
                                 // canonical domain.
-                                item.LineThree = "http://www.google.com/s2/favicons?domain=" + x;
+                                item.LineThree = "http://www.google.com/s2/favicons?domain=" + server;
                                 // ID is the item's position in ServerItems at the moment it is
                                 // added.
                                 item.ID = App.ViewModel.ServerItems.Count;
@@ -360,9 +360,9 @@ namespace Movie_Downloader
                     {
                     }
 
-                    // pid counts all entries, including skipped ones, so it stays aligned with the
+                    // i counts all entries, including skipped ones, so it stays aligned with the
                     // page's element index.
-                    pid++;
+                    i++;
                 }
 
                 if (App.ViewModel.ServerItems.Count > 0)
