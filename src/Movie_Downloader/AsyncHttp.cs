@@ -56,21 +56,19 @@ namespace Movie_Downloader
                 // ignored, even when they succeed.
                 if (id == RequestCount - 1)
                 {
-                    HttpWebResponse httpWebResponse = null;
-                    httpWebResponse = (HttpWebResponse)req.EndGetResponse(res);
+                    HttpWebResponse httpWebResponse = (HttpWebResponse)req.EndGetResponse(res);
 
                     Stream result = httpWebResponse.GetResponseStream();
                     // Length is known here only because AllowReadStreamBuffering buffers the whole
                     // body before the callback runs.
-                    long sts = result.Length;
-                    byte[] data = new byte[sts];
+                    long length = result.Length;
+                    byte[] data = new byte[length];
 
-                    result.Read(data, 0, (int)sts);
+                    result.Read(data, 0, (int)length);
 
                     // Closing the response closes its stream and releases the connection.
                     httpWebResponse.Close();
 
-                    string resStr = System.Text.Encoding.UTF8.GetString(data, 0, data.Length);
                     if (fnCompleted != null)
                     {
                         fnCompleted(data);

@@ -59,9 +59,9 @@ namespace Movie_Downloader
               
                 // A tap is told apart from a swipe or scroll by requiring zero movement on both
                 // axes.
-                Point datePoint = e.TotalManipulation.Translation;
+                Point translation = e.TotalManipulation.Translation;
 
-                if (datePoint.X == 0)
+                if (translation.X == 0)
                 {
                     if (e.TotalManipulation.Translation.Y == 0)
                     {
@@ -155,26 +155,26 @@ namespace Movie_Downloader
             {
                 (sender as Rectangle).Opacity = 1;
                 e.Handled = true;
-                Point datePoint = e.TotalManipulation.Translation;
+                Point translation = e.TotalManipulation.Translation;
 
-                if (datePoint.X == 0)
+                if (translation.X == 0)
                 {
                     if (e.TotalManipulation.Translation.Y == 0)
                     {
-                        string requestId = (sender as Rectangle).Tag as string;
+                        string movieId = (sender as Rectangle).Tag as string;
 
                         using (IsolatedStorageFile isoFile = IsolatedStorageFile.GetUserStoreForApplication())
                         {
                             // The movie file may end in .mp4 or .flv, so it is found by a wildcard
                             // on the ID rather than a fixed name.
-                            string[] mFiles = isoFile.GetFileNames("shared/transfers/" + requestId + ".*");
+                            string[] mFiles = isoFile.GetFileNames("shared/transfers/" + movieId + ".*");
 
                             try
                             {
                                 // The info file in the store root is deleted first; once it is
                                 // gone the movie no longer appears in the downloaded list even if
                                 // the media file remains.
-                                isoFile.DeleteFile(requestId + ".inf");
+                                isoFile.DeleteFile(movieId + ".inf");
                             }
                             catch { }
 

@@ -68,18 +68,18 @@ namespace Movie_Downloader
                 // negative index must be skipped here.
                 if (listboxHistory.SelectedIndex >= 0)
                 {
-                    int x = listboxHistory.SelectedIndex;
-                    App.ViewModel.MovieTitle = App.ViewModel.RecentItems[x].LineOne;
-                    App.ViewModel.MovieThumb = App.ViewModel.RecentItems[x].LineTwo;
-                    string id = App.ViewModel.RecentItems[x].MovieID;
-                    string server = App.ViewModel.RecentItems[x].LineThree;
-                    string solar = App.ViewModel.RecentItems[x].PageName;
-                    string movieType = App.ViewModel.RecentItems[x].MovieType;
-                    long lastP = App.ViewModel.RecentItems[x].Value;
+                    int index = listboxHistory.SelectedIndex;
+                    App.ViewModel.MovieTitle = App.ViewModel.RecentItems[index].LineOne;
+                    App.ViewModel.MovieThumb = App.ViewModel.RecentItems[index].LineTwo;
+                    string id = App.ViewModel.RecentItems[index].MovieID;
+                    string server = App.ViewModel.RecentItems[index].LineThree;
+                    string pageName = App.ViewModel.RecentItems[index].PageName;
+                    string movieType = App.ViewModel.RecentItems[index].MovieType;
+                    long lastP = App.ViewModel.RecentItems[index].Value;
 
                     // Order matters: the first source whose marker appears anywhere in PageName
                     // wins, and a name matching none is ignored without navigating.
-                    if (solar.Contains("1channel"))
+                    if (pageName.Contains("1channel"))
                     {
                         // The player pages read these static fields when they open, so each field
                         // must be set before Navigate is called.
@@ -95,7 +95,7 @@ namespace Movie_Downloader
                         NavigationService.Navigate(new Uri("/1ChannelMoviePlay.xaml", UriKind.Relative));
                     }
 
-                    else if (solar.Contains("movie25"))
+                    else if (pageName.Contains("movie25"))
                     {
                         Movie25Play.server = server;
                         Movie25Play.id = id;
@@ -104,7 +104,7 @@ namespace Movie_Downloader
                         App.ViewModel.SelectedMovieID = -1;
                         NavigationService.Navigate(new Uri("/Movie25Play.xaml", UriKind.Relative));
                     }
-                    else if (solar.Contains("movie2k"))
+                    else if (pageName.Contains("movie2k"))
                     {
                         Movie2kPlay.server = server;
                         Movie2kPlay.id = id;
@@ -113,7 +113,7 @@ namespace Movie_Downloader
                         App.ViewModel.SelectedMovieID = -1;
                         NavigationService.Navigate(new Uri("/Movie2kPlay.xaml", UriKind.Relative));
                     }
-                    else if (solar.Contains("projectfree"))
+                    else if (pageName.Contains("projectfree"))
                     {
                         ProjectFreeTVPlay.server = server;
                         ProjectFreeTVPlay.id = id;
@@ -122,7 +122,7 @@ namespace Movie_Downloader
                         App.ViewModel.SelectedMovieID = -1;
                         NavigationService.Navigate(new Uri("/ProjectFreeTVPlay.xaml", UriKind.Relative));
                     }
-                    else if (solar.Contains("solarmovie"))
+                    else if (pageName.Contains("solarmovie"))
                     {
                         SolarMoviePlay.server = server;
                         SolarMoviePlay.id = id;
@@ -131,7 +131,7 @@ namespace Movie_Downloader
                         App.ViewModel.SelectedMovieID = -1;
                         NavigationService.Navigate(new Uri("/SolarMoviePlay.xaml", UriKind.Relative));
                     }
-                    else if (solar.Contains("tubeplus"))
+                    else if (pageName.Contains("tubeplus"))
                     {
                         TubeplusPlay.server = server;
                         TubeplusPlay.id = id;

@@ -55,10 +55,10 @@ namespace Movie_Downloader
                 // MP4 progress is polled here. FLV progress arrives through fnPlaying instead.
                 if (App.ViewModel.MovieType.Contains("mp4"))
                 {
-                    TimeSpan te = MediaPlayer.Position;
+                    TimeSpan position = MediaPlayer.Position;
                     // A zero position is skipped so nothing is reported before playback starts,
                     // when NaturalDuration may not be known yet.
-                    if (te.TotalMilliseconds > 0)
+                    if (position.TotalMilliseconds > 0)
                     {
                         OnPlayingProgress(MEDIAMODE.PROGRESS_PLAYING, (long)MediaPlayer.Position.TotalSeconds, (long)MediaPlayer.NaturalDuration.TimeSpan.TotalSeconds);
                     }
@@ -139,16 +139,16 @@ namespace Movie_Downloader
 
                         inf.Close();
                         
-                        string cmovie = "/shared/transfers/" + movies[0];
+                        string moviePath = "/shared/transfers/" + movies[0];
 
                         // Any file whose path lacks ".mp4" is handed to the FLV source.
-                        if (cmovie.Contains(".mp4"))
+                        if (moviePath.Contains(".mp4"))
                         {
                             App.ViewModel.MovieType = ".mp4";
 
                             // Kept in a field rather than a using block because MediaElement reads
                             // from it for as long as the movie plays.
-                            movieStream = storage.OpenFile(cmovie, FileMode.Open);
+                            movieStream = storage.OpenFile(moviePath, FileMode.Open);
 
                             MediaPlayer.SetSource(movieStream);
 
@@ -161,7 +161,7 @@ namespace Movie_Downloader
                             FlvMediaStreamSource.fnError = new CallbackError(OnStreamingError);
                             FlvMediaStreamSource.fnPlaying = new CallbackPlaying(OnPlayingProgress);
 
-                            FlvMediaStreamSource.StartPlaying(MediaPlayer, cmovie);
+                            FlvMediaStreamSource.StartPlaying(MediaPlayer, moviePath);
                         }
 
                         storage.Dispose();
