@@ -95,7 +95,7 @@ namespace Movie_Downloader
                                 "document.execCommand('Stop');"
                             });
                         }
-                        catch (Exception ee)
+                        catch (Exception)
                         {
                         }
 
