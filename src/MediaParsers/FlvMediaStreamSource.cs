@@ -1650,7 +1650,7 @@ namespace MediaParsers
                             {
                                 // Progress is the fraction of BUFFER_SIZE collected so far. For
                                 // example, 256KB in the background buffer gives 0.5.
-                                ReportGetSampleProgress((double)backgroundStream.Length / (double)BUFFER_SIZE);
+                                ReportGetSampleProgress((double)backgroundStream.Length / BUFFER_SIZE);
 
                                 if (fnBuffering != null)
                                 {
@@ -1928,7 +1928,7 @@ namespace MediaParsers
 
                             if (movieUrl.Contains("http"))
                             {
-                                ReportGetSampleProgress((double)backgroundStream.Length / (double)BUFFER_SIZE);
+                                ReportGetSampleProgress((double)backgroundStream.Length / BUFFER_SIZE);
 
                                 if (fnBuffering != null)
                                 {
@@ -2037,7 +2037,7 @@ namespace MediaParsers
                                 ulong dataLength = OldSkool.swaplong(naluSize);
 
                                 // The Nal unit must fit inside what is left of this tag
-                                if (dataLength > bytesRemaining - (uint)sizeof(uint))
+                                if (dataLength > bytesRemaining - sizeof(uint))
                                 {
                                     break;
                                 }
@@ -2046,7 +2046,7 @@ namespace MediaParsers
                                 videoSampleStream.Write(naluReader.ReadBytes((int)dataLength), 0, (int)dataLength);
                                 // Example: a 1000-byte tag holding one 996-byte unit leaves 1000 -
                                 // (4 + 996) = 0, and the loop ends.
-                                bytesRemaining -= ((uint)sizeof(uint) + (uint)dataLength);
+                                bytesRemaining -= (sizeof(uint) + (uint)dataLength);
                             }
 
                             sample = new MediaStreamSample(videoStreamDescription,

@@ -107,8 +107,8 @@ namespace Movie_Downloader
                                 // gives "Downloaded: 5.0MB (25%)"; without a known total the
                                 // division is avoided and "Connecting" is shown.
                                 if (request.TotalBytesToReceive > 0)
-                                    item.DownloadProgress = "Downloaded: " + ((double)request.BytesReceived / 1048576.0).ToString("F1") + "MB ("
-                                        + (((long)100 * request.BytesReceived) / request.TotalBytesToReceive).ToString()
+                                    item.DownloadProgress = "Downloaded: " + (request.BytesReceived / 1048576.0).ToString("F1") + "MB ("
+                                        + ((100 * request.BytesReceived) / request.TotalBytesToReceive).ToString()
                                         + "%)";
                                 else
                                     item.DownloadProgress = "Connecting";
@@ -268,8 +268,8 @@ namespace Movie_Downloader
                     if (App.ViewModel.DownloadingItems[j].LineOne == e.Request.RequestId)
                     {
                         if (e.Request.TotalBytesToReceive > 0)
-                            App.ViewModel.DownloadingItems[j].DownloadProgress = "Downloaded: " + ((double)e.Request.BytesReceived / 1048576.0).ToString("F1") + "MB ("
-                                + (((long)100 * e.Request.BytesReceived) / e.Request.TotalBytesToReceive).ToString()
+                            App.ViewModel.DownloadingItems[j].DownloadProgress = "Downloaded: " + (e.Request.BytesReceived / 1048576.0).ToString("F1") + "MB ("
+                                + ((100 * e.Request.BytesReceived) / e.Request.TotalBytesToReceive).ToString()
                                 + "%)";
                         else
                             App.ViewModel.DownloadingItems[j].DownloadProgress = "Connecting";
@@ -357,8 +357,8 @@ namespace Movie_Downloader
 
                     case TransferStatus.Transferring:
                         if (e.Request.TotalBytesToReceive > 0)
-                            App.ViewModel.DownloadingItems[mIndex].DownloadProgress = "Downloaded: " + ((double)e.Request.BytesReceived / 1048576.0).ToString("F1") + "MB ("
-                                + (((long)100 * e.Request.BytesReceived) / e.Request.TotalBytesToReceive).ToString()
+                            App.ViewModel.DownloadingItems[mIndex].DownloadProgress = "Downloaded: " + (e.Request.BytesReceived / 1048576.0).ToString("F1") + "MB ("
+                                + ((100 * e.Request.BytesReceived) / e.Request.TotalBytesToReceive).ToString()
                                 + "%)";
                         else
                             App.ViewModel.DownloadingItems[mIndex].DownloadProgress = "Connecting";
