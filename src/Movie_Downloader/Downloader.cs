@@ -94,7 +94,7 @@ namespace Movie_Downloader
                         // title that itself contains "_THUMB_" would be cut at its first
                         // occurrence.
                         int mStartIndexOfTitle = "SOLBETO_MOVIE_".Length, mEndIndexOfTitle = request.Tag.IndexOf("_THUMB_");
-                        int mStartIndexOfThumb = mEndIndexOfTitle + "_THUMB_".Length, mEndIndexOfThumb = request.Tag.Length;
+                        int mStartIndexOfThumb = mEndIndexOfTitle + "_THUMB_".Length;
 
 
                         item.DownloadTitle = request.Tag.Substring(mStartIndexOfTitle, mEndIndexOfTitle - mStartIndexOfTitle);
